@@ -1,0 +1,15 @@
+using Avalonia.Controls;
+
+namespace Cymevo.Launcher.App.Views;
+
+/// <summary>
+/// Ladeansicht: CymeVo-Mark (Assemble), LiveDot + Stage-Zeile,
+/// darunter eine Fußzeile.
+/// </summary>
+public partial class LoadingView : UserControl
+{
+    /// <summary>
+    /// Sets no DataContext; the compiled bindings expect a ShellViewModel from outside.
+    /// </summary>
+    public LoadingView() => InitializeComponent();
+}
