@@ -135,7 +135,7 @@ public sealed class LicenseFileStore
             {
                 // Unrecognizable files and candidates without bytes are skipped without a log
                 // entry.
-                if (candidate.Kind != LicenseFileCandidateKind.Recognizable || candidate.ContainerBytes is null)
+                if (candidate.Kind != LicenseFileCandidateKind.Readable || candidate.ContainerBytes is null)
                     continue;
                 var check = LicenseVerifier.VerifyForStorage(candidate.ContainerBytes, _trust.Keys,
                     _trust.AllowTestKeys, fingerprint);
