@@ -4,6 +4,13 @@ using System.Globalization;
 
 namespace Cymevo.Licensing
 {
+    public enum PayloadReadStatus
+    {
+        Ok,
+        UnsupportedFormatVersion,
+        Malformed
+    }
+
     // The license file formats, written down once here.
     //
     // Container (the bytes inside the DPAPI blob of a .pclic file, and the license_file the
