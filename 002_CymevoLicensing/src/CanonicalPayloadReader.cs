@@ -60,9 +60,9 @@ namespace Cymevo.Licensing
                 string licenseId = cursor.Member(",\"license_id\":", PayloadGrammar.IsUuid, "license_id is not a UUIDv7");
                 string activationId = cursor.Member(",\"activation_id\":", PayloadGrammar.IsUuid, "activation_id is not a UUIDv7");
                 string edition = cursor.Member(",\"edition\":", LicenseEditions.IsKnown, "edition is not an edition name");
-                DateTime issuedAt = cursor.Time(",\"issued_at\":", false).Value;
-                DateTime checkInBy = cursor.Time(",\"check_in_by\":", false).Value;
-                DateTime? validUntil = cursor.Time(",\"valid_until\":", true);
+                DateTime issuedAt = cursor.Time(",\"issued_at\":");
+                DateTime checkInBy = cursor.Time(",\"check_in_by\":");
+                DateTime? validUntil = cursor.Skip(",\"valid_until\":null") ? null : cursor.Time(",\"valid_until\":");
 
                 cursor.Expect(",\"maintenance_end\":");
                 int dateAt = cursor.Position;
@@ -220,13 +220,9 @@ namespace Cymevo.Licensing
                 return Skip("null") ? null : Checked(value => value.Length != 0, "empty fingerprint component");
             }
 
-            public DateTime? Time(string prefix, bool nullable)
+            public DateTime Time(string prefix)
             {
                 Expect(prefix);
-                if (nullable && Skip("null"))
-                {
-                    return null;
-                }
                 int start = Position;
                 string text = String();
                 if (text.Length != 20 || !DateTime.TryParseExact(text, "yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture,
