@@ -163,7 +163,7 @@ internal sealed class LauncherUninstallTransaction {
                     ? "; what no manifest lists stays in its folder"
                     : string.Empty) +
                   (finished ? string.Empty : "; some leftovers are still in use, the next run removes them");
-    return Registration(registered, message, finished ? HelperOutcome.Ok : HelperOutcome.RebootRequired,
+    return Registration(registered, message, finished ? HelperOutcome.Ok : HelperOutcome.CleanupPending,
       recovery, release, plan);
   } // Method: Execute
 
@@ -212,7 +212,7 @@ internal sealed class LauncherUninstallTransaction {
       (staged ? "; the launcher installation was restored"
               : problem != null ? "; " + problem : "; the rollback finishes on the next run");
     return Result(abort.Outcome, message, recovery, release,
-      rollback: rolledBack ? RollbackState.Complete : RollbackState.Interrupted);
+      rollback: rolledBack ? RollbackState.Done : RollbackState.Waiting);
   } // Method: Abort
 
   /// <summary>

@@ -68,11 +68,11 @@ public static class ReleaseVerification
         {
             case ManifestVerifyStatus.Valid:
                 break;
-            // A manifest that is too new or malformed is a manifest refusal and lists at most
+            // A manifest that breaks the release rules or is malformed is a manifest refusal and lists at most
             // three errors. Every other non-Valid status is a signature refusal and lists all of
             // its errors.
-            case ManifestVerifyStatus.ManifestTooNew:
-            case ManifestVerifyStatus.MalformedManifest:
+            case ManifestVerifyStatus.RulesViolated:
+            case ManifestVerifyStatus.ManifestMalformed:
                 return Refuse(HelperOutcome.BadManifest,
                     "manifest refused: " + string.Join("; ", verification.Errors.Take(3)),
                     verification.Status);

@@ -75,8 +75,8 @@ public sealed class UpdateResult
 
         // Any kept installation makes the job an input failure; otherwise a pending cleanup in a
         // removal overrides the install's own outcome. Install Ok with removals Ok and
-        // CleanupPending gives CleanupPending; adding one kept removal gives InputFailure.
-        var outcome = removals.Any(r => !r.Removed) ? HelperOutcome.InputFailure
+        // CleanupPending gives CleanupPending; adding one kept removal gives BadJob.
+        var outcome = removals.Any(r => !r.Removed) ? HelperOutcome.BadJob
             : Outcome != HelperOutcome.CleanupPending
                 && removals.Any(r => r.Outcome == HelperOutcome.CleanupPending) ? HelperOutcome.CleanupPending
             : Outcome;

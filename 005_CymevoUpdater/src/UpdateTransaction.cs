@@ -39,7 +39,7 @@ internal sealed class UpdateTransaction
         var problem = job.Problem();
         if (problem is not null)
         {
-            return Result(HelperOutcome.BadJob, problem);
+            return Result(HelperOutcome.BadJob, problem, null!);
         }
         if (job.Kind is not UpdateJobKind.CymeVo)
         {
@@ -52,7 +52,7 @@ internal sealed class UpdateTransaction
             catch (UpdateAbortException refusal)
             {
                 // Before recovery.
-                return Result(refusal.Outcome, refusal.Message + "; nothing was changed");
+                return Result(refusal.Outcome, refusal.Message + "; nothing was changed", null!);
             }
         }
 
