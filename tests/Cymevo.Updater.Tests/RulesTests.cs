@@ -35,8 +35,10 @@ public class RulesTests
         Assert.Equal(refused, LauncherReleaseRules.VersionRefusal(kind, release, "1.0.0") is not null);
     }
 
-    private static UpdateJob Job(string releaseId = Id, string content = "/cache", params string[] removals) =>
-        new(ReleaseRequest.ForCymeVo(releaseId, TestReleases.Edition), [], [], content)
+    private static readonly string Cache = Path.GetTempPath();
+
+    private static UpdateJob Job(string releaseId = Id, string? content = null, params string[] removals) =>
+        new(ReleaseRequest.ForCymeVo(releaseId, TestReleases.Edition), [], [], content ?? Cache)
         {
             Removals = [.. removals.Select(r => new InstallationRemoval(r, [], []))],
         };
@@ -54,9 +56,9 @@ public class RulesTests
         Job(removals: Id),
         Job(removals: [Other, Other]),
         Job(removals: [.. Enumerable.Range(0, UpdateJob.MaxRemovals + 1).Select(i => $"0190a5b4-7c2e-7d3f-8a1b-00000000000{i:x}")]),
-        new UpdateJob(new ReleaseRequest("cymevo", Id, "NoSuchEdition"), [], [], "/cache"),
-        new UpdateJob(new ReleaseRequest("launcher", Id, TestReleases.Edition), [], [], "/cache"),
-        UpdateJob.ForLauncherSetup([], [], "/cache", "ABC"),
+        new UpdateJob(new ReleaseRequest("cymevo", Id, "NoSuchEdition"), [], [], Cache),
+        new UpdateJob(new ReleaseRequest("launcher", Id, TestReleases.Edition), [], [], Cache),
+        UpdateJob.ForLauncherSetup([], [], Cache, "ABC"),
     ];
 
     [Theory]
