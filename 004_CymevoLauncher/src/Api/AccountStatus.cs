@@ -124,7 +124,7 @@ internal static class ApiAnswers
         CalendarDate maintenanceEnd = NoMaintenanceLimit;
         if (item.TryGetProperty("maintenance_end", out JsonElement field) &&
             field.ValueKind != JsonValueKind.Null &&
-            !CalendarDate.TryParse(Json.String(item, "maintenance_end"), ref maintenanceEnd)) return null;
+            !CalendarDate.TryParse(Json.String(item, "maintenance_end"), out maintenanceEnd)) return null;
         if (!Json.TryOptionalTimestamp(item, "valid_until", out DateTimeOffset? validUntil)) return null;
 
         // Array ABSENT is an unavailable one -> no answer at all, not an empty list.

@@ -128,6 +128,19 @@ internal static class Json
     public static bool TryId(JsonElement obj, string name, out string id) =>
         PayloadGrammar.IsUuid(id = String(obj, name) ?? "");
     /// <summary>
+    /// Absent or JSON null gives true with a null value; a present value must be a valid timestamp.
+    /// </summary>
+    public static bool TryOptionalTimestamp(JsonElement obj, string name, out DateTimeOffset? value)
+    {
+        value = null;
+        if (obj.ValueKind != JsonValueKind.Object || !obj.TryGetProperty(name, out var p) || p.ValueKind == JsonValueKind.Null)
+        {
+            return true;
+        }
+        value = Timestamp(obj, name);
+        return value is not null;
+    }
+    /// <summary>
     /// On failure value is default, which is still a real DateTimeOffset; only the return value
     /// says the field was present.
     /// </summary>

@@ -25,19 +25,6 @@ internal readonly record struct AccessTokenResult(
     public override string ToString() => Status.ToString();
 }
 
-// The single thing Elnoro is allowed to hear from the launcher: the signed-in
-// account's #90 bearer. forceRefresh reacts to a 401 and demands a freshly
-// read token rather than a repeat of the same expired one.
-internal interface IAccessTokenSource
-{
-    Task<AccessTokenResult> GetAsync(bool forceRefresh,
-        CancellationToken cancellationToken);
-
-    // The refresh credential is gone: every later token request must refuse
-    // as SessionEnded with no attempt, until a fresh sign-in stores one again.
-    void EndSession();
-}
-
 // 5.8's Elnoro client. Every method opens with the #90 bearer, carries the
 // rev-4 honesty header, and funnels its answer through the ApiTransport.
 public sealed class LauncherApiClient

@@ -8,4 +8,6 @@ public enum LauncherLogLevel
     Information,
     Warning,
     Error,
+    Debug,
+    Notice,
 }

@@ -88,8 +88,8 @@ public sealed class InstallScanner : IInstallScanner
             var state = InstallFolderInspector.Inspect(folder, new ClassicProduct(edition, year));
             switch (state.Kind)
             {
-                case InstallFolderKind.Empty:
-                case InstallFolderKind.NotAnInstallation:
+                case InstallFolderKind.Absent:
+                case InstallFolderKind.Free:
                     return; // nothing there to report
 
                 // Classic folders are reported as Classic only in builds that replace them.

@@ -4,7 +4,7 @@ using Cymevo.Updater;
 namespace Cymevo.Launcher.Installs;
 
 /// <summary>One <c>Start pressed</c> — everything needed to act on it.</summary>
-public sealed record StartDecision(StartVerdict Verdict, InstalledCymeVo? Install)
+public sealed record StartDecision(StartVerdict Verdict, InstalledCymeVo? Install = null)
 {
     public bool CanStart => Verdict == StartVerdict.Start;
 }

@@ -10,7 +10,7 @@ public sealed record RecoveryRun(RecoveryRunOutcome Outcome, int? ExitCode);
 public sealed record HelperRun(HelperRunOutcome Outcome, int? ExitCode)
 {
     /// <summary>What the helper itself reported (only on <see cref="HelperRunOutcome.Ran"/>).</summary>
-    public HelperOutcome? Helper => Outcome == HelperRunOutcome.Ran && ExitCode is int code
+    public HelperOutcome? Helper => Outcome == HelperRunOutcome.Exited && ExitCode is int code
         && HelperOutcomeNames.All.Any(o => (int)o == code)
             ? (HelperOutcome)code : null;
 }

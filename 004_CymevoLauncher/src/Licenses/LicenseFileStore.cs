@@ -168,7 +168,7 @@ public sealed class LicenseFileStore
 }
 
 /// <summary>What Store did, in the product's words about licenses.</summary>
-public sealed record StoreResult(StoreFailure Failure, StoredLicense? Stored, LicenseCheckCode? Check)
+public sealed record StoreResult(StoreFailure Failure, StoredLicense? Stored = null, LicenseCheckCode? Check = null)
 {
     public bool IsStored => Failure == StoreFailure.None;
 }

@@ -24,6 +24,29 @@ public static class LicenseStatusFile
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
         "valtelor", "CymeVo", "Licensing", FileName);
 
+    /// <summary>
+    /// The status file CymeVo wrote at its licence check, read once after it ended with
+    /// <see cref="GateExitCode"/>: Missing when there is none, Unreadable when it cannot be read.
+    /// </summary>
+    public static LicenseStatusReport Read(string path, DateTimeOffset startedAt)
+    {
+        try
+        {
+            using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var bytes = new byte[MaxBytes + 1];
+            var length = stream.ReadAtLeast(bytes, bytes.Length, throwOnEndOfStream: false);
+            return Parse(bytes[..length], startedAt);
+        }
+        catch (Exception e) when (e is FileNotFoundException or DirectoryNotFoundException)
+        {
+            return new LicenseStatusReport(LicenseStatusKind.Missing);
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+        {
+            return new LicenseStatusReport(LicenseStatusKind.Unreadable);
+        }
+    }
+
     internal static LicenseStatusReport Parse(byte[] bytes, DateTimeOffset startedAt)
     {
         // Empty or oversized input is Unreadable before any JSON work, so the file size bounds
@@ -60,7 +83,7 @@ public static class LicenseStatusFile
                 edition = null;
             // Example: started 10:00:00, so 09:57:59 is Stale and 09:58:00 is Current. A time
             // later than the start is also Current.
-            return new LicenseStatusReport(at < startedAt - StartTolerance ? LicenseStatusKind.Stale : LicenseStatusKind.Current,
+            return new LicenseStatusReport(at < startedAt - StartTolerance ? LicenseStatusKind.Stale : LicenseStatusKind.Read,
                 code, at, releaseId, edition);
         }
         catch (JsonException)

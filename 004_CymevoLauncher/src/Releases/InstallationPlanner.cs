@@ -19,7 +19,7 @@ public sealed record PrepareResult(
     ApiProblem? Problem = null)
 {
     /// <summary>True if <see cref="Prepared"/> can be committed.</summary>
-    public bool IsReady => Outcome == InstallOutcome.Prepared && Prepared is not null;
+    public bool IsReady => Outcome == InstallOutcome.Ready && Prepared is not null;
 
     /// <summary>The manifest's <c>minLauncherVersion</c>, verbatim; <c>null</c> if it did not parse.</summary>
     public string? MinLauncherVersion { get; init; }
@@ -56,13 +56,13 @@ public sealed record InstallResult(
     public IReadOnlyList<RemovalReport> Removals { get; init; } = [];
 
     /// <summary>True when the install worked.</summary>
-    public bool IsInstalled => Outcome is InstallOutcome.Installed or InstallOutcome.AdoptedExisting;
+    public bool IsInstalled => Outcome is InstallOutcome.Installed or InstallOutcome.InstalledCleanupPending;
 
     /// <summary>True when holding a reinstall ticket to press could plausibly fix this.</summary>
     public bool OffersRepair =>
         Outcome == InstallOutcome.DownloadDamaged
         || (Outcome == InstallOutcome.HelperRefused
-            && Helper is HelperOutcome.PlanMismatch or HelperOutcome.PayloadDamaged or HelperOutcome.IntegrityMismatch);
+            && Helper is HelperOutcome.FileMissing or HelperOutcome.VerifyFailed);
 
     /// <summary>
     /// Each part appears only when its value is set. Numbers use the invariant culture so logs read

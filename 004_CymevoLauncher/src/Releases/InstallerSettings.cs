@@ -19,7 +19,7 @@ internal sealed class LicensedObjectUrls(LauncherApiClient api, string releaseId
     /// objects, and the API's result is returned as it is.
     /// </summary>
     public Task<ApiResult<IReadOnlyList<DownloadUrl>>> GetAsync(IReadOnlyList<string> objects, CancellationToken cancellationToken) =>
-        api.GetDownloadUrlsAsync(releaseId, licenseId, objects, cancellationToken: cancellationToken);
+        api.GetDownloadUrlsAsync(releaseId, licenseId, objects, null, cancellationToken);
 }
 
 /// <summary>Everything a <see cref="LauncherInstaller"/> is wired to in production.</summary>

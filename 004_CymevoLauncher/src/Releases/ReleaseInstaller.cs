@@ -120,7 +120,7 @@ internal sealed partial class ReleaseInstaller
                 () => InstallFolderInspector.Inspect(target, ClassicProduct.For(manifest)),
                 cancellationToken).ConfigureAwait(false);
 
-            if (folder.Kind == InstallFolderKind.Foreign)
+            if (folder.Kind == InstallFolderKind.Unknown)
             {
                 _log.Write(LauncherLogLevel.Warning, $"install: the folder of {manifest.Version} is left alone: {folder.Problem}");
                 return new PrepareResult(InstallOutcome.ForeignFolder, null, null);
@@ -298,7 +298,7 @@ internal sealed partial class ReleaseInstaller
         {
             _log.Write(LauncherLogLevel.Error, $"install: the cache cannot be written ({ex.GetType().Name})");
             // An IO failure is split into DiskFull or WriteFailed by what the exception reports.
-            return new InstallResult(ObjectDownloader.IsDiskFull(ex) ? InstallOutcome.DiskFull : InstallOutcome.WriteFailed, null, null);
+            return new InstallResult(ObjectDownloader.IsDiskFull(ex) ? InstallOutcome.DiskFull : InstallOutcome.CacheNotWritable, null, null);
         }
 
         // Null means every pending object is downloaded and decoded, and the caller goes on to the
@@ -332,7 +332,7 @@ internal sealed partial class ReleaseInstaller
             _log.Write(LauncherLogLevel.Error, $"install: job not written, {job_detail}");
             // A path refused while writing the job is reported as LauncherInvalid. Every other
             // write failure is reported as WriteFailed.
-            return new InstallResult(job_fail == JobWriteFailure.PathRefused ? InstallOutcome.LauncherInvalid : InstallOutcome.WriteFailed, null, null);
+            return new InstallResult(job_fail == JobWriteFailure.PathRefused ? InstallOutcome.JobPathRefused : InstallOutcome.CacheNotWritable, null, null);
         }
 
         HelperRun run;
@@ -360,16 +360,17 @@ internal sealed partial class ReleaseInstaller
 
         InstallResult result = run.Outcome switch
         {
-            HelperRunOutcome.Declined => new InstallResult(InstallOutcome.UpdateDeclined, null, null),
+            HelperRunOutcome.Declined => new InstallResult(InstallOutcome.ElevationDeclined, null, null),
             HelperRunOutcome.HelperMissing => new InstallResult(InstallOutcome.HelperMissing, null, null),
             HelperRunOutcome.Exited when run.Helper is { } variant => variant switch
             {
-                HelperOutcome.Success or HelperOutcome.Cancelled => new InstallResult(InstallOutcome.Installed, null, variant, run.ExitCode),
-                HelperOutcome.FallbackNoChange => new InstallResult(InstallOutcome.FallbackNoChange, null, variant, run.ExitCode),
-                HelperOutcome.RunningClientRefused => new InstallResult(InstallOutcome.CymeVoRunning, null, variant, run.ExitCode),
+                HelperOutcome.Ok => new InstallResult(InstallOutcome.Installed, null, variant, run.ExitCode),
+                HelperOutcome.CleanupPending or HelperOutcome.RemovalPending => new InstallResult(InstallOutcome.InstalledCleanupPending, null, variant, run.ExitCode),
+                HelperOutcome.Busy or HelperOutcome.CymevoRunning => new InstallResult(InstallOutcome.CymeVoRunning, null, variant, run.ExitCode),
+                HelperOutcome.BadJob or HelperOutcome.BadSignature or HelperOutcome.BadManifest or HelperOutcome.FolderRefused or HelperOutcome.VersionRefused or HelperOutcome.FileMissing or HelperOutcome.VerifyFailed => new InstallResult(InstallOutcome.HelperRefused, null, variant, run.ExitCode),
                 _ => new InstallResult(InstallOutcome.HelperFailed, null, variant, run.ExitCode),
             },
-            _ => new InstallResult(InstallOutcome.UpdateFailed, null, null, run.ExitCode),
+            _ => new InstallResult(InstallOutcome.HelperFailed, null, null, run.ExitCode),
         };
 
         // Removal states are collected only after the helper reported an installation, and only
@@ -564,10 +565,10 @@ internal sealed partial class ReleaseInstaller
                     return new InstallResult(InstallOutcome.DiskFull, null, null);
 
                 case FetchStatus.WriteFailed:
-                    return new InstallResult(InstallOutcome.WriteFailed, null, null);
+                    return new InstallResult(InstallOutcome.CacheNotWritable, null, null);
 
                 default:
-                    return new InstallResult(InstallOutcome.DownloadFailed, null, null, null, result.HttpStatus);
+                    return new InstallResult(InstallOutcome.NoConnection, null, null, null, result.HttpStatus);
             }
         }
     }

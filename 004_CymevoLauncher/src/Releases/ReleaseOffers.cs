@@ -61,7 +61,7 @@ public static class ReleaseOffers
             ? installs.Foreign
                 .FirstOrDefault(f => string.Equals(f.Edition, edition, StringComparison.Ordinal)
                     && f.Year == target!.Year
-                    && f.Kind is ForeignInstallKind.Classic or ForeignInstallKind.Managed)
+                    && f.Kind is ForeignInstallKind.Classic or ForeignInstallKind.BadEntry)
             : null;
 
         // With nothing allowed or installed the reference is null, and every blocked release
@@ -77,11 +77,11 @@ public static class ReleaseOffers
         // the target.
         return foreign switch
         {
-            { Kind: ForeignInstallKind.Managed } => new ReleaseOffer(
-                OfferKind.None, target!, blocked, SameVersionAsInstalled: true),
+            { Kind: ForeignInstallKind.BadEntry } => new ReleaseOffer(
+                OfferKind.None, target!, blocked, ForeignInTheWay: true),
             { Kind: ForeignInstallKind.Classic } => new ReleaseOffer(
-                kind, target, blocked, SameVersionAsInstalled: false) { ReplacesClassic = true },
-            _ => new ReleaseOffer(kind, target, blocked, SameVersionAsInstalled: false),
+                kind, target, blocked, ForeignInTheWay: false) { ReplacesClassic = true },
+            _ => new ReleaseOffer(kind, target, blocked, ForeignInTheWay: false),
         };
     }
 }

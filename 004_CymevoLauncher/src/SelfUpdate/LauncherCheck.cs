@@ -78,7 +78,7 @@ public sealed class LauncherCheck
     /// <summary>
     /// Whether the answer above was verified end to end — which is the one and only thing that makes an "Offered" kind actionable.
     /// </summary>
-    public bool Verified => Kind is LauncherCheckKind.Offered or LauncherCheckKind.Current or LauncherCheckKind.Required;
+    public bool Verified => Kind is LauncherCheckKind.Offered or LauncherCheckKind.NotNewer or LauncherCheckKind.NeedsNewerLauncher;
 
     /// <summary>The answer as one log line.</summary>
     public override string ToString() => $"{Kind} {Reason}{(Version == null ? "" : " " + Version)}";

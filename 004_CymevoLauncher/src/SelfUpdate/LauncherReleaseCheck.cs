@@ -99,7 +99,7 @@ internal static class LauncherReleaseCheck
                 result.ManifestStatus);
 
         return new LauncherCheck(
-            LauncherCheckKind.Current, $"verified with {result.Release.KeyId}", parsed.Version, minSupported, null, result.Release);
+            LauncherCheckKind.Offered, $"verified with {result.Release.KeyId}", parsed.Version, minSupported, null, result.Release);
     }
 
     /// <summary>

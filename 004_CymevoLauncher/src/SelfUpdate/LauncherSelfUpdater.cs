@@ -7,7 +7,6 @@ using Cymevo.Launcher.Api;
 using Cymevo.Launcher.Diagnostics;
 using Cymevo.Launcher.Installs;
 using Cymevo.Launcher.Releases;
-using Cymevo.Launcher.Running;
 using Cymevo.Licensing;
 using Cymevo.Updater;
 
@@ -219,6 +218,22 @@ public sealed class LauncherSelfUpdater {
         return found;
     }
 
+    /// <summary>Removes the job files a handed-over update left in the jobs folder, once per run and
+    /// never while a helper runs (it may still be reading them).</summary>
+    internal void CleanUpJobs() {
+        if (_settings.Helper.IsMutexHeld()) return;
+        lock (_gate) {
+            if (_jobsCleaned) return;
+            _jobsCleaned = true;
+        }
+        try {
+            if (!Directory.Exists(_settings.JobsFolder)) return;
+            foreach (string file in Directory.GetFiles(_settings.JobsFolder)) ReleaseCache.TryDelete(file);
+        } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
+            _log.Write(LauncherLogLevel.Warning, "self-update: the jobs folder cannot be cleaned up: " + ex.GetType().Name);
+        }
+    }
+
     /// <summary>Downloads, verifies and installs the launcher release, then replaces
     /// this launcher with it.</summary>
     /// <remarks>
@@ -249,7 +264,7 @@ public sealed class LauncherSelfUpdater {
             return Refuse(LauncherUpdateOutcome.CannotUpdateItself, look.Reason);
         }
         if (look.Kind != LauncherCheckKind.Offered || look.Release is not { } release)
-            return Refuse(LauncherUpdateOutcome.NoUpdateOffered, "no newer launcher release is offered (" + look.Kind + ")");
+            return Refuse(LauncherUpdateOutcome.NothingToUpdate, "no newer launcher release is offered (" + look.Kind + ")");
         string version = release.Manifest.Version;
         if (CymeVoRunning)
             return Refuse(LauncherUpdateOutcome.WaitForCymeVo, "a CymeVo this launcher started runs", version);
@@ -289,7 +304,7 @@ public sealed class LauncherSelfUpdater {
             // Only PathRefused is shown as an unusable cache; every other job-writing failure is
             // shown as a missing helper.
             InstallResult shown = new(jobFailure == JobWriteFailure.PathRefused
-                ? InstallOutcome.CacheUnusable : InstallOutcome.HelperMissing);
+                ? InstallOutcome.CacheNotWritable : InstallOutcome.HelperMissing);
             return Refuse(LauncherUpdateOutcome.DownloadFailed, "job not written, " + jobDetail, version, shown);
         }
         // The helper may have started during the download. The job just written is deleted so no

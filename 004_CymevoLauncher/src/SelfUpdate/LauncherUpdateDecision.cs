@@ -130,8 +130,8 @@ internal static class LauncherUpdateRules
 
         // One decision of the launcher's own, whether there is anything to install to — an offer (start-order.md).
         var version = Offer(f.Readiness, check);
-        var readyApartFromCompatibility = f.Readiness.Problem is SelfUpdatePrecondition.None
-            or SelfUpdatePrecondition.CompatibilityUnverified;
+        var readyApartFromCompatibility = f.Readiness.Problem is SelfUpdatePrecondition.Holds
+            or SelfUpdatePrecondition.NotChecked;
         var unverifiedCompatibility = !readyApartFromCompatibility
             || check.Kind == LauncherCheckKind.NeedsNewerLauncher || check.KeyNotTrusted;
         var reinstall = (updateNeeded && version is null) && unverifiedCompatibility;
@@ -139,7 +139,7 @@ internal static class LauncherUpdateRules
         // What holds the update back on this start.
         var wait =
             version is not null ? Block(f)
-            : (mandatory && !reinstall) ? LauncherUpdateWait.NoOffer
+            : (mandatory && !reinstall) ? LauncherUpdateWait.NotAvailableNow
             : LauncherUpdateWait.None;
 
         // The deferral hides the banner only while the offer is the same one that was deferred — a newer version breaks through.
@@ -174,9 +174,9 @@ internal static class LauncherUpdateRules
     /// <summary>What holds the update back on this start (start-order.md).</summary>
     /// <remarks>Order matters — a background run, an unfinished update, a running CymeVo, then a busy helper.</remarks>
     private static LauncherUpdateWait Block(LauncherUpdateFacts f) =>
-        f.Background ? LauncherUpdateWait.UpdateRunning
+        f.Background ? LauncherUpdateWait.Background
         : f.Unfinished ? LauncherUpdateWait.UnfinishedUpdate
         : f.CymeVoRunning ? LauncherUpdateWait.CymeVoRunning
-        : f.HelperBusy ? LauncherUpdateWait.HelperBusy
+        : f.HelperBusy ? LauncherUpdateWait.UpdateRunning
         : LauncherUpdateWait.None;
 }

@@ -140,32 +140,6 @@ public sealed class SelfUpdateReadiness
     };
 }
 
-/// <summary>
-/// Die Rückgabecodes des Eigenupdate-Helfers; jeder hat einen Wire-String
-/// (<see cref="SelfUpdateOutcomes.ContractName"/>).
-/// </summary>
-public enum SelfUpdateOutcome
-{
-    /// <summary>
-    /// A member added here also needs a table row. Without one, ContractName throws and All leaves
-    /// it out.
-    /// </summary>
-    Ok,
-    CleanupPending,
-    RemovalPending,
-    Busy,
-    BadJob,
-    BadSignature,
-    BadManifest,
-    FolderRefused,
-    VersionRefused,
-    FileMissing,
-    CymevoRunning,
-    VerifyFailed,
-    ProbeFailed,
-    IoError,
-}
-
 /// <summary>Eine der Vorbedingungen für den Eigenupdateknopf.</summary>
 public enum SelfUpdatePrecondition
 {

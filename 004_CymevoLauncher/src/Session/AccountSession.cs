@@ -116,7 +116,7 @@ public sealed class AccountSession : IAccessTokenSource
       // RefreshAhead to live; otherwise, or when the caller asks for it, the grant rotates.
       if (!forceRefresh && _accessToken is not null && _accessExpiresAt - _time.GetUtcNow() > RefreshAhead)
       {
-        return new AccessTokenResult(AccessTokenStatus.Ok, _accessToken);
+        return new AccessTokenResult(AccessTokenStatus.Valid, _accessToken);
       }
 
       return await RefreshLockedAsync(cancellationToken).ConfigureAwait(false);
@@ -249,7 +249,7 @@ public sealed class AccountSession : IAccessTokenSource
         _accessToken = outcome.Tokens.AccessToken;
         _accessExpiresAt = outcome.Tokens.AccessTokenExpiresAt;
         _log.Write(LauncherLogLevel.Information, "token refresh: ok");
-        return new AccessTokenResult(AccessTokenStatus.Ok, _accessToken);
+        return new AccessTokenResult(AccessTokenStatus.Renewed, _accessToken);
 
       // The file is deleted while the session lock is still held, so no other launcher reads the
       // refused grant in between.

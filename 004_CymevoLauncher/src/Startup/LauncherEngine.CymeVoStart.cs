@@ -19,7 +19,7 @@ public sealed partial class LauncherEngine
         // Checked against the snapshot's card state; the file itself is read afresh in Decide.
         if (card == null || !LicenseView.RunsOnStoredFile(card.ThisPc))
         {
-            return new StartResult(StartOutcome.LicenseNotUsable, StartVerdict.NoLicenseFile, null);
+            return new StartResult(StartOutcome.NotAllowed, StartVerdict.NoLicenseFile, null);
         }
 
         if (_launcherUpdate.LookForUnfinishedUpdate())
@@ -45,7 +45,7 @@ public sealed partial class LauncherEngine
                     return new StartResult(StartOutcome.RecoveryDeclined, decision.Verdict, decision.Install);
                 case RecoveryRunOutcome.HelperMissing:
                     // A publish that ships no helper: the journal stays until something can clear it (27.2, 31.4, 41.3).
-                    return new StartResult(StartOutcome.HelperUnavailable, decision.Verdict, decision.Install);
+                    return new StartResult(StartOutcome.HelperMissing, decision.Verdict, decision.Install);
                 case RecoveryRunOutcome.Failed:
                     return new StartResult(StartOutcome.RecoveryFailed, decision.Verdict, decision.Install,
                         recovery.ExitCode);
@@ -58,7 +58,7 @@ public sealed partial class LauncherEngine
         if (!decision.CanStart)
         {
             _log.Write(LauncherLogLevel.Information, "start: not startable, " + decision.Verdict);
-            return new StartResult(StartOutcome.CannotStart, decision.Verdict, decision.Install, null, recovered);
+            return new StartResult(StartOutcome.NotStartable, decision.Verdict, decision.Install, null, recovered);
         }
 
         // Early answer without launching. The same check is repeated under the lock just before
@@ -77,7 +77,7 @@ public sealed partial class LauncherEngine
         {
             _log.Write(LauncherLogLevel.Warning,
                 $"start: quick check failed, {quickCheck.Missing} missing and {quickCheck.WrongSize} of the wrong size; Repair is offered");
-            return new StartResult(StartOutcome.QuickCheckFailed, decision.Verdict, install, null, recovered) { QuickCheck = quickCheck };
+            return new StartResult(StartOutcome.NeedsRepair, decision.Verdict, install, null, recovered) { QuickCheck = quickCheck };
         }
 
         // Taken before launch and handed to the status file read after an exit with code 3.
@@ -116,7 +116,7 @@ public sealed partial class LauncherEngine
             "start: CymeVo " + install.Version + (running == null ? " could not be started" : " started"));
         if (running == null)
         {
-            return new StartResult(StartOutcome.CouldNotStart, decision.Verdict, install, null, recovered) { QuickCheck = quickCheck };
+            return new StartResult(StartOutcome.ProcessFailed, decision.Verdict, install, null, recovered) { QuickCheck = quickCheck };
         }
 
         // The launcher stays running while CymeVo does (47, 49): watched until the process actually ends.

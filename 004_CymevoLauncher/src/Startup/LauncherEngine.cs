@@ -247,7 +247,7 @@ public sealed partial class LauncherEngine
     private async Task<StartupResult> LoadAsync(IProgress<StartupStage>? stages, CancellationToken cancellationToken)
     {
         stages?.Report(StartupStage.ListingLicenses);
-        var list = await _api.ListLicensesAsync(ct: cancellationToken).ConfigureAwait(false);
+        var list = await _api.ListLicensesAsync(null, cancellationToken).ConfigureAwait(false);
         // A session that ended wins over every other answer and clears all state.
         if (list.Outcome == ApiOutcome.SessionEnded)
         {
@@ -267,9 +267,9 @@ public sealed partial class LauncherEngine
         // Server-unavailable is tested before the rate limit, so a list that is both reports
         // Unreachable.
         var offline = list.IsOk ? OfflineReason.None
-            : list.IsServerUnavailable ? OfflineReason.Unreachable
-            : list.Code == ProblemCode.RateLimited ? OfflineReason.SlowedDown
-            : OfflineReason.RequestRejected;
+            : list.IsServerUnavailable ? OfflineReason.ServerUnavailable
+            : list.Code == ProblemCode.RateLimited ? OfflineReason.RateLimited
+            : OfflineReason.Problem;
 
         _log.Write(LauncherLogLevel.Information, "start-up: license list " + list?.ToString());
         stages?.Report(StartupStage.ReadingLicenseFiles);
@@ -392,7 +392,7 @@ public sealed partial class LauncherEngine
         }
 
         // A new Guid on every call, including each reload that refreshes the licence again.
-        var result = await _api.RefreshAsync(file.ActivationId, body, Guid.NewGuid(), ct: cancellationToken)
+        var result = await _api.RefreshAsync(file.ActivationId, body, Guid.NewGuid(), null, cancellationToken)
             .ConfigureAwait(false);
         _log.Write(LauncherLogLevel.Information, "refresh: " + result);
         if (result.Outcome == ApiOutcome.SessionEnded)
@@ -423,7 +423,7 @@ public sealed partial class LauncherEngine
         {
             // The server is not available: a cached file that is valid now runs; one that is not is refused
             // (PLAN.md, 48.3, 69.2).
-            return new PcState(file.IsValidAt(_time.GetUtcNow()) ? ThisPcStatus.Active : ThisPcStatus.Refused,
+            return new PcState(file.IsValidAt(_time.GetUtcNow()) ? ThisPcStatus.ActiveOffline : ThisPcStatus.Refused,
                 Problem: result.Problem);
         }
 
@@ -461,7 +461,7 @@ public sealed partial class LauncherEngine
                 // Falls back to NotChecked when a file exists but no state was recorded, and to
                 // NotActivated when there is no file.
                 var state = _pcStates.TryGetValue(license.LicenseId, out var s)
-                    ? s : new PcState(file == null ? ThisPcStatus.NotActivated : ThisPcStatus.NotChecked);
+                    ? s : new PcState(file == null ? ThisPcStatus.NotActivated : ThisPcStatus.ActiveOffline);
                 if (state.Status == ThisPcStatus.Active && file == null)
                 {
                     // A Active state with no file cannot start anything; say so rather than offering a button
@@ -489,7 +489,7 @@ public sealed partial class LauncherEngine
             // valid at this moment.
             foreach (var file in stored)
             {
-                var state = new PcState(file.IsValidAt(now) ? ThisPcStatus.Active : ThisPcStatus.Refused);
+                var state = new PcState(file.IsValidAt(now) ? ThisPcStatus.ActiveOffline : ThisPcStatus.Refused);
                 cards.Add(Card(file.LicenseId, file.Edition, fromServer: false, file, state, installs, stored) with
                 {
                     MaintenanceEnd = file.MaintenanceEnd,
@@ -512,7 +512,7 @@ public sealed partial class LauncherEngine
                 .OrderBy(c => Rank(c))
                 .ThenBy(c => c.Edition, StringComparer.Ordinal)
                 .ThenBy(c => c.LicenseId, StringComparer.Ordinal)],
-            Offline = list == null ? (offline == OfflineReason.None ? OfflineReason.Unreachable : offline) : OfflineReason.None,
+            Offline = list == null ? (offline == OfflineReason.None ? OfflineReason.ServerUnavailable : offline) : OfflineReason.None,
             ListProblem = listProblem,
             ClockSkew = Clock.IsOff ? Clock.Skew : null,
             ServerTime = Clock.IsOff ? Clock.LastServerTime : null,
@@ -524,7 +524,7 @@ public sealed partial class LauncherEngine
     private static int Rank(LicenseView card) => card switch
     {
         { CanStart: true } => 0,
-        { ThisPc: ThisPcStatus.Checking or ThisPcStatus.Active } => 1,
+        { ThisPc: ThisPcStatus.ActiveOffline or ThisPcStatus.Active } => 1,
         { CanActivate: true } => 2,
         _ => 3
     };

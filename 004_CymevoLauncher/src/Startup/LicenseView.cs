@@ -80,7 +80,7 @@ public sealed record LicenseView
 
     /// <summary>Whether this stored file alone permits the launch.</summary>
     public static bool RunsOnStoredFile(ThisPcStatus status) =>
-        status is ThisPcStatus.Activated or ThisPcStatus.ActivatedOffline or ThisPcStatus.Released or ThisPcStatus.RateLimited;
+        status is ThisPcStatus.Active or ThisPcStatus.ActiveOffline or ThisPcStatus.Released or ThisPcStatus.RateLimited;
 
     /// <summary>
     /// Both conditions must hold. The stored file's status has to permit a run, and RateLimited
@@ -92,7 +92,7 @@ public sealed record LicenseView
     /// Activation needs the server's word on the license - a license file alone does not know the PC limit.
     /// </summary>
     public bool CanActivate => FromServer && Status == LicenseStatus.Active && ThisPc is ThisPcStatus.NotActivated
-        or ThisPcStatus.Released or ThisPcStatus.LicenseMismatch or ThisPcStatus.NotInstalled;
+        or ThisPcStatus.Released or ThisPcStatus.FingerprintMismatch or ThisPcStatus.ActivationUnknown;
 
     /// <summary>
     /// Whether a subscription will lapse within a fortnight. A perpetual license never does.

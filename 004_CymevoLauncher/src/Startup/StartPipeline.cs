@@ -9,9 +9,9 @@ namespace Cymevo.Launcher.Startup;
 /// </summary>
 public sealed record ActivationResult(
     ActivationOutcome Outcome,
-    LauncherSnapshot Snapshot,
-    ApiProblem? Problem,
-    StoreResult? Store)
+    LauncherSnapshot? Snapshot,
+    ApiProblem? Problem = null,
+    StoreResult? Store = null)
 {
     /// <summary>
     /// Text is the outcome name, followed by a space and the problem only when one is set. The
@@ -26,9 +26,9 @@ public sealed record ActivationResult(
 /// </summary>
 public sealed record ReleaseResult(
     ReleaseOutcome Outcome,
-    LauncherSnapshot Snapshot,
-    ApiProblem? Problem,
-    ReleaseAllowance? Releases)
+    LauncherSnapshot? Snapshot,
+    ApiProblem? Problem = null,
+    ReleaseAllowance? Releases = null)
 {
     /// <summary>
     /// Same shape as the activation text; the snapshot and release allowance are left out.
@@ -49,8 +49,8 @@ public sealed record StartResult(
     StartOutcome Outcome,
     StartVerdict Verdict,
     InstalledCymeVo? Install,
-    int? HelperExitCode,
-    bool Recovered)
+    int? HelperExitCode = null,
+    bool Recovered = false)
 {
     /// <summary>
     /// The quick-check behind the verdict; <c>null</c> where it does not apply.

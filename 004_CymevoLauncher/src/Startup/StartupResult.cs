@@ -8,8 +8,8 @@ namespace Cymevo.Launcher.Startup;
 /// <param name="Problem">What went wrong, e.g. the session file could not be read. <c>null</c> otherwise.</param>
 public sealed record StartupResult(
     StartupKind Kind,
-    LauncherSnapshot Snapshot,
-    ApiProblem Problem)
+    LauncherSnapshot? Snapshot,
+    ApiProblem? Problem = null)
 {
   /// <inheritdoc/>
   public override string ToString() => Kind.ToString() + (Problem is null ? string.Empty : " " + Problem);
