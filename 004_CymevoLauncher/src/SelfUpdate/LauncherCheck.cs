@@ -73,7 +73,7 @@ public sealed class LauncherCheck
     /// </summary>
     public bool KeyNotTrusted =>
         Kind == LauncherCheckKind.Refused &&
-        SignatureStatus == ManifestVerifyStatus.KeyUnknown;
+        SignatureStatus == ManifestVerifyStatus.UnknownKeyId;
 
     /// <summary>
     /// Whether the answer above was verified end to end — which is the one and only thing that makes an "Offered" kind actionable.

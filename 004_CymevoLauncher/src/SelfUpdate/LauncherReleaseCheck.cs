@@ -34,7 +34,7 @@ internal static class LauncherReleaseCheck
         if (signatureFile is null)
             return Refused(
                 "bad_signature: the signature values cannot form a signature file",
-                ManifestVerifyStatus.BadSignature);
+                ManifestVerifyStatus.SignatureInvalid);
 
         var manifest = ReleaseManifestVerifier.Verify(
             answer.Signed.ManifestBytes, signatureFile, releaseTrust.Keys, releaseTrust.AllowTestKeys);
@@ -42,7 +42,7 @@ internal static class LauncherReleaseCheck
         // failing status as bad_signature. The status itself follows in parentheses.
         if (!manifest.IsValid)
             return Refused(
-                $"{(manifest.Status is ManifestVerifyStatus.MalformedManifest or ManifestVerifyStatus.UnreadableClaim ? "bad_manifest" : "bad_signature")} ({manifest.Status})",
+                $"{(manifest.Status is ManifestVerifyStatus.ManifestMalformed or ManifestVerifyStatus.RulesViolated ? "bad_manifest" : "bad_signature")} ({manifest.Status})",
                 manifest.Status);
 
         var parsed = manifest.Manifest;
