@@ -95,7 +95,7 @@ internal sealed class FixedRandom : IRandomSource
 
 internal sealed class Fingerprints : IFingerprintSource
 {
-    public Fingerprint Read() => new() { Version = 1, MachineGuid = "4c4c4544-0000-1000-8000-000000000001", VolumeSerial = "1234abcd", Cpu = "cpu", Board = "board", Mac = null };
+    public Fingerprint Read() => new(1, "4c4c4544-0000-1000-8000-000000000001", "1234abcd", "cpu", "board", null);
 }
 
 internal sealed class Scanner(InstallScan scan) : IInstallScanner
