@@ -83,6 +83,21 @@ public sealed class RulesTests : IDisposable
     }
 
     [Fact]
+    public async Task Starting_runs_the_entry_with_the_licence_waits_for_the_window_and_reads_exit_code_3()
+    {
+        Assert.SkipWhen(OperatingSystem.IsWindows(), "the entry here is a shell script");
+        var entry = Path.Combine(_dir.Path, "CymeVo.exe");
+        var args = Path.Combine(_dir.Path, "args");
+        System.IO.File.WriteAllText(entry, "#!/bin/sh\necho \"$@\" > '" + args + "'\nexit 3\n");
+        System.IO.File.SetUnixFileMode(entry, UnixFileMode.UserRead | UnixFileMode.UserExecute | UnixFileMode.UserWrite);
+
+        var running = new CymeVoProcessStarter().Start(Install(2026, "1.0") with { Directory = _dir.Path, EntryPath = entry }, "lic-1")!;
+        await running.WindowShown;   // also ends when the process is gone without a window
+        Assert.Equal(3, await running.WaitForExitAsync());
+        Assert.Equal("-cymevoLicense lic-1", System.IO.File.ReadAllText(args).Trim());
+    }
+
+    [Fact]
     public void Cache_eviction_keeps_referenced_objects_and_drops_the_oldest_past_the_limit()
     {
         var time = new FakeTimeProvider(Now);
