@@ -82,7 +82,7 @@ public sealed class InstallTests : IDisposable
     [Fact]
     public async Task A_manifest_from_an_untrusted_key_is_refused_as_an_invalid_package()
     {
-        using var other = new TestReleases();
+        using var other = new TestReleases("test-release-2");
         Serve(other.CymeVo(ReleaseId, "1.0.0", 2026, TestReleases.Files("CymeVo.exe")));
         Assert.Equal(InstallOutcome.PackageInvalid, (await Prepare()).Outcome);
     }

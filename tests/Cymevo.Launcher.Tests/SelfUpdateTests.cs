@@ -90,7 +90,7 @@ public sealed class SelfUpdateTests : IDisposable
     [Fact]
     public async Task An_answer_signed_by_another_key_is_refused_as_untrusted()
     {
-        using var other = new TestReleases();
+        using var other = new TestReleases("test-release-2");
         var release = other.Launcher(Newer, "1.1.0", TestReleases.Files(LauncherReleaseRules.ProgramFile));
         _t.Api.On("GET", "launcher/v1/launcher/latest", 200, "{\"release_id\":\"" + Newer + "\",\"version\":\"1.1.0\"," + TestReleases.ManifestMembers(release) + "}");
         var engine = Engine();
@@ -138,7 +138,7 @@ public sealed class SelfUpdateTests : IDisposable
         var release = _r.Launcher(Newer, "1.1.0", TestReleases.Files(LauncherReleaseRules.ProgramFile));
         File.WriteAllText(Path.Combine(staged, UpdaterFileNames.Journal), "x");
         File.WriteAllBytes(Path.Combine(staged, UpdaterFileNames.StagedManifest), release.Manifest);
-        File.WriteAllBytes(Path.Combine(staged, UpdaterFileNames.StagedSignature), Cymevo.Licensing.ManifestSignatureEnvelope.Build(TestReleases.KeyId, release.Signature));
+        File.WriteAllBytes(Path.Combine(staged, UpdaterFileNames.StagedSignature), Cymevo.Licensing.ManifestSignatureEnvelope.Build(release.KeyId, release.Signature));
 
         Assert.Equal(LauncherUpdateOutcome.HandedOver, engine.LauncherUpdate.Finish(_exit).Outcome);
         Assert.Equal("recover 4242", Assert.Single(_t.Runner.HandedOver));

@@ -9,20 +9,22 @@ using Cymevo.Updater;
 namespace Cymevo.Launcher.Tests;
 
 /// <summary>A release signed with the test's own <c>test-</c> key, trusted only with test keys allowed.</summary>
-internal sealed record TestRelease(string ReleaseId, string Version, byte[] Manifest, byte[] Signature,
+internal sealed record TestRelease(string KeyId, string ReleaseId, string Version, byte[] Manifest, byte[] Signature,
     IReadOnlyDictionary<string, byte[]> Files, IReadOnlyDictionary<string, byte[]> Objects);
 
 internal sealed class TestReleases : IDisposable
 {
-    public const string KeyId = "test-release-1";
     public const string Edition = LicenseEditions.Professional;
     private readonly RSA _rsa = RSA.Create(2048);
 
-    public TestReleases()
+    public TestReleases(string keyId = "test-release-1")
     {
+        KeyId = keyId;
         var key = _rsa.ExportParameters(false);
         Trust = new KeyTrust(new TrustedKeySet([new TrustedKey(KeyId, key.Modulus!, key.Exponent!)]), true);
     }
+
+    public string KeyId { get; }
 
     public KeyTrust Trust { get; }
 
@@ -86,12 +88,12 @@ internal sealed class TestReleases : IDisposable
 
         var manifest = stream.ToArray();
         var signature = _rsa.SignData(manifest, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-        return new TestRelease(releaseId, version, manifest, signature, files, objects);
+        return new TestRelease(KeyId, releaseId, version, manifest, signature, files, objects);
     }
 
     /// <summary>The manifest answer's members: the manifest and its signature object.</summary>
     public static string ManifestMembers(TestRelease release) =>
-        "\"manifest\":\"" + Convert.ToBase64String(release.Manifest) + "\",\"signature\":{\"key_id\":\"" + KeyId
+        "\"manifest\":\"" + Convert.ToBase64String(release.Manifest) + "\",\"signature\":{\"key_id\":\"" + release.KeyId
         + "\",\"alg\":\"RS256\",\"value\":\"" + Convert.ToBase64String(release.Signature) + "\"}";
 
     /// <summary>Lays the release down as installed: its files and its signed manifest.</summary>
@@ -104,7 +106,7 @@ internal sealed class TestReleases : IDisposable
             File.WriteAllBytes(full, bytes);
         }
         File.WriteAllBytes(Path.Combine(directory, UpdaterFileNames.InstalledManifest), release.Manifest);
-        File.WriteAllBytes(Path.Combine(directory, UpdaterFileNames.InstalledSignature), ManifestSignatureEnvelope.Build(KeyId, release.Signature));
+        File.WriteAllBytes(Path.Combine(directory, UpdaterFileNames.InstalledSignature), ManifestSignatureEnvelope.Build(release.KeyId, release.Signature));
     }
 
     /// <summary>Serves download URLs for the objects asked for, and the objects on their own host.</summary>
