@@ -176,6 +176,10 @@ public sealed class ApiTests : IDisposable
         Assert.Contains("\"mac\":null", sent.Body);
         Assert.Equal("1.0.0", sent.Request.Headers.GetValues(LauncherApiClient.VersionHeader).Single());
 
+        // A refresh answers 200 only; the same body under 201 is not a refresh.
+        _t.Api.On("POST", $"launcher/v1/activations/{Activation}/refresh", 201, issued);
+        Assert.Equal(ApiOutcome.BadAnswer, (await Client().RefreshAsync(Activation, body, key, null, default)).Outcome);
+
         _t.Api.On("POST", $"launcher/v1/licenses/{License}/activations", 409, $$$"""
             {"status":409,"code":"pc_limit_reached","pc_limit":1,"activations":[{"activation_id":"{{{Activation}}}","pc_name":"OTHER","last_check_in_at":"2026-02-01T00:00:00Z"},{"activation_id":"bad","pc_name":"X"}]}
             """);
