@@ -51,7 +51,7 @@ internal sealed partial class DesktopHost
 			byte[] icon;
 			// The icon is copied whole into a byte array so the asset stream is closed before the
 			// entry is built.
-			using (Stream resource = AssetLoader.Open(new Uri("avares://BribeTo/Assets/CymeVo.ico")))
+			using (Stream resource = AssetLoader.Open(new Uri("avares://CymeVoLauncher/Assets/CymeVo.ico")))
 			using (MemoryStream copy = new())
 			{
 				resource.CopyTo(copy);
@@ -79,10 +79,11 @@ internal sealed partial class DesktopHost
 			e.Cancel = true;
 			_shell.WindowClosing();
 			window.Hide();
-			_log.Write(LauncherLogLevel.Debug, "window closed to the notification area");
+			_log.Write(LauncherLogLevel.Information, "window closed to the notification area");
 		};
 		_shell.PropertyChanged += OnShellChanged;
 		_shell.WindowWanted += ShowWindow;
+		window.QuitRequested += Quit;
 		// Each refresh hops onto the UI thread, so the shell is only touched there.
 		_schedule = new LicenseRefreshSchedule(TimeProvider.System, token => Dispatcher.UIThread.InvokeAsync(() => _shell.RefreshInBackgroundAsync(token)), _log);
 	}
@@ -142,7 +143,7 @@ internal sealed partial class DesktopHost
 			// A null result means no refresh ran, and nothing is logged.
 			RefreshRunResult? result = await _shell.RefreshWhenShownAsync();
 			if (result is { } refreshed)
-				_log.Write(LauncherLogLevel.Debug, "window shown from the notification area: refreshed, " + refreshed);
+				_log.Write(LauncherLogLevel.Information, "window shown from the notification area: refreshed, " + refreshed);
 		}
 		catch (Exception ex)
 		{
@@ -192,7 +193,7 @@ internal sealed partial class DesktopHost
 	{
 		// This is set first, so OpenMenu and the Closing handler both stand aside during shutdown.
 		_quitting = true;
-		_log.Write(LauncherLogLevel.Debug, "quit from the notification area");
+		_log.Write(LauncherLogLevel.Information, "quit from the notification area");
 		_schedule?.Dispose();
 		_menu?.Close();
 		_icon?.Dispose();

@@ -68,7 +68,7 @@ internal static class LauncherEntry
 			case LauncherStartMode.Probe:
 				// The probe takes no mutex, so it can run next to a running instance.
 				return new EntryDecision(seams.RunProbe(arguments.ProbeNonce) ? 0 : 1, arguments, null);
-			case LauncherStartMode.Autostart:
+			case LauncherStartMode.Background:
 				if (!seams.StartWithWindows())
 					return new EntryDecision(0, arguments, null);
 				// Autostart never signals a running instance, so signing in does not bring the

@@ -31,11 +31,11 @@ public sealed class HomeViewModel : ScreenViewModel
             // A card is repairable when a license file is stored here, or when this PC is in none
             // of NotActivated, ActiveElsewhere or Deactivated.
             var isRepairable = license.File is not null
-                || license.ThisPc is not (ThisPcStatus.NotActivated or ThisPcStatus.ActiveElsewhere or ThisPcStatus.Deactivated);
+                || license.ThisPc is not (ThisPcStatus.NotActivated or ThisPcStatus.ActivationUnknown or ThisPcStatus.Released);
             // Only the first repairable card can be the main one, and only if it can start. Once a
             // repairable card has been passed, a later startable card never becomes main.
-            cards.Add(new LicenseCardViewModel(this, license, repairable: isRepairable,
-                main: isRepairable && withStartAction && license.CanStart, formats, snapshot.Now));
+            cards.Add(new LicenseCardViewModel(this, license, large: isRepairable,
+                showFlow: isRepairable && withStartAction && license.CanStart, formats, snapshot.Now));
             if (isRepairable)
                 withStartAction = false;
         }
@@ -170,8 +170,8 @@ public sealed class HomeViewModel : ScreenViewModel
         Busy(true);
         try
         {
-            var result = await Shell.Engine.StartCymeVoAsync(card.Card.LicenseId);
-            if (result.Outcome == StartOutcome.Damaged)
+            var result = await Shell.Engine.StartCymeVoAsync(card.Card.LicenseId, CancellationToken.None);
+            if (result.Outcome == StartOutcome.NeedsRepair)
             {
                 // The repairer runs the full check on its own; this one was quick.
                 Shell.IsBusy = false;
@@ -219,7 +219,7 @@ public sealed class HomeViewModel : ScreenViewModel
             return;
         // An early end is shown as a launch problem with a repair-first verdict, so the start
         // messages are reused.
-        var stalled = new StartResult(StartOutcome.ProblemsOnLaunch, StartVerdict.RepairFirst, ended.Install, null, false);
+        var stalled = new StartResult(StartOutcome.ProcessFailed, StartVerdict.Start, ended.Install, null, false);
         SetNotice(() => Messages.ForStart(stalled, card.Edition, Shell.Formats,
             card.Card.File?.CheckInBy, LicenseCardViewModel.IncludedYear(card.Card)));
     }
@@ -251,11 +251,11 @@ public sealed class HomeViewModel : ScreenViewModel
                             Loc.Format("Done.Activated.Text", card.Name, Shell.Engine.PcName),
                             NoticeKind.Info));
                     break;
-                case ActivationOutcome.LimitReached:
+                case ActivationOutcome.PcLimitReached:
                     // A LimitReached result is expected to carry a problem.
                     Shell.Show(new PcLimitViewModel(Shell, Snapshot, card.Card, result.Problem!));
                     break;
-                case ActivationOutcome.NeedsLogin:
+                case ActivationOutcome.SessionEnded:
                     Shell.SessionEnded();
                     break;
                 case ActivationOutcome.Problem:
@@ -265,7 +265,7 @@ public sealed class HomeViewModel : ScreenViewModel
                     else
                         Refresh(result.Snapshot, () => Messages.ForProblem(result.Problem!, Shell.Formats));
                     break;
-                case ActivationOutcome.Store:
+                case ActivationOutcome.NotStored:
                     Refresh(result.Snapshot, () => Messages.ForStore(result.Store!));
                     break;
                 case ActivationOutcome.FingerprintUnavailable:
@@ -351,7 +351,7 @@ public sealed class HomeViewModel : ScreenViewModel
         }
         // After startable cards the checks run in this order: active or not renewed, then
         // activatable, then nothing usable.
-        if (cards.Any(c => c.ThisPc is ThisPcStatus.Active or ThisPcStatus.NotRenewed))
+        if (cards.Any(c => c.ThisPc is ThisPcStatus.Active or ThisPcStatus.Refused))
             return (Loc.Get("Home.Title.Active"), Loc.Format("Home.Sub.Active", pc));
         if (cards.Any(c => c.CanActivate))
             return (Loc.Get("Home.Title.Activate"), Loc.Format("Home.Sub.Activate", pc));
@@ -371,14 +371,14 @@ public sealed class HomeViewModel : ScreenViewModel
                 NoticeKind.Warn);
         if (snapshot.FingerprintUnavailable)
             return Messages.FingerprintUnavailable();
-        if (snapshot.Offline == OfflineReason.Offline)
+        if (snapshot.Offline == OfflineReason.ServerUnavailable)
             return new Notice(Loc.Get("Status.Offline.Title"), Loc.Get("Status.Offline.Text"), NoticeKind.Warn);
         // These offline reasons expect ListProblem to be set.
-        if (snapshot.Offline is OfflineReason.UploadLost or OfflineReason.Problem)
+        if (snapshot.Offline is OfflineReason.RateLimited or OfflineReason.Problem)
             return Messages.ForProblem(snapshot.ListProblem!, formats);
 
         // A skipped license with a stored copy on this PC.
-        var lost = snapshot.Licenses.FirstOrDefault(c => c.ThisPc == ThisPcStatus.Skipped && c.File is not null);
+        var lost = snapshot.Licenses.FirstOrDefault(c => c.ThisPc == ThisPcStatus.RateLimited && c.File is not null);
         if (lost?.File is { } lostFile)
         {
             // A stored file no longer valid at the snapshot time gets the ended text with a retry
@@ -391,12 +391,12 @@ public sealed class HomeViewModel : ScreenViewModel
         }
 
         // The server's verdict on a license stored on this PC that was not renewed.
-        var server = snapshot.Licenses.FirstOrDefault(c => c.FromServer && c.ThisPc == ThisPcStatus.NotRenewed && c.File is not null);
+        var server = snapshot.Licenses.FirstOrDefault(c => c.FromServer && c.ThisPc == ThisPcStatus.Refused && c.File is not null);
         // A SubscriptionEnded problem picks the signing text; any other problem, or none, picks
         // the server text.
         if (server?.File is { } serverFile)
             return new Notice(Loc.Get("Status.NotRenewed.Title"),
-                Loc.Format(server.Problem is { Code: ProblemCode.SubscriptionEnded }
+                Loc.Format(server.Problem is { Code: ProblemCode.SigningUnavailable }
                     ? "Status.NotRenewed.Signing" : "Status.NotRenewed.Server",
                     Formats.Product(server.Edition), formats.When(serverFile.CheckInBy)),
                 NoticeKind.Warn);

@@ -14,33 +14,36 @@ namespace Cymevo.Launcher.App.ViewModels;
 public static class InstallMessages {
     /// <summary>Every install and update failure the launcher shows, named from code so a test can walk it.</summary>
     public static IReadOnlyList<InstallOutcome> Failures { get; } = [
-        InstallOutcome.DownloadFailed,
-        InstallOutcome.IntegrityFailed,
-        InstallOutcome.NotHosted,
-        InstallOutcome.EntitlementError,
+        InstallOutcome.NoConnection,
+        InstallOutcome.PackageInvalid,
+        InstallOutcome.DownloadRefused,
+        InstallOutcome.LicenseNotUsable,
         InstallOutcome.DiskFull,
         InstallOutcome.HelperMissing,
         InstallOutcome.HelperFailed,
-        InstallOutcome.AgreementNotSigned,
+        InstallOutcome.NotCovered,
         InstallOutcome.Cancelled,
-        InstallOutcome.Invalid,
-        InstallOutcome.NotOutdated,
-        InstallOutcome.UpdateRequired,
-        InstallOutcome.AccountFault,
-        InstallOutcome.InstallRefused,
-        InstallOutcome.ConfigurationUnavailable,
-        InstallOutcome.SelfUpdateFailed,
-        InstallOutcome.SelfUpdateRecovered
+        InstallOutcome.ReplacementNotConfirmed,
+        InstallOutcome.ForeignFolder,
+        InstallOutcome.LauncherOutdated,
+        InstallOutcome.JobPathRefused,
+        InstallOutcome.HelperRefused,
+        InstallOutcome.DownloadDamaged,
+        InstallOutcome.LauncherTooOld,
+        InstallOutcome.CacheNotWritable,
+        InstallOutcome.UpdateRunning,
+        InstallOutcome.CymeVoRunning,
+        InstallOutcome.ElevationDeclined,
+        InstallOutcome.LauncherUpdateUnfinished
     ];
 
     /// <summary>Every helper verdict that is a refusal.</summary>
     public static IReadOnlyList<HelperOutcome> HelperRefusals { get; } = [
-        HelperOutcome.PathRefused,
-        HelperOutcome.ProductUnknown,
-        HelperOutcome.ReleaseMismatch,
-        HelperOutcome.DigestMismatch,
-        HelperOutcome.SignatureInvalid,
-        HelperOutcome.SignerRefused
+        HelperOutcome.FolderRefused,
+        HelperOutcome.BadJob,
+        HelperOutcome.VersionRefused,
+        HelperOutcome.BadManifest,
+        HelperOutcome.BadSignature
     ];
 
     /// <summary>The failure itself and the one thing to do about it.</summary>
@@ -48,7 +51,7 @@ public static class InstallMessages {
         // The one outcome whose words are the header's, not a row's.
         if (outcome == InstallOutcome.HelperMissing) return (new Notice(Loc.Get("Start.HelperMissing.Title"), Loc.Get("Start.HelperMissing.Text"), NoticeKind.Warn), NextAction.None);
         // The launcher has replaced itself and should start again on the installed copy.
-        if (outcome == InstallOutcome.SelfUpdateRecovered) return (new Notice(Loc.Get("SelfUpdate.Title"), Loc.Get("SelfUpdate.Recover.Text"), NoticeKind.Warn), NextAction.FinishUpdate);
+        if (outcome == InstallOutcome.LauncherUpdateUnfinished) return (new Notice(Loc.Get("SelfUpdate.Title"), Loc.Get("SelfUpdate.Recover.Text"), NoticeKind.Warn), NextAction.FinishUpdate);
         // Only the two outcomes above skip the rule table.
         return RuleFor(outcome, problem, helper, exitCode, httpStatus, product, downloadBytes, formats);
     }
@@ -86,30 +89,30 @@ public static class InstallMessages {
 
     /// <summary>The notice and next step for every outcome that is not handled before.</summary>
     static (Notice, NextAction) RuleFor(InstallOutcome outcome, ApiProblem? problem, HelperOutcome? helper, int? exitCode, int? httpStatus, string product, long downloadBytes, Formats formats) => outcome switch {
-        InstallOutcome.NotHosted when problem is not null =>
-            (Messages.ForProblem(problem, formats), problem.Code is ProblemCode.ProductNotHosted or ProblemCode.ProductUnavailable ? NextAction.CheckAgain : NextAction.TryAgain),
-        InstallOutcome.NotHosted => (Notice("Install.Fail.StoreRefused", httpStatus is { } s ? s.ToString(CultureInfo.InvariantCulture) : "-"), NextAction.TryAgain),
-        InstallOutcome.InstallRefused when helper is { } verdict => (Notice("Install.Helper." + HelperOutcomeNames.ContractName(verdict), product), verdict switch {
-            HelperOutcome.AccountFault or HelperOutcome.PolicyBlocked => NextAction.ContactSupport,
-            HelperOutcome.NetworkFault or HelperOutcome.Cancelled or HelperOutcome.RebootRequired => NextAction.Repair,
+        InstallOutcome.DownloadRefused when problem is not null =>
+            (Messages.ForProblem(problem, formats), problem.Code is ProblemCode.ReleaseNotFound or ProblemCode.StorageUnavailable ? NextAction.CheckAgain : NextAction.TryAgain),
+        InstallOutcome.DownloadRefused => (Notice("Install.Fail.StoreRefused", httpStatus is { } s ? s.ToString(CultureInfo.InvariantCulture) : "-"), NextAction.TryAgain),
+        InstallOutcome.HelperRefused when helper is { } verdict => (Notice("Install.Helper." + HelperOutcomeNames.ContractName(verdict), product), verdict switch {
+            HelperOutcome.BadSignature or HelperOutcome.FolderRefused => NextAction.ContactSupport,
+            HelperOutcome.FileMissing or HelperOutcome.VerifyFailed or HelperOutcome.ProbeFailed => NextAction.Repair,
             _ => NextAction.TryAgain
         }),
         InstallOutcome.HelperFailed => (Notice("Install.Fail.HelperFailed", exitCode is { } e ? e.ToString(CultureInfo.InvariantCulture) : "-"), NextAction.ContactSupport),
         InstallOutcome.DiskFull => (Notice("Install.Fail.DiskFull", Formats.Size(downloadBytes)), NextAction.TryAgain),
-        InstallOutcome.UpdateRequired => (Messages.ForProblem(problem ?? new ApiProblem { Status = 426, Code = ProblemCode.UpdateRequired }, formats), NextAction.UpdateLauncher),
+        InstallOutcome.LauncherOutdated => (Messages.ForProblem(problem ?? new ApiProblem { Status = 426, Code = ProblemCode.LauncherOutdated }, formats), NextAction.UpdateLauncher),
         _ => (Notice("Install.Fail." + outcome, product), Action(outcome))
     };
 
     /// <summary>
-    /// This is the fallback step for outcomes without their own row. InstallRefused with no helper
+    /// This is the fallback step for outcomes without their own row. HelperRefused with no helper
     /// verdict also lands here and gets TryAgain.
     /// </summary>
     static NextAction Action(InstallOutcome outcome) => outcome switch {
-        InstallOutcome.AgreementNotSigned => NextAction.CheckAgain,
-        InstallOutcome.SelfUpdateFailed => NextAction.UpdateLauncher,
-        InstallOutcome.EntitlementError or InstallOutcome.AccountFault => NextAction.ContactSupport,
-        InstallOutcome.ConfigurationUnavailable => NextAction.Repair,
-        InstallOutcome.Cancelled or InstallOutcome.Invalid or InstallOutcome.NotOutdated => NextAction.None,
+        InstallOutcome.NotCovered => NextAction.CheckAgain,
+        InstallOutcome.LauncherTooOld => NextAction.UpdateLauncher,
+        InstallOutcome.LicenseNotUsable or InstallOutcome.JobPathRefused or InstallOutcome.ForeignFolder => NextAction.ContactSupport,
+        InstallOutcome.DownloadDamaged => NextAction.Repair,
+        InstallOutcome.Cancelled or InstallOutcome.ReplacementNotConfirmed => NextAction.None,
         _ => NextAction.TryAgain
     };
 

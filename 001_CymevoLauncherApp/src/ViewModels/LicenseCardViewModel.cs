@@ -70,17 +70,17 @@ public sealed class LicenseCardViewModel : Observable
         // to the neutral "not activated" chip.
         var (label, kind) = card.ThisPc switch
         {
-            ThisPcStatus.Activated => (Loc.Get("Chip.Active"), ChipKind.Lime),
-            ThisPcStatus.UsingStoredFile => (Loc.Get("Chip.Offline"), ChipKind.Warn),
-            ThisPcStatus.OfflineExpired => (Loc.Get("Chip.CheckIn"), ChipKind.Warn),
+            ThisPcStatus.Active => (Loc.Get("Chip.Active"), ChipKind.Lime),
+            ThisPcStatus.ActiveOffline => (Loc.Get("Chip.Offline"), ChipKind.Warn),
+            ThisPcStatus.CheckInPassed => (Loc.Get("Chip.CheckIn"), ChipKind.Warn),
             ThisPcStatus.Released => (Loc.Get("Chip.Released"), ChipKind.Warn),
             ThisPcStatus.Revoked => (Loc.Get("Chip.Revoked"), ChipKind.Warn),
             ThisPcStatus.Expired => (Loc.Get("Chip.Expired"), ChipKind.Warn),
-            ThisPcStatus.LimitReached => (Loc.Get("Chip.Changed"), ChipKind.Warn),
-            ThisPcStatus.Unknown => (Loc.Get("Chip.Unknown"), ChipKind.Warn),
-            ThisPcStatus.CheckInDue => (Loc.Get("Chip.NotCovered"), ChipKind.Warn),
-            ThisPcStatus.ChangingPc => (Loc.Get(card.File?.IsValidAt(now) == true ? "Chip.Skipped" : "Chip.CheckIn"), ChipKind.Warn),
-            ThisPcStatus.StoreFull => (Loc.Get("Chip.Refused"), ChipKind.Warn),
+            ThisPcStatus.FingerprintMismatch => (Loc.Get("Chip.Changed"), ChipKind.Warn),
+            ThisPcStatus.ActivationUnknown => (Loc.Get("Chip.Unknown"), ChipKind.Warn),
+            ThisPcStatus.NoReleaseCovered => (Loc.Get("Chip.NotCovered"), ChipKind.Warn),
+            ThisPcStatus.RateLimited => (Loc.Get(card.File?.IsValidAt(now) == true ? "Chip.Skipped" : "Chip.CheckIn"), ChipKind.Warn),
+            ThisPcStatus.Refused => (Loc.Get("Chip.Refused"), ChipKind.Warn),
             _ => (Loc.Get("Chip.NotActivated"), ChipKind.Neutral)
         };
         ChipText = label;
@@ -98,7 +98,7 @@ public sealed class LicenseCardViewModel : Observable
             ?? Loc.Get(card.Offer is { ReplacesClassic: true } ? "Card.Classic" : "Card.NotInstalled");
 
         // A perpetual license shows no end date even if ValidUntil holds one.
-        ValidUntil = card.Model == LicenseModel.Perpetual
+        ValidUntil = card.Model == LicenseModel.EditionYear
             ? Loc.Get("Card.NoEndDate")
             : card.ValidUntil is { } until ? formats.Day(until) : "–";
 
@@ -158,14 +158,14 @@ public sealed class LicenseCardViewModel : Observable
     /// Install shows only when neither Start nor Activate applies and the offer is a new model.
     /// </summary>
     public bool ShowInstall =>
-        !Card.CanStart && !ShowActivate && Card.Offer is { Kind: OfferKind.NewModel };
+        !Card.CanStart && !ShowActivate && Card.Offer is { Kind: OfferKind.Install };
 
     /// <summary>
     /// Updates always get the row. A new model gets it only once the card can start, because before
     /// that the Install button carries it.
     /// </summary>
     public bool ShowOfferRow => Card.Offer is { Kind: OfferKind.Update }
-        || (Card.Offer is { Kind: OfferKind.NewModel } && Card.CanStart);
+        || (Card.Offer is { Kind: OfferKind.Install } && Card.CanStart);
     public string OfferText { get; }
     public string OfferDate { get; }
     public string OfferLabel { get; }
@@ -180,7 +180,7 @@ public sealed class LicenseCardViewModel : Observable
                 ?? RunningStartState.None;
             // Running takes precedence over a recorded click. With no engine, the state is Ready
             // unless a click is pending.
-            if (state == RunningStartState.Available)
+            if (state == RunningStartState.Running)
                 return CardStartState.Running;
             // A click keeps the button in Starting until SetClicked(false) clears it.
             return state == RunningStartState.Starting || _clicked
@@ -268,23 +268,23 @@ public sealed class LicenseCardViewModel : Observable
         if (card.Offer is { ForeignInTheWay: true, Release: { } release } && !card.CanStart)
             return Loc.Format("Card.Detail.Foreign", "CymeVo " + release.Year.ToString(CultureInfo.InvariantCulture));
 
-        if (card.Offer is { ReplacesClassic: true, Kind: OfferKind.NewModel, Release: { } replaces } && !card.CanStart)
+        if (card.Offer is { ReplacesClassic: true, Kind: OfferKind.Install, Release: { } replaces } && !card.CanStart)
             return Loc.Format("Card.Detail.Classic", "CymeVo " + replaces.Year.ToString(CultureInfo.InvariantCulture));
 
         switch (card.ThisPc)
         {
-            case ThisPcStatus.Activated:
-            case ThisPcStatus.UsingStoredFile:
+            case ThisPcStatus.Active:
+            case ThisPcStatus.ActiveOffline:
                 // Starts may return null, which leaves a startable card without a detail line.
                 if (card.Start.CanStart)
                     return Starts(card);
-                if (card.Start.Verdict == StartVerdict.EditionNotCovered)
+                if (card.Start.Verdict == StartVerdict.NotCovered)
                     return NotCovered(card, formats);
-                if (card.Offer is { Kind: OfferKind.NewModel } && card.Start.Verdict == StartVerdict.NotInstalled)
+                if (card.Offer is { Kind: OfferKind.Install } && card.Start.Verdict == StartVerdict.NotInstalled)
                     return Loc.Format("Card.Detail.Install", product);
                 return Messages.ForVerdict(card.Start.Verdict, product, formats, card.File?.CheckInBy, IncludedYear(card)).Text;
 
-            case ThisPcStatus.OfflineExpired:
+            case ThisPcStatus.CheckInPassed:
                 return Loc.Get("Card.Detail.CheckInPassed");
 
             case ThisPcStatus.Released:
@@ -296,20 +296,20 @@ public sealed class LicenseCardViewModel : Observable
                 // text.
                 break;
 
-            case ThisPcStatus.ChangingPc:
+            case ThisPcStatus.RateLimited:
                 if (card.File is { } stored)
                 {
                     if (!stored.IsValidAt(now))
                         return Loc.Format("Card.Detail.SkippedEnded", formats.When(stored.CheckInBy), Formats.Minutes(card.Problem?.RetryAfter ?? TimeSpan.FromMinutes(1)));
                     if (card.Start.CanStart)
                         return Starts(card);
-                    if (card.Start.Verdict == StartVerdict.EditionNotCovered)
+                    if (card.Start.Verdict == StartVerdict.NotCovered)
                         return NotCovered(card, formats);
                     return Messages.ForVerdict(card.Start.Verdict, product, formats, stored.CheckInBy, IncludedYear(card)).Text;
                 }
                 break;
 
-            case ThisPcStatus.StoreFull:
+            case ThisPcStatus.Refused:
                 if (card.StoreFailure is { } failure)
                     return Messages.ForStore(failure).Text;
                 break;
@@ -359,7 +359,7 @@ public sealed class LicenseCardViewModel : Observable
         }
 
         // The upgrade hint is shown only for a perpetual license with no other offer.
-        if (card.Model == LicenseModel.Perpetual && card.Offer is { Kind: OfferKind.None, Upgrade: { } upgrade })
+        if (card.Model == LicenseModel.EditionYear && card.Offer is { Kind: OfferKind.None, Upgrade: { } upgrade })
             return Loc.Format("Card.Detail.Upgrade", upgrade.Year);
         return null;
     }
@@ -374,11 +374,11 @@ public sealed class LicenseCardViewModel : Observable
     {
         // Without any known included year, the generic not-covered verdict text is used.
         if (IncludedYear(card) is not { } included)
-            return Messages.ForVerdict(StartVerdict.EditionNotCovered, Formats.Product(card.Edition), formats, card.File?.CheckInBy).Text;
+            return Messages.ForVerdict(StartVerdict.NotCovered, Formats.Product(card.Edition), formats, card.File?.CheckInBy).Text;
 
         // Example: the license includes 2026, 2026 has been released, and 2025 is installed. The
         // text then names 2026 and 2025.
-        if (card.Offer is { Kind: OfferKind.NewModel, Release: { Year: var released } }
+        if (card.Offer is { Kind: OfferKind.Install, Release: { Year: var released } }
             && released == included
             && card.Installed is { } installed
             && installed.Year != included)

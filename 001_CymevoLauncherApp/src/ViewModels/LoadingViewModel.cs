@@ -22,10 +22,10 @@ public sealed class LoadingViewModel : ScreenViewModel
     /// <summary>What is happening right now.</summary>
     public string? Stage => _stage switch
     {
-        StartupStage.Authorizing => Loc.Get("Loading.Licenses"),
-        StartupStage.SynchronizingInstallation or StartupStage.SwitchingTeam => Loc.Get("Loading.ThisPc"),
-        StartupStage.CheckingForUpdate => Loc.Get("Loading.Refresh"),
-        StartupStage.RefreshingNotes or StartupStage.CheckingFiles => Loc.Get("Loading.Releases"),
+        StartupStage.ListingLicenses => Loc.Get("Loading.Licenses"),
+        StartupStage.ReadingLicenseFiles or StartupStage.ScanningInstallations => Loc.Get("Loading.ThisPc"),
+        StartupStage.RefreshingLicenses => Loc.Get("Loading.Refresh"),
+        StartupStage.CheckingReleases or StartupStage.Done => Loc.Get("Loading.Releases"),
         _ => Loc.Get("Loading.Session")
     };
 

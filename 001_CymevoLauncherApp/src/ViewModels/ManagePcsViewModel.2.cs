@@ -26,7 +26,7 @@ public sealed class ManagePcsViewModel : ScreenViewModel
         // editing this list.
         Licenses = [.. cards];
 
-        BackCommand = new Command(() => Shell.ShowHome(Snapshot));
+        BackCommand = new Command(() => Shell.ShowHome(Snapshot, null));
         ContactSupportCommand = new Command(() => Shell.OpenSupport());
     }
 
@@ -108,10 +108,10 @@ public sealed class ManagePcsViewModel : ScreenViewModel
         SetBusy(true);
         try
         {
-            var result = await Shell.Engine.ReleaseAsync(pc.License.Card.LicenseId, pc.Pc.ActivationId);
+            var result = await Shell.Engine.ReleaseAsync(pc.License.Card.LicenseId, pc.Pc.ActivationId, ReleaseReason.Other);
             switch (result.Outcome)
             {
-                case ReleaseOutcome.Done:
+                case ReleaseOutcome.Released:
                     // Listed again, so the row is gone (Table V1 18).
                     var screen = new ManagePcsViewModel(Shell, result.Snapshot ?? Snapshot);
                     // Only the name is kept for the notice, not the row from the old screen.
@@ -125,8 +125,8 @@ public sealed class ManagePcsViewModel : ScreenViewModel
                 case ReleaseOutcome.SessionEnded:
                     Shell.SessionEnded();
                     break;
-                case ReleaseOutcome.TooRecent:
-                case ReleaseOutcome.Rejected:
+                case ReleaseOutcome.ReleaseLimitReached:
+                case ReleaseOutcome.Problem:
                     // Stays on this screen and says why the server refused.
                     pc.Confirming = false;
                     // Relies on these two outcomes carrying a problem.

@@ -23,11 +23,11 @@ public static class Messages
         {
             ProblemCode.LicenseRevoked => problem.RevokedAt is { } revokedAt ? formats.Day(revokedAt) : null,
             ProblemCode.LicenseExpired => problem.ValidUntil is { } validUntil ? formats.Day(validUntil) : null,
-            ProblemCode.TooRecent => problem.ReleasedAt is { } releasedAt ? formats.Day(releasedAt) : null,
-            ProblemCode.LimitReached => problem.Releases?.NextAvailableAt is { } next ? formats.Day(next) : null,
-            ProblemCode.CoverageExpired or ProblemCode.YearNotCovered => problem.LicenseYear,
-            ProblemCode.UpdateTooSoon => problem.MinSupportedVersion,
-            ProblemCode.EditionUnknown => problem.Missing.Count > 0 ? string.Join(", ", problem.Missing) : null,
+            ProblemCode.ReleaseNotAllowed => problem.ReleasedAt is { } releasedAt ? formats.Day(releasedAt) : null,
+            ProblemCode.ReleaseLimitReached => problem.Releases?.NextAvailableAt is { } next ? formats.Day(next) : null,
+            ProblemCode.NoReleaseCovered => problem.LicenseYear,
+            ProblemCode.LauncherOutdated => problem.MinSupportedVersion,
+            ProblemCode.FingerprintIncomplete => problem.Missing.Count > 0 ? string.Join(", ", problem.Missing) : null,
             ProblemCode.RateLimited => Formats.Minutes(problem.RetryAfter ?? TimeSpan.FromMinutes(1)),
             ProblemCode.Unknown => problem.CodeText ?? $"HTTP {problem.Status}",
             _ => null,
@@ -44,9 +44,9 @@ public static class Messages
     /// <summary>Problems whose text exists in both shapes (Spec/08 12): with the fact I can say when,
     /// without it I still name the limit. Any other kind has only the one sentence.</summary>
     public static bool HasFactVariant(ProblemCode code) => code is
-        ProblemCode.LicenseRevoked or ProblemCode.LicenseExpired or ProblemCode.TooRecent
-        or ProblemCode.LimitReached or ProblemCode.CoverageExpired or ProblemCode.YearNotCovered
-        or ProblemCode.UpdateTooSoon or ProblemCode.EditionUnknown;
+        ProblemCode.LicenseRevoked or ProblemCode.LicenseExpired or ProblemCode.ReleaseNotAllowed
+        or ProblemCode.ReleaseLimitReached or ProblemCode.NoReleaseCovered
+        or ProblemCode.LauncherOutdated or ProblemCode.FingerprintIncomplete;
 
     /// <summary>
     /// Takes the record's default kind, Warn.
@@ -67,9 +67,9 @@ public static class Messages
     {
         StoreFailure.Refused => new Notice(Loc.Get("Notice.FileRefused.Title"),
             Loc.Format("Notice.FileRefused.Text", store.Check?.ToCode() ?? "-"), NoticeKind.Warn),
-        StoreFailure.IdMismatch => new Notice(Loc.Get("Notice.FileRefused.Title"),
+        StoreFailure.Mismatch => new Notice(Loc.Get("Notice.FileRefused.Title"),
             Loc.Format("Notice.FileRefused.Text", "id"), NoticeKind.Warn),
-        StoreFailure.ProductPath => new Notice(Loc.Get("Notice.FolderMissing.Title"),
+        StoreFailure.FolderMissing => new Notice(Loc.Get("Notice.FolderMissing.Title"),
             Loc.Get("Notice.FolderMissing.Text"), NoticeKind.Warn),
         _ => new Notice(Loc.Get("Notice.WriteFailed.Title"), Loc.Get("Notice.WriteFailed.Text"))
     };
@@ -85,13 +85,13 @@ public static class Messages
         StartOutcome.AlreadyRunning => new Notice(Loc.Get("Start.AlreadyRunning.Title"),
             Loc.Format("Start.AlreadyRunning.Text", result.Install?.Year is { } year ? year : (object)Formats.Product(edition)),
             NoticeKind.Info),
-        StartOutcome.Refused => new Notice(Loc.Get("Start.NotAllowed.Title"), Loc.Get("Start.NotAllowed.Text")),
-        StartOutcome.Declined => new Notice(Loc.Get("Start.RecoveryDeclined.Title"), Loc.Get("Start.RecoveryDeclined.Text")),
+        StartOutcome.NotAllowed => new Notice(Loc.Get("Start.NotAllowed.Title"), Loc.Get("Start.NotAllowed.Text")),
+        StartOutcome.RecoveryDeclined => new Notice(Loc.Get("Start.RecoveryDeclined.Title"), Loc.Get("Start.RecoveryDeclined.Text")),
         StartOutcome.RecoveryFailed => new Notice(Loc.Get("Start.RecoveryFailed.Title"),
             Loc.Format("Start.RecoveryFailed.Text", result.HelperExitCode?.ToString(System.Globalization.CultureInfo.InvariantCulture) ?? "-")),
         StartOutcome.HelperMissing => new Notice(Loc.Get("Start.HelperMissing.Title"), Loc.Get("Start.HelperMissing.Text")),
         StartOutcome.ProcessFailed => new Notice(Loc.Get("Start.ProcessFailed.Title"), Loc.Get("Start.ProcessFailed.Text")),
-        StartOutcome.SelfUpdateTaken => new Notice(Loc.Get("SelfUpdate.Title"), Loc.Get("SelfUpdate.Recover.Text"), NoticeKind.Warn),
+        StartOutcome.LauncherUpdateUnfinished => new Notice(Loc.Get("SelfUpdate.Title"), Loc.Get("SelfUpdate.Recover.Text"), NoticeKind.Warn),
         _ => ForVerdict(result.Verdict, Formats.Product(edition), formats, checkInBy, includedYear)
     };
 
@@ -99,16 +99,16 @@ public static class Messages
     public static Notice ForVerdict(StartVerdict verdict, string product, Formats formats,
         DateTimeOffset? checkInBy, int? includedYear = null) => verdict switch
     {
-        StartVerdict.Stale => new Notice(Loc.Get("Start.UpdateRunning.Title"),
+        StartVerdict.UpdateRunning => new Notice(Loc.Get("Start.UpdateRunning.Title"),
             Loc.Get("Start.UpdateRunning.Text"), NoticeKind.Info),
         StartVerdict.NotInstalled => new Notice(Loc.Get("Start.NotInstalled.Title"),
             Loc.Format("Start.NotInstalled.Text", product)),
-        StartVerdict.Unmanaged => new Notice(Loc.Get("Start.NotInstalledByLauncher.Title"),
+        StartVerdict.NotInstalledByLauncher => new Notice(Loc.Get("Start.NotInstalledByLauncher.Title"),
             Loc.Format("Start.NotInstalledByLauncher.Text", product)),
-        StartVerdict.WrongYear => includedYear is { } year
+        StartVerdict.NotCovered => includedYear is { } year
             ? new Notice(Loc.Get("Start.NotCovered.Title"), Loc.Format("Start.NotCovered.Text", year))
             : new Notice(Loc.Get("Start.NotCovered.Title"), Loc.Get("Start.NotAllowed.Text")),
-        StartVerdict.CheckInLapsed => new Notice(Loc.Get("Start.CheckInPassed.Title"),
+        StartVerdict.CheckInPassed => new Notice(Loc.Get("Start.CheckInPassed.Title"),
             Loc.Format("Start.CheckInPassed.Text", checkInBy is { } due ? formats.When(due) : "-"), NoticeKind.Warn),
         _ => new Notice(Loc.Get("Start.NotAllowed.Title"), Loc.Get("Start.NotAllowed.Text"))
     };
@@ -121,7 +121,7 @@ public static class Messages
     {
         SignInOutcome.Denied => new Notice(Loc.Get("SignIn.Denied.Title"), Loc.Get("SignIn.Denied.Text")),
         SignInOutcome.TimedOut => new Notice(Loc.Get("SignIn.TimedOut.Title"), Loc.Get("SignIn.TimedOut.Text")),
-        SignInOutcome.Unavailable => Unreachable(),
+        SignInOutcome.Unreachable => Unreachable(),
         _ => new Notice(Loc.Get("SignIn.Failed.Title"), Loc.Get("SignIn.Failed.Text"))
     };
 
@@ -132,7 +132,7 @@ public static class Messages
     {
         CodeRequestOutcome.RateLimited => new Notice(Loc.Get("SignIn.RateLimited.Title"),
             Loc.Format("SignIn.RateLimited.Text", Formats.Minutes(result.RetryAfter ?? TimeSpan.FromMinutes(1)))),
-        CodeRequestOutcome.Unavailable => Unreachable(),
+        CodeRequestOutcome.Unreachable => Unreachable(),
         _ => new Notice(Loc.Get("SignIn.Failed.Title"), Loc.Get("SignIn.Failed.Text"))
     };
 }

@@ -46,7 +46,7 @@ public sealed class PcLimitViewModel : ScreenViewModel
                 if (e.PropertyName == nameof(HolderViewModel.IsSelected)) RaiseSelection();
             };
         ReleaseCommand = new Command(ReleaseAsync, () => CanRelease);
-        NotNowCommand = new Command(() => Shell.ShowHome(_snapshot));
+        NotNowCommand = new Command(() => Shell.ShowHome(_snapshot, null));
         ContactSupportCommand = new Command(Shell.OpenSupport);
     }
 
@@ -179,14 +179,14 @@ public sealed class PcLimitViewModel : ScreenViewModel
 
             // A conflict or a revoked licence ends the session before any other outcome is looked
             // at.
-            if (release.Outcome == ReleaseOutcome.Conflict ||
-                activation is { Outcome: ActivationOutcome.LicenseRevoked })
+            if (release.Outcome == ReleaseOutcome.SessionEnded ||
+                activation is { Outcome: ActivationOutcome.SessionEnded })
             {
                 Shell.SessionEnded();
                 return;
             }
 
-            if (release.Outcome == ReleaseOutcome.Failure)
+            if (release.Outcome == ReleaseOutcome.ReleaseLimitReached)
             {
                 // Only a failed release brings a new allowance here; the setter also refreshes the
                 // counter and the command.
@@ -199,7 +199,7 @@ public sealed class PcLimitViewModel : ScreenViewModel
             {
                 // With no activation attempt, a used-up quota gets its own message and anything
                 // else reads as unavailable.
-                SetNotice(() => release.Outcome == ReleaseOutcome.QuotaReached
+                SetNotice(() => release.Outcome == ReleaseOutcome.Problem
                     ? Messages.ForProblem(release.Problem, Shell.Formats)
                     : Shell.Unavailable(release.Problem));
                 return;
@@ -207,27 +207,27 @@ public sealed class PcLimitViewModel : ScreenViewModel
 
             switch (activation.Outcome)
             {
-                case ActivationOutcome.Success:
+                case ActivationOutcome.Activated:
                     Shell.ShowHome(activation.Snapshot!, () => new Notice(
                         Loc.Get("Done.Moved.Title"),
                         Loc.Format("Done.Moved.Text", Product, ThisPcName), NoticeKind.Info));
                     break;
 
-                case ActivationOutcome.LimitReached:
+                case ActivationOutcome.PcLimitReached:
                     // The limit was hit again, so a fresh screen is built from the new problem and
                     // keeps the old snapshot if none came back.
                     Shell.Show(new PcLimitViewModel(Shell, activation.Snapshot ?? _snapshot, Card, activation.Problem!));
                     break;
 
-                case ActivationOutcome.Rejected:
+                case ActivationOutcome.Problem:
                     SetNotice(() => Messages.ForProblem(activation.Problem, Shell.Formats));
                     break;
 
-                case ActivationOutcome.Store:
+                case ActivationOutcome.NotStored:
                     SetNotice(() => Messages.ForStore(activation.Store!));
                     break;
 
-                case ActivationOutcome.Fingerprint:
+                case ActivationOutcome.FingerprintUnavailable:
                     SetNotice(Messages.FingerprintUnavailable);
                     break;
 

@@ -216,7 +216,7 @@ public sealed class ShellViewModel : Observable
                 Email = Engine?.Account?.Email;
                 Show(MessageViewModel.LauncherOutdated(this, result.Problem));
                 break;
-            case StartupKind.AccountInactive:
+            case StartupKind.AccountNotActive:
                 Email = Engine?.Account?.Email;
                 Show(MessageViewModel.AccountNotActive(this));
                 break;
@@ -310,7 +310,7 @@ public sealed class ShellViewModel : Observable
     public void ShowHomeAndStart(LauncherSnapshot? snapshot, string licenseId)
     {
         if ((snapshot ?? Engine?.Snapshot) is not { } show) { _ = StartAsync(); return; }
-        var home = new HomeViewModel(this, show);
+        var home = new HomeViewModel(this, show, null);
         Email = show.Email;
         Show(home);
         // If no card matches the license, home is shown and nothing is started.
@@ -322,7 +322,7 @@ public sealed class ShellViewModel : Observable
         // Nothing opens without an offered release or when the offer kind is None.
         if (card.Offer?.Release is not { } release || card.Offer.Kind == OfferKind.None) return;
         // Only NewerRelease updates in place. Any other offer kind is a fresh install.
-        var mode = card.Offer.Kind == OfferKind.NewerRelease ? InstallMode.Update : InstallMode.Install;
+        var mode = card.Offer.Kind == OfferKind.Update ? InstallMode.Update : InstallMode.Install;
         var update = new UpdateViewModel(this, card, mode, release.ReleaseId, release.Version, release.Year, RepairReason.Menu, 0);
         Show(update);
         update.Begin();
@@ -349,17 +349,17 @@ public sealed class ShellViewModel : Observable
 
     public async Task<RefreshRunResult> RefreshInBackgroundAsync(CancellationToken cancellationToken)
     {
-        if (Engine is null) return RefreshRunResult.OtherSessionSignedIn;
+        if (Engine is null) return RefreshRunResult.Deferred;
         // A background refresh never runs during a busy operation. Busy is reported so the caller
         // can retry.
-        if (IsBusy) return RefreshRunResult.Busy;
+        if (IsBusy) return RefreshRunResult.Deferred;
         var result = await Engine.RefreshLicensesAsync(cancellationToken);
         // On the home screen, a successful refresh rebuilds it but keeps the notice already
         // showing. Off the home screen, only a session end is acted on, and not if sign-in is
         // already shown.
         if (Current is HomeViewModel home)
         {
-            if (result.Kind == StartupKind.SignedIn) ShowHome(result.Snapshot!, home.NoticeFactory);
+            if (result.Kind == StartupKind.Ready) ShowHome(result.Snapshot!, home.NoticeFactory);
             else Route(result, null);
         }
         else if (result.Kind == StartupKind.SessionEnded && Current is not SignInViewModel) SessionEnded();
@@ -378,7 +378,7 @@ public sealed class ShellViewModel : Observable
         try
         {
             var result = await Engine.SignOutAsync(CancellationToken.None);
-            ShowSignIn(result.RevokedOnServer ? SignedOutReason.SignedOut : SignedOutReason.SignOutFailed);
+            ShowSignIn(result.RevokedOnServer ? SignedOutReason.SignedOut : SignedOutReason.SignedOutLocally);
         }
         finally
         {
@@ -418,9 +418,9 @@ public sealed class ShellViewModel : Observable
     /// For the two cannot-update waits, the status is expected to carry WaitText. Any other wait
     /// shows no text.
     /// </summary>
-    public string UpdateWaitText => _updateStatus?.Wait switch { LauncherUpdateWait.CannotUpdateAgainToday or LauncherUpdateWait.CannotUpdateAgain => Compose(_updateStatus.WaitText!), LauncherUpdateWait.TemporarilyUnavailable => Loc.Get("SelfUpdate.Unavailable.Text"), _ => "" };
+    public string UpdateWaitText => _updateStatus?.Wait switch { LauncherUpdateWait.CymeVoRunning or LauncherUpdateWait.UpdateRunning => Compose(_updateStatus.WaitText!), LauncherUpdateWait.NotAvailableNow => Loc.Get("SelfUpdate.Unavailable.Text"), _ => "" };
     public bool HasUpdateWaitText => UpdateWaitText.Length > 0;
-    public bool UpdateUnavailable => _updateStatus?.Wait == LauncherUpdateWait.TemporarilyUnavailable;
+    public bool UpdateUnavailable => _updateStatus?.Wait == LauncherUpdateWait.NotAvailableNow;
     public Command CheckUpdateAgainCommand => _checkUpdateAgainCommand ??= new Command(CheckUpdateAgainAsync, () => !IsBusy && Engine is not null);
     private async Task CheckUpdateAgainAsync()
     {
@@ -470,7 +470,7 @@ public sealed class ShellViewModel : Observable
         // Only the home screen is replaced. Message, sign-in and update screens are left as they
         // are.
         if (_updateStatus is { Mandatory: true } && Current is HomeViewModel)
-            Show(MessageViewModel.LauncherOutdated(this));
+            Show(MessageViewModel.LauncherOutdated(this, null));
     }
 
     private void RefreshUpdateStatus()

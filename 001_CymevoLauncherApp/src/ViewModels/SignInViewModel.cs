@@ -182,7 +182,7 @@ public sealed class SignInViewModel : ScreenViewModel
 
         // Every outcome other than Issued is shown as a problem. It is built from a lambda, so the
         // message follows later language changes.
-        if (code.Outcome != CodeRequestOutcome.Issued) {
+        if (code.Outcome != CodeRequestOutcome.Ok) {
             ShowProblem(() => Messages.ForCodeRequest(code));
             return;
         }

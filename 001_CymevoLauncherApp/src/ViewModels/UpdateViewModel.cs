@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Cymevo.Launcher.Api;
 using Cymevo.Launcher.App.Localization;
-using Cymevo.Launcher.Engine;
 using Cymevo.Launcher.Startup;
 using Cymevo.Launcher.Releases;
 using Cymevo.Updater;
@@ -152,7 +151,7 @@ public sealed class UpdateViewModel : ScreenViewModel
         UpdatePhase.Working => _progress.Step switch
         {
             InstallStep.Verify => 2,
-            InstallStep.Copy => 3,
+            InstallStep.Install => 3,
             _ => 1,
         },
         UpdatePhase.Installing => 3,
@@ -427,17 +426,17 @@ public sealed class UpdateViewModel : ScreenViewModel
         {
             // A Prepared outcome that carries no prepared install falls through to the default
             // branch and is shown as a failure.
-            case InstallOutcome.Prepared when result.Prepared is { } prepared:
+            case InstallOutcome.Ready when result.Prepared is { } prepared:
                 _prepared = prepared;
                 ShowReady(Facts(prepared));
                 break;
-            case InstallOutcome.NothingToDo:
+            case InstallOutcome.NothingToRepair:
                 ShowNothingToRepair();
                 break;
             case InstallOutcome.SessionEnded:
                 Shell.SessionEnded();
                 break;
-            case InstallOutcome.OutOfDate:
+            case InstallOutcome.LauncherOutdated:
                 Shell.Show(MessageViewModel.LauncherOutdated(Shell, result.Problem));
                 break;
             default:
@@ -469,7 +468,7 @@ public sealed class UpdateViewModel : ScreenViewModel
                 // secondary button so the run cannot be left while files are being replaced.
                 if (_phase is UpdatePhase.Working or UpdatePhase.Installing)
                 {
-                    ShowProgress(p, p.Step is InstallStep.Copy or InstallStep.Remove
+                    ShowProgress(p, p.Step is InstallStep.Install or InstallStep.Done
                         ? UpdatePhase.Installing : UpdatePhase.Working);
                 }
             });
@@ -477,14 +476,14 @@ public sealed class UpdateViewModel : ScreenViewModel
             switch (result.Outcome)
             {
                 case InstallOutcome.Installed:
-                case InstallOutcome.Repaired:
+                case InstallOutcome.InstalledCleanupPending:
                     _after = result.Snapshot;
                     ShowDone(removals: result.Removals);
                     break;
                 case InstallOutcome.SessionEnded:
                     Shell.SessionEnded();
                     break;
-                case InstallOutcome.OutOfDate:
+                case InstallOutcome.LauncherOutdated:
                     Shell.Show(MessageViewModel.LauncherOutdated(Shell, result.Problem));
                     break;
                 default:
@@ -494,14 +493,14 @@ public sealed class UpdateViewModel : ScreenViewModel
                     // otherwise falls back to Download.
                     var at = result.Outcome switch
                     {
-                        InstallOutcome.Stopped => InstallStep.Verify,
-                        InstallOutcome.HelperFailed or InstallOutcome.HelperStuck
-                            or InstallOutcome.HelperCrashed or InstallOutcome.InUse
-                            or InstallOutcome.TooLong or InstallOutcome.NotAllowed
-                            => InstallStep.Copy,
-                        InstallOutcome.DirectoryChanged when result.Helper is not null
-                            => InstallStep.Copy,
-                        _ => _progress.Step is InstallStep.Verify or InstallStep.Copy
+                        InstallOutcome.DownloadDamaged => InstallStep.Verify,
+                        InstallOutcome.HelperFailed or InstallOutcome.HelperRefused
+                            or InstallOutcome.UpdateRunning or InstallOutcome.CymeVoRunning
+                            or InstallOutcome.JobPathRefused or InstallOutcome.ElevationDeclined
+                            => InstallStep.Install,
+                        InstallOutcome.ForeignFolder when result.Helper is not null
+                            => InstallStep.Install,
+                        _ => _progress.Step is InstallStep.Verify or InstallStep.Install
                             ? _progress.Step : InstallStep.Download,
                     };
                     ShowFailed(result.Outcome, result.Problem, result.Helper, result.ExitCode, result.HttpStatus, at);
@@ -691,9 +690,9 @@ public sealed class UpdateViewModel : ScreenViewModel
     private string RemovalSentence(RemovalReport report) => report.State switch
     {
         RemovalState.Removed => Loc.Format("Remove.Done.Text", report.Installation.Year),
-        RemovalState.Leftovers => Loc.Format("Remove.Done.Leftovers.Text", report.Installation.Year),
+        RemovalState.RemovedLeftovers => Loc.Format("Remove.Done.Leftovers.Text", report.Installation.Year),
         _ => Loc.Format("Remove.Pending.Text", _year, report.Installation.Year,
-            Loc.Get(report.State == RemovalState.Running ? "Remove.Pending.Running" : "Remove.Pending.Other")),
+            Loc.Get(report.State == RemovalState.PendingRunning ? "Remove.Pending.Running" : "Remove.Pending.Other")),
     };
 
     /// <summary>

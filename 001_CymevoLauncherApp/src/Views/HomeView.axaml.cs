@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Threading;
-using Cymevo.Launcher.App.Assets;
 using Cymevo.Launcher.App.Design;
 
 namespace Cymevo.Launcher.App.Views;
