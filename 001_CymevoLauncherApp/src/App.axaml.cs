@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.IO;
 using Avalonia;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Markup.Xaml;
@@ -41,7 +42,7 @@ public sealed partial class App : Application
 	{
 		if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
 		{
-			ILauncherLog log = NullLauncherLog.Instance;
+			ILauncherLog log = new LauncherLogFile(Path.Combine(SessionStore.DefaultFolder(), LauncherLogFile.FileName));
 			ShellViewModel shell = CreateShell(_arguments, log, new ShellPlatform(log));
 			MainWindow window = new() { DataContext = shell };
 			DesktopHost host = new(shell, log);
@@ -67,8 +68,10 @@ public sealed partial class App : Application
 		string? problem = null;
 		try
 		{
-			LauncherOptions options = LauncherOptions.Read(AppContext.BaseDirectory);
-			engine = new LauncherEngine(LauncherEnvironment.ForThisPc(options, log, AppContext.BaseDirectory, null, arguments));
+			// Plain http to this PC is allowed only in a debug build (AddressRules).
+			LauncherOptions? options = LauncherOptions.Read(AppContext.BaseDirectory, Version, LauncherBuild.IsDebug, out problem);
+			if (options is not null)
+				engine = new LauncherEngine(LauncherEnvironment.ForThisPc(options, log, AppContext.BaseDirectory, null, arguments));
 		}
 		catch (Exception ex)
 		{

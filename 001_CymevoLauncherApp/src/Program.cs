@@ -1,6 +1,7 @@
 using System.Globalization;
 using Avalonia;
 using Cymevo.Launcher.App.Hosting;
+using Cymevo.Launcher.Platform;
 using Cymevo.Launcher.Session;
 
 namespace Cymevo.Launcher.App;
@@ -28,7 +29,8 @@ internal static class Program
 	/// <summary>The outside of the start, each member the real thing for this PC.</summary>
 	internal static EntrySeams Seams() => new()
 	{
-		Elevation = ProcessToken.Elevation,
+		// Off Windows there is no split token: the plain kind.
+		Elevation = () => OperatingSystem.IsWindows() ? ProcessElevation.OfThisProcess() : TokenElevationKind.Default,
 		MessageBox = NativeMessageBox.Show,
 		WindowsLanguage = CultureInfo.CurrentUICulture,
 		StartWithWindows = () => new PreferencesStore(SessionStore.DefaultFolder()).ReadStartWithWindows(),

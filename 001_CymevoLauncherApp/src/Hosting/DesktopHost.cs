@@ -79,7 +79,7 @@ internal sealed partial class DesktopHost
 			e.Cancel = true;
 			_shell.WindowClosing();
 			window.Hide();
-			_log.Write(LauncherLogLevel.Information, "window closed to the notification area");
+			_log.Write(LauncherLogLevel.Debug, "window closed to the notification area");
 		};
 		_shell.PropertyChanged += OnShellChanged;
 		_shell.WindowWanted += ShowWindow;
@@ -143,7 +143,7 @@ internal sealed partial class DesktopHost
 			// A null result means no refresh ran, and nothing is logged.
 			RefreshRunResult? result = await _shell.RefreshWhenShownAsync();
 			if (result is { } refreshed)
-				_log.Write(LauncherLogLevel.Information, "window shown from the notification area: refreshed, " + refreshed);
+				_log.Write(LauncherLogLevel.Debug, "window shown from the notification area: refreshed, " + refreshed);
 		}
 		catch (Exception ex)
 		{
@@ -193,7 +193,7 @@ internal sealed partial class DesktopHost
 	{
 		// This is set first, so OpenMenu and the Closing handler both stand aside during shutdown.
 		_quitting = true;
-		_log.Write(LauncherLogLevel.Information, "quit from the notification area");
+		_log.Write(LauncherLogLevel.Debug, "quit from the notification area");
 		_schedule?.Dispose();
 		_menu?.Close();
 		_icon?.Dispose();
