@@ -43,7 +43,8 @@ public sealed partial class App : Application
 		if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
 		{
 			ILauncherLog log = new LauncherLogFile(Path.Combine(SessionStore.DefaultFolder(), LauncherLogFile.FileName));
-			ShellViewModel shell = CreateShell(_arguments, log, new ShellPlatform(log));
+			ShellViewModel shell = CreateShell(_arguments, log, new ShellPlatform(log), AppContext.BaseDirectory,
+				new PreferencesStore(SessionStore.DefaultFolder()));
 			MainWindow window = new() { DataContext = shell };
 			DesktopHost host = new(shell, log);
 			host.Attach(desktop, window);
@@ -61,17 +62,19 @@ public sealed partial class App : Application
 	}
 
 	/// <summary>The shell as the program builds it: with an engine for this PC, or with none and
-	/// the configuration problem that kept it from being built.</summary>
-	internal static ShellViewModel CreateShell(LauncherArguments arguments, ILauncherLog log, IShellPlatform platform)
+	/// the configuration problem that kept it from being built. <paramref name="launcherDirectory"/>
+	/// holds the launcher, its settings file and the update helper.</summary>
+	internal static ShellViewModel CreateShell(LauncherArguments arguments, ILauncherLog log, IShellPlatform platform,
+		string launcherDirectory, PreferencesStore preferences)
 	{
 		LauncherEngine? engine = null;
 		string? problem = null;
 		try
 		{
 			// Plain http to this PC is allowed only in a debug build (AddressRules).
-			LauncherOptions? options = LauncherOptions.Read(AppContext.BaseDirectory, Version, LauncherBuild.IsDebug, out problem);
+			LauncherOptions? options = LauncherOptions.Read(launcherDirectory, Version, LauncherBuild.IsDebug, out problem);
 			if (options is not null)
-				engine = new LauncherEngine(LauncherEnvironment.ForThisPc(options, log, AppContext.BaseDirectory, null, arguments));
+				engine = new LauncherEngine(LauncherEnvironment.ForThisPc(options, log, launcherDirectory, null, arguments));
 		}
 		catch (Exception ex)
 		{
@@ -80,7 +83,7 @@ public sealed partial class App : Application
 			log.Write(LauncherLogLevel.Error, "not configured: " + ex.GetType().FullName);
 		}
 		return new ShellViewModel(engine, platform, new Formats(TimeZoneInfo.Local), Version, problem,
-			new PreferencesStore(SessionStore.DefaultFolder()), CultureInfo.CurrentUICulture);
+			preferences, CultureInfo.CurrentUICulture);
 	}
 
 	private static async Task StartAsync(ShellViewModel shell, ILauncherLog log)
