@@ -43,7 +43,7 @@ public sealed class LauncherEntryTests
         EntryDecision decision = LauncherEntry.Start(["--probe", Nonce], Seams(seen, TokenElevationKind.Full));
 
         Assert.Equal(1, decision.ExitCode);
-        Assert.Equal(("CymeVo Launcher", Loc.Exact("Elevated.Text", CultureInfo.GetCultureInfo("de"))), seen.Box);
+        Assert.Equal(("CymeVo Launcher", Loc.Exact("Elevated.Text", CultureInfo.GetCultureInfo("de"))!), seen.Box);
         Assert.Same(before, Loc.Culture);
         Assert.Equal(0, seen.Acquired);
     }
@@ -106,7 +106,7 @@ public sealed class LauncherEntryTests
         Assert.Null(first.ExitCode);
         Assert.Equal(0, second.ExitCode);
         Assert.Null(second.Instance);
-        await signalled.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        await signalled.Task.WaitAsync(TimeSpan.FromSeconds(10), TestContext.Current.CancellationToken);
         first.Instance!.Dispose();
         using IDisposable? third = SingleInstance.Acquire(lockFile);
         Assert.NotNull(third);
