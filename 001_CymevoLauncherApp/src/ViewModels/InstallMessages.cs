@@ -43,7 +43,9 @@ public static class InstallMessages {
         HelperOutcome.BadJob,
         HelperOutcome.VersionRefused,
         HelperOutcome.BadManifest,
-        HelperOutcome.BadSignature
+        HelperOutcome.BadSignature,
+        HelperOutcome.FileMissing,
+        HelperOutcome.VerifyFailed
     ];
 
     /// <summary>The failure itself and the one thing to do about it.</summary>
