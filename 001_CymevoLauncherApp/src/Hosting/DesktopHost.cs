@@ -51,7 +51,7 @@ internal sealed partial class DesktopHost
 			byte[] icon;
 			// The icon is copied whole into a byte array so the asset stream is closed before the
 			// entry is built.
-			using (Stream resource = AssetLoader.Open(new Uri("avares://BribeTo/Assets/CymeVo.ico")))
+			using (Stream resource = AssetLoader.Open(new Uri("avares://CymeVoLauncher/Assets/CymeVo.ico")))
 			using (MemoryStream copy = new())
 			{
 				resource.CopyTo(copy);
@@ -83,6 +83,7 @@ internal sealed partial class DesktopHost
 		};
 		_shell.PropertyChanged += OnShellChanged;
 		_shell.WindowWanted += ShowWindow;
+		window.QuitRequested += Quit;
 		// Each refresh hops onto the UI thread, so the shell is only touched there.
 		_schedule = new LicenseRefreshSchedule(TimeProvider.System, token => Dispatcher.UIThread.InvokeAsync(() => _shell.RefreshInBackgroundAsync(token)), _log);
 	}
