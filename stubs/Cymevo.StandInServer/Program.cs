@@ -8,37 +8,49 @@
 //   dotnet run --project stubs/Cymevo.StandInServer -- --urls http://127.0.0.1:5080 --releases <folder>
 using Cymevo.StandInServer;
 
-var builder = WebApplication.CreateBuilder(args);
-// Loopback only, on the port given with --urls.
-if (builder.Configuration["urls"] is null)
+StandIn.Create(args).Run();
+
+namespace Cymevo.StandInServer
 {
-    builder.WebHost.UseUrls("http://127.0.0.1:5080");
-}
-
-var data = AccountData.Load(builder.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "accounts.json"));
-var releases = ReleaseFolder.Load(builder.Configuration["releases"]);
-var app = builder.Build();
-app.Logger.LogInformation("{Accounts} accounts, {Releases} releases", data.Accounts.Count, releases.Count);
-
-var time = TimeProvider.System;
-var signIn = new SignIn(data, time);
-signIn.Map(app);
-
-// Every launcher API call carries the access token the sign-in issued; the launcher's own update
-// API (mapped on app, not on this group) needs none.
-var api = app.MapGroup("launcher/v1").AddEndpointFilter(async (context, next) =>
-{
-    var account = signIn.Bearer(context.HttpContext.Request);
-    if (account is null)
+    /// <summary>The server, built from the command line's arguments; the tests start it in-process.</summary>
+    public static class StandIn
     {
-        context.HttpContext.Response.Headers.WWWAuthenticate = "Bearer error=\"invalid_token\"";
-        return Wire.Problem(401, "invalid_token");
+        public static WebApplication Create(string[] args)
+        {
+            var builder = WebApplication.CreateBuilder(args);
+            // Loopback only, on the port given with --urls.
+            if (builder.Configuration["urls"] is null)
+            {
+                builder.WebHost.UseUrls("http://127.0.0.1:5080");
+            }
+
+            var data = AccountData.Load(builder.Configuration["data"] ?? Path.Combine(AppContext.BaseDirectory, "accounts.json"));
+            var releases = ReleaseFolder.Load(builder.Configuration["releases"]);
+            var app = builder.Build();
+            app.Logger.LogInformation("{Accounts} accounts, {Releases} releases", data.Accounts.Count, releases.Count);
+
+            var time = TimeProvider.System;
+            var signIn = new SignIn(data, time);
+            signIn.Map(app);
+
+            // Every launcher API call carries the access token the sign-in issued; the launcher's own update
+            // API (mapped on app, not on this group) needs none.
+            var api = app.MapGroup("launcher/v1").AddEndpointFilter(async (context, next) =>
+            {
+                var account = signIn.Bearer(context.HttpContext.Request);
+                if (account is null)
+                {
+                    context.HttpContext.Response.Headers.WWWAuthenticate = "Bearer error=\"invalid_token\"";
+                    return Wire.Problem(401, "invalid_token");
+                }
+
+                context.HttpContext.Items[typeof(Account)] = account;
+                return await next(context);
+            });
+            Licenses.Map(api, data, time);
+            new Releases(releases, new ObjectUrls(time)).Map(app, api);
+
+            return app;
+        }
     }
-
-    context.HttpContext.Items[typeof(Account)] = account;
-    return await next(context);
-});
-Licenses.Map(api, data, time);
-new Releases(releases, new ObjectUrls(time)).Map(app, api);
-
-app.Run();
+}

@@ -6,6 +6,7 @@
 // manifest gives (or as <sha256>.br). Download URLs point at this server and expire.
 using System.Collections.Concurrent;
 using System.Text.Json;
+using Cymevo.Licensing;
 
 namespace Cymevo.StandInServer;
 
@@ -26,31 +27,27 @@ internal static class ReleaseFolder
         root is null ? [] : [.. Directory.EnumerateFiles(root, "install.manifest.json", SearchOption.AllDirectories)
             .Select(path => Read(Path.GetDirectoryName(path)!))];
 
+    /// <summary>The release in the folder, read as the licensing library reads the two files (003 ReleaseManifestParser, ManifestSignatureEnvelope).</summary>
     private static Release Read(string folder)
     {
         var bytes = File.ReadAllBytes(Path.Combine(folder, "install.manifest.json"));
-        using var manifest = JsonDocument.Parse(bytes);
-        using var signature = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(folder, "install.manifest.sig.json")));
-        var m = manifest.RootElement;
-        var s = signature.RootElement;
-        var objects = new Dictionary<string, string>(StringComparer.Ordinal);
-        foreach (var file in m.GetProperty("files").EnumerateArray())
+        if (!ReleaseManifestParser.TryParse(bytes, out var m, out var error)
+            || !ManifestSignatureEnvelope.TryParse(File.ReadAllBytes(Path.Combine(folder, "install.manifest.sig.json")), out var s, out error))
         {
-            var key = Text(file, "object")!;
-            var path = Path.Combine(folder, key);
-            objects[key] = File.Exists(path) ? path : Path.Combine(folder, Text(file, "sha256") + ".br");
+            throw new InvalidDataException(folder + ": " + error);
         }
 
-        var releaseDate = Text(m, "release_date") ?? "";
-        return new Release(Text(m, "release_id")!, Text(m, "product")!, Text(m, "version")!, Text(m, "edition"),
-            m.TryGetProperty("year", out var year) && year.TryGetInt32(out var y) ? y : 0,
-            releaseDate, Text(m, "rule_date") ?? releaseDate, bytes,
-            new { KeyId = Text(s, "key_id"), Alg = Text(s, "alg"), Value = Text(s, "signature") ?? Text(s, "value") },
-            objects);
-    }
+        var objects = new Dictionary<string, string>(StringComparer.Ordinal);
+        foreach (var file in m.Files)
+        {
+            var path = Path.Combine(folder, file.Object);
+            objects[file.Object] = File.Exists(path) ? path : Path.Combine(folder, file.Sha256 + ".br");
+        }
 
-    private static string? Text(JsonElement element, string name) =>
-        element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+        var releaseDate = m.ReleaseDate ?? "";
+        return new Release(m.ReleaseId, m.Product, m.Version, m.Edition, m.Year ?? 0, releaseDate, m.RuleDate ?? releaseDate, bytes,
+            new { KeyId = s.KeyId, Alg = s.Algorithm, Value = Convert.ToBase64String(s.Signature) }, objects);
+    }
 }
 
 /// <summary>Short-lived single-object download URLs on this server's own address.</summary>
