@@ -52,8 +52,8 @@ internal sealed class FakeApi : HttpMessageHandler
     }
 }
 
-/// <summary>A token source that hands out a fixed bearer, a fresh one when forced.</summary>
-internal sealed class Tokens : IAccessTokenSource
+/// <summary>A token source that hands out a fixed bearer, a fresh one when forced, or always the one given.</summary>
+internal sealed class Tokens(string? bearer = null) : IAccessTokenSource
 {
     public int Forced { get; private set; }
     public bool Ended { get; private set; }
@@ -62,7 +62,7 @@ internal sealed class Tokens : IAccessTokenSource
     {
         if (Ended) return Task.FromResult(new AccessTokenResult(AccessTokenStatus.SessionEnded, null));
         if (forceRefresh) Forced++;
-        return Task.FromResult(new AccessTokenResult(forceRefresh ? AccessTokenStatus.Renewed : AccessTokenStatus.Valid, "token-" + Forced));
+        return Task.FromResult(new AccessTokenResult(forceRefresh ? AccessTokenStatus.Renewed : AccessTokenStatus.Valid, bearer ?? "token-" + Forced));
     }
 
     public void EndSession() => Ended = true;
