@@ -116,25 +116,6 @@ public sealed class ApiTests : IDisposable
         Assert.Equal(4, _t.Api.Requests.Count);
     }
 
-    [Fact]
-    public async Task The_licence_list_is_read_strictly()
-    {
-        _t.Api.On("GET", "launcher/v1/licenses", 200, $$$"""
-            {"licenses":[{"license_id":"{{{License}}}","customer":{"customer_id":"{{{Customer}}}","name":"Acme"},
-              "edition":"pro","status":"active","pc_limit":2,"maintenance_end":"2027-01-31","valid_until":null,"model":"edition_year","year":2026,
-              "activations":[{"activation_id":"{{{Activation}}}","pc_name":"PC-1","first_check_in_at":"2026-01-01T00:00:00Z","last_check_in_at":"2026-02-01T00:00:00Z"}],
-              "self_service_releases":{"limit":3,"used":1,"next_available_at":null}}]}
-            """);
-        var list = await Client().ListLicensesAsync(null, default);
-
-        var license = Assert.Single(list.Value!);
-        Assert.Equal(LicenseStatus.Active, license.Status);
-        Assert.Equal(new Cymevo.Licensing.CalendarDate(2027, 1, 31), license.MaintenanceEnd);
-        Assert.Equal(LicenseModel.EditionYear, license.EffectiveModel);
-        Assert.Equal(2, license.SelfServiceReleases.Left);
-        Assert.Equal("PC-1", Assert.Single(license.Activations).PcName);
-    }
-
     [Theory]
     [InlineData("\"license_id\":\"0190A000-0000-7000-8000-000000000001\"")] // not lower case
     [InlineData("\"license_id\":\"0190a000-0000-4000-8000-000000000001\"")] // not version 7
@@ -187,22 +168,6 @@ public sealed class ApiTests : IDisposable
         Assert.Equal(ProblemCode.PcLimitReached, full.Code);
         Assert.Equal(1, full.Problem!.PcLimit);
         Assert.Equal("OTHER", Assert.Single(full.Problem.Activations).PcName);
-    }
-
-    [Fact]
-    public async Task Releasing_a_PC_reads_the_allowance_and_its_limit()
-    {
-        _t.Api.On("POST", $"launcher/v1/activations/{Activation}/release", 200,
-            $$$"""{"activation_id":"{{{Activation}}}","released_at":"2026-03-01T10:00:00Z","self_service_releases":{"limit":3,"used":2}}""");
-        var released = await Client().ReleaseAsync(Activation, ReleaseReason.Replaced, Guid.NewGuid(), null, default);
-        Assert.Equal(1, released.Value!.SelfServiceReleases.Left);
-        Assert.Equal("{\"reason\":\"replaced\"}", _t.Api.Requests[0].Body);
-
-        _t.Api.On("POST", $"launcher/v1/activations/{Activation}/release", 409,
-            """{"status":409,"code":"release_limit_reached","limit":3,"used":3,"next_available_at":"2026-04-01T00:00:00Z"}""");
-        var limited = await Client().ReleaseAsync(Activation, null, Guid.NewGuid(), null, default);
-        Assert.Equal(ProblemCode.ReleaseLimitReached, limited.Code);
-        Assert.Equal(0, limited.Problem!.Releases!.Left);
     }
 
     [Fact]

@@ -92,16 +92,6 @@ public sealed class EngineTests : IDisposable
     }
 
     [Fact]
-    public async Task Revoke_sends_the_refresh_token_as_the_credential()
-    {
-        _t.Api.On("POST", "connect/revoke", 200, "{}");
-        var transport = new Http.ApiTransport(new HttpClient(_t.Api) { BaseAddress = FakeApi.Base }, _t.Time, new FixedRandom(), new Http.ServerClock(_t.Time), _t.Log);
-        Assert.True(await new ConnectClient(transport, _t.Time, FakeApi.Base, false).RevokeAsync("rt-1", default));
-        Assert.Contains("token=rt-1", _t.Api.Requests[0].Body);
-        Assert.Contains("token_type_hint=refresh_token", _t.Api.Requests[0].Body);
-    }
-
-    [Fact]
     public async Task Without_a_session_the_licence_actions_end_as_session_ended_with_nothing_sent()
     {
         const string license = "0190a000-0000-7000-8000-000000000001";

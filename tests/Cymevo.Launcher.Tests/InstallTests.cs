@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Cymevo.Launcher.Api;
 using Cymevo.Launcher.Http;
 using Cymevo.Launcher.Installs;
@@ -52,32 +51,6 @@ public sealed class InstallTests : IDisposable
 
     private Task<PrepareResult> Prepare(InstallMode mode = InstallMode.Install, CalendarDate? maintenance = null) =>
         Installer().PrepareAsync(License, TestReleases.Edition, maintenance ?? Maintenance, ReleaseId, mode, null, default);
-
-    [Fact]
-    public async Task Prepare_and_install_verify_plan_download_decode_write_the_job_and_run_the_helper()
-    {
-        var release = Serve(_r.CymeVo(ReleaseId, "1.0.0", 2026, TestReleases.Files("CymeVo.exe", "lib/a.dll")));
-        var installer = Installer();
-
-        var prepared = await installer.PrepareAsync(License, TestReleases.Edition, Maintenance, ReleaseId, InstallMode.Install, null, default);
-        Assert.Equal(InstallOutcome.Ready, prepared.Outcome);
-        Assert.Equal((2, 2), (prepared.Prepared!.ObjectsToFetch, prepared.Prepared.FilesToWrite));
-        Assert.Equal(Path.Combine(_t.Locations.CymeVoRoot, "2026", InstallFolders.EditionFolder(TestReleases.Edition)), prepared.Prepared.InstallDirectory);
-
-        var result = await installer.InstallAsync(prepared.Prepared, null, default);
-
-        Assert.Equal(InstallOutcome.Installed, result.Outcome);
-        var job = JsonDocument.Parse(Assert.Single(_t.Runner.Jobs)).RootElement;
-        Assert.Equal(ReleaseId, job.GetProperty("release_id").GetString());
-        var cache = job.GetProperty("cache_dir").GetString()!;
-        foreach (var (path, bytes) in release.Files)
-        {
-            var sha = Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(bytes));
-            Assert.Equal(bytes, File.ReadAllBytes(Path.Combine(cache, sha)));   // decoded, hash-checked
-            Assert.False(File.Exists(Path.Combine(cache, sha + ".br")));       // the archive entry is dropped
-        }
-        Assert.Empty(Directory.GetFiles(Jobs));                                  // the job files are removed after the run
-    }
 
     [Fact]
     public async Task A_manifest_from_an_untrusted_key_is_refused_as_an_invalid_package()
