@@ -173,5 +173,14 @@ public sealed class CymeVoMark : Control {
         public IBrush? Fill { get; set; }
 
         private Geometry _shape;
+
+        // The shape is scaled from the brand vectors' extent into the part's bounds, uniformly and
+        // centred, so the four parts line up as one mark.
+        public override void Render(DrawingContext context) {
+            var scale = Math.Min(Bounds.Width / ViewBox.Width, Bounds.Height / ViewBox.Height);
+            var offset = new Vector(Bounds.Width - ViewBox.Width * scale, Bounds.Height - ViewBox.Height * scale) / 2;
+            using (context.PushTransform(Matrix.CreateTranslation(-ViewBox.X, -ViewBox.Y) * Matrix.CreateScale(scale, scale) * Matrix.CreateTranslation(offset)))
+                context.DrawGeometry(Fill, null, _shape);
+        }
     }
 }
