@@ -44,7 +44,7 @@ public sealed class FlowStrip : Control
         var y = Bounds.Height / 2;
         var dim = this.FindResource("DashedLineBrush") as IBrush;
         var lime = IsDimmed ? dim : this.FindResource("LimeBrush") as IBrush;
-        using var _ = context.PushOpacity(IsDimmed ? 0.6 : 1);
+        using var faded = context.PushOpacity(IsDimmed ? 0.6 : 1);
 
         context.DrawEllipse(null, new Pen(lime, 2), new Point(6, y), 4.5, 4.5);
         var play = new StreamGeometry();
