@@ -26,7 +26,7 @@ public partial class HomeView : UserControl
             OnPanel = true,
             VerticalAlignment = VerticalAlignment.Center,
             [!CymeVoMark.EditionProperty] = new Binding("Edition"),
-            [!AutomationProperties.NameProperty] = new Binding("EditionLabel"),
+            [!AutomationProperties.NameProperty] = new Binding("MarkName"),
         };
 
         // This builds a new button on every call because a control can have only one parent. The
@@ -36,8 +36,8 @@ public partial class HomeView : UserControl
         {
             [Grid.ColumnProperty] = 2,
             [!StyledElement.ThemeProperty] = new DynamicResourceExtension("SecondaryButton"),
-            [!Button.CommandProperty] = new Binding("SecondaryCommand"),
-            [!ContentControl.ContentProperty] = new Binding("SecondaryLabel"),
+            [!Button.CommandProperty] = new Binding("ActivateCommand"),
+            [!ContentControl.ContentProperty] = new Binding("ActivateLabel"),
             [!Visual.IsVisibleProperty] = new Binding(visiblePath),
             VerticalAlignment = VerticalAlignment.Center,
         };
@@ -63,18 +63,18 @@ public partial class HomeView : UserControl
         {
             Name = "CardTitle",
             Classes = { "title" },
-            [!TextBlock.TextProperty] = new Binding("CardLabel"),
+            [!TextBlock.TextProperty] = new Binding("Title"),
         };
 
         var chip = new Border
         {
             Classes = { "chip" },
-            Child = new TextBlock { [!TextBlock.TextProperty] = new Binding("StatusText") },
+            Child = new TextBlock { [!TextBlock.TextProperty] = new Binding("ChipText") },
         };
         // Each class is set only while its flag is true. Nothing here keeps "lime" and "warn"
         // apart, so both can apply at once.
-        chip.BindClass("lime", new Binding("IsActive"), null);
-        chip.BindClass("warn", new Binding("IsWarning"), null);
+        chip.BindClass("lime", new Binding("ChipIsLime"), null);
+        chip.BindClass("warn", new Binding("ChipIsWarn"), null);
 
         // The content is a panel rather than text, so the automation name comes from StartLabel
         // directly.
@@ -99,7 +99,7 @@ public partial class HomeView : UserControl
                         // The dot is hidden from the automation tree so that screen readers only
                         // hear the button's StartLabel name.
                         VerticalAlignment = VerticalAlignment.Center,
-                        [!Visual.IsVisibleProperty] = new Binding("IsRunning"),
+                        [!Visual.IsVisibleProperty] = new Binding("StartShowsState"),
                         [AutomationProperties.AccessibilityViewProperty] = AccessibilityView.Raw,
                     },
                     new Viewbox
@@ -107,7 +107,7 @@ public partial class HomeView : UserControl
                         Width = 14,
                         Height = 14,
                         VerticalAlignment = VerticalAlignment.Center,
-                        [!Visual.IsVisibleProperty] = new Binding("ShowPlayIcon"),
+                        [!Visual.IsVisibleProperty] = new Binding("StartIsReady"),
                         Child = new Path
                         {
                             [!Path.DataProperty] = new DynamicResourceExtension("IconPlay"),
@@ -122,9 +122,9 @@ public partial class HomeView : UserControl
                 },
             },
         };
-        // The "state" class is present only while IsRunning is true. This matches the running dot
+        // The "state" class is present only while StartShowsState is true. This matches the running dot
         // inside the button.
-        startButton.BindClass("state", new Binding("IsRunning"), null);
+        startButton.BindClass("state", new Binding("StartShowsState"), null);
 
         var installButton = new Button
         {
@@ -132,14 +132,14 @@ public partial class HomeView : UserControl
             [Grid.ColumnProperty] = 2,
             [!StyledElement.ThemeProperty] = new DynamicResourceExtension("PrimaryButton"),
             Classes = { "large" },
-            [!Button.CommandProperty] = new Binding("InstallCommand"),
-            [!Visual.IsVisibleProperty] = new Binding("CanInstall"),
+            [!Button.CommandProperty] = new Binding("OfferCommand"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowInstall"),
             VerticalAlignment = VerticalAlignment.Center,
             [!ContentControl.ContentProperty] = new Binding("InstallLabel"),
         };
 
         // The start button, the secondary button and the install button all go in column 2 and
-        // overlap there. CanStart, ShowSecondary and CanInstall choose which one is seen, so at
+        // overlap there. CanStart, ShowActivate and ShowInstall choose which one is seen, so at
         // most one of them should be true at a time.
         var header = new Grid
         {
@@ -166,7 +166,7 @@ public partial class HomeView : UserControl
                                 new TextBlock
                                 {
                                     Classes = { "soft" },
-                                    [!TextBlock.TextProperty] = new Binding("StatusDetail"),
+                                    [!TextBlock.TextProperty] = new Binding("Usage"),
                                     VerticalAlignment = VerticalAlignment.Center,
                                 },
                             },
@@ -174,7 +174,7 @@ public partial class HomeView : UserControl
                     },
                 },
                 startButton,
-                Secondary("ShowSecondary"),
+                Secondary("ShowActivate"),
                 installButton,
             },
         };
@@ -199,9 +199,9 @@ public partial class HomeView : UserControl
         var stateValue = new TextBlock { Classes = { "value" } };
         // "good" and "bad" are separate flags and can both be false, which leaves only the plain
         // "value" style.
-        stateValue.BindClass("good", new Binding("IsStateGood"), null);
-        stateValue.BindClass("bad", new Binding("IsStateBad"), null);
-        stateValue[!TextBlock.TextProperty] = new Binding("StateValue");
+        stateValue.BindClass("good", new Binding("OfflineGood"), null);
+        stateValue.BindClass("bad", new Binding("OfflineBad"), null);
+        stateValue[!TextBlock.TextProperty] = new Binding("OfflineValue");
 
         var tiles = new Grid
         {
@@ -209,9 +209,9 @@ public partial class HomeView : UserControl
             ColumnSpacing = 12,
             Children =
             {
-                Tile(0, "PlanLabel", new TextBlock { Classes = { "value" }, [!TextBlock.TextProperty] = new Binding("PlanValue") }),
-                Tile(1, "ValidUntilLabel", validUntil),
-                Tile(2, "StateLabel", stateValue),
+                Tile(0, "InstalledLabel", new TextBlock { Classes = { "value" }, [!TextBlock.TextProperty] = new Binding("InstalledValue") }),
+                Tile(1, "ValidLabel", validUntil),
+                Tile(2, "OfflineLabel", stateValue),
             },
         };
 
@@ -225,14 +225,14 @@ public partial class HomeView : UserControl
             TextWrapping = TextWrapping.Wrap,
         };
 
-        // The offer action is bound to the same InstallCommand as the install button.
+        // The offer action is bound to the same OfferCommand as the install button.
         var offerButton = new Button
         {
             Name = "OfferButton",
             [Grid.ColumnProperty] = 2,
             [!StyledElement.ThemeProperty] = new DynamicResourceExtension("SecondaryButton"),
-            [!ContentControl.ContentProperty] = new Binding("OfferButtonLabel"),
-            [!Button.CommandProperty] = new Binding("InstallCommand"),
+            [!ContentControl.ContentProperty] = new Binding("OfferLabel"),
+            [!Button.CommandProperty] = new Binding("OfferCommand"),
             VerticalAlignment = VerticalAlignment.Center,
         };
 
@@ -240,7 +240,7 @@ public partial class HomeView : UserControl
         {
             Classes = { "deep" },
             Padding = new Thickness(14, 8, 8, 8),
-            [!Visual.IsVisibleProperty] = new Binding("HasOffer"),
+            [!Visual.IsVisibleProperty] = new Binding("ShowOfferRow"),
             Child = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
@@ -261,7 +261,7 @@ public partial class HomeView : UserControl
                         Children =
                         {
                             offerText,
-                            new TextBlock { Classes = { "mono" }, [!TextBlock.TextProperty] = new Binding("OfferCode") },
+                            new TextBlock { Classes = { "mono" }, [!TextBlock.TextProperty] = new Binding("OfferDate") },
                         },
                     },
                     offerButton,
@@ -273,8 +273,8 @@ public partial class HomeView : UserControl
         {
             Name = "CardDetail",
             Classes = { "note" },
-            [!TextBlock.TextProperty] = new Binding("CardDetail"),
-            [!Visual.IsVisibleProperty] = new Binding("HasCardDetail"),
+            [!TextBlock.TextProperty] = new Binding("Detail"),
+            [!Visual.IsVisibleProperty] = new Binding("HasDetail"),
         };
 
         // Children stack top to bottom in this order, and each hidden child takes no space.
@@ -282,8 +282,8 @@ public partial class HomeView : UserControl
         {
             Classes = { "panel" },
             Padding = new Thickness(20, 20, 20, 20),
-            [!Visual.IsVisibleProperty] = new Binding("HasCard"),
-            [!AutomationProperties.NameProperty] = new Binding("CardLabel"),
+            [!Visual.IsVisibleProperty] = new Binding("IsLarge"),
+            [!AutomationProperties.NameProperty] = new Binding("Title"),
             Child = new StackPanel
             {
                 Spacing = 16,
@@ -296,8 +296,8 @@ public partial class HomeView : UserControl
         {
             Classes = { "panel" },
             Padding = new Thickness(20, 14, 20, 14),
-            [!Visual.IsVisibleProperty] = new Binding("ShowCompact"),
-            [!AutomationProperties.NameProperty] = new Binding("CardLabel"),
+            [!Visual.IsVisibleProperty] = new Binding("IsCompact"),
+            [!AutomationProperties.NameProperty] = new Binding("Title"),
             Child = new Grid
             {
                 ColumnDefinitions = new ColumnDefinitions("Auto,*,Auto"),
@@ -311,23 +311,23 @@ public partial class HomeView : UserControl
                         VerticalAlignment = VerticalAlignment.Center,
                         Children =
                         {
-                            new TextBlock { Classes = { "name" }, [!TextBlock.TextProperty] = new Binding("CardLabel") },
+                            new TextBlock { Classes = { "name" }, [!TextBlock.TextProperty] = new Binding("Title") },
                             new TextBlock
                             {
                                 Classes = { "soft" },
                                 Margin = new Thickness(0, 2, 0, 0),
-                                [!TextBlock.TextProperty] = new Binding("CompactDetail"),
+                                [!TextBlock.TextProperty] = new Binding("CompactLine"),
                             },
                         },
                     },
-                    Secondary("ShowCompactSecondary"),
+                    Secondary("ShowActivate"),
                 },
             },
         };
         Motion.SetEnter(compact, 3);
 
-        // The card and the compact card share one Panel cell and sit on top of each other. HasCard
-        // and ShowCompact decide which one shows, and nothing here stops both from being visible
+        // The card and the compact card share one Panel cell and sit on top of each other. IsLarge
+        // and IsCompact decide which one shows, and nothing here stops both from being visible
         // at once.
         var root = new Panel { Children = { card, compact } };
 

@@ -9,7 +9,7 @@ namespace Cymevo.Launcher.App.Views;
 public partial class LoadingView : UserControl
 {
     /// <summary>
-    /// Sets no DataContext; the compiled bindings expect a ShellViewModel from outside.
+    /// Sets no DataContext; the bindings expect a LoadingViewModel from outside.
     /// </summary>
     public LoadingView() => InitializeComponent();
 }
