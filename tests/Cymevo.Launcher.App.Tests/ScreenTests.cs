@@ -7,6 +7,7 @@ using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Cymevo.Launcher.Api;
+using Cymevo.Launcher.App.Design;
 using Cymevo.Launcher.App.ViewModels;
 using Cymevo.Launcher.App.Views;
 using Cymevo.Launcher.Installs;
@@ -293,6 +294,8 @@ internal sealed class Screen : IDisposable, ILogSink
     private Screen(ShellViewModel shell)
     {
         Logger.Sink = this;
+        // The screen is read and pressed as it stands, not halfway through its entrance.
+        MotionSettings.IsEnabled = false;
         _window = new MainWindow { DataContext = shell };
         _window.Show();
     }
