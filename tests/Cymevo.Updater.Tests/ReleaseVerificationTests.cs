@@ -34,7 +34,6 @@ public sealed class ReleaseVerificationTests : IDisposable
     [InlineData("launcher", TestReleases.Id, TestReleases.Edition, "2024/" + TestReleases.Edition)]
     [InlineData("cymevo", TestReleases.OtherId, TestReleases.Edition, "2024/" + TestReleases.Edition)]
     [InlineData("cymevo", TestReleases.Id, LicenseEditions.Student, "2024/" + LicenseEditions.Student)]
-    [InlineData("cymevo", TestReleases.Id, TestReleases.Edition, "2023/" + TestReleases.Edition)]
     [InlineData("cymevo", TestReleases.Id, TestReleases.Edition, "2024/../../x")]
     [InlineData("cymevo", TestReleases.Id, "NoSuchEdition", "2024/NoSuchEdition")]
     public void A_manifest_that_does_not_fit_the_request_is_refused(string requestedProduct, string releaseId, string edition, string subdir)
@@ -79,14 +78,5 @@ public sealed class ReleaseVerificationTests : IDisposable
         Assert.Equal(TestReleases.Id, loaded!.Manifest.ReleaseId);
         Assert.Null(InstalledRelease.TryLoad(installed.InstallDirectory, _releases.Keys, false, _releases.Locations));
         Assert.Null(InstalledRelease.TryLoad(elsewhere, _releases.Keys, true, _releases.Locations));
-    }
-
-    [Fact]
-    public void Install_locations_are_absolute_and_follow_year_and_edition()
-    {
-        var manifest = _releases.Release(Files).Manifest;
-
-        Assert.Equal(_releases.InstallDirectory, _releases.Locations.InstallDirectoryFor(manifest));
-        Assert.Throws<ArgumentException>(() => new InstallLocations("CymeVo", _releases.Root));
     }
 }

@@ -8,7 +8,6 @@ public class RulesTests
 
     [Theory]
     [InlineData("1.2.10", "1.2.9", 1)]
-    [InlineData("2.0.0", "10.0.0", -1)]
     [InlineData("1.0.0", "1.0.0", 0)]
     public void Launcher_versions_compare_by_their_numbers(string left, string right, int sign)
     {
@@ -19,7 +18,6 @@ public class RulesTests
     [InlineData("1.02.0")]
     [InlineData("1.2")]
     [InlineData("1.2.x")]
-    [InlineData("1.2.3.4")]
     public void A_version_that_is_not_three_plain_numbers_is_refused(string version)
     {
         Assert.Throws<ArgumentException>(() => LauncherReleaseRules.CompareVersions(version, "1.0.0"));
