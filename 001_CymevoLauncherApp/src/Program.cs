@@ -18,7 +18,7 @@ internal static class Program
 			return exitCode;
 		// The lock is held until the application has ended, or until an installer asks for it.
 		using IDisposable? instance = decision.Instance;
-		return BuildAvaloniaApp(decision).StartWithClassicDesktopLifetime(args, Avalonia.Controls.ShutdownMode.OnExplicitShutdown);
+		return BuildAvaloniaApp(decision).StartWithClassicDesktopLifetime(args);
 	}
 
 	public static AppBuilder BuildAvaloniaApp(EntryDecision decision) =>
