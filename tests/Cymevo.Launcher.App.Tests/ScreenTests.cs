@@ -24,7 +24,7 @@ internal static class Sample
 {
     public static readonly DateTimeOffset Now = new(2026, 5, 4, 9, 0, 0, TimeSpan.Zero);
 
-    private sealed class NoBrowser : IShellPlatform
+    internal sealed class NoBrowser : IShellPlatform
     {
         public void OpenInBrowser(Uri address)
         {
@@ -243,15 +243,13 @@ public sealed class ScreenTests
     [AvaloniaTheory]
     [InlineData("outdated", "Launcher out of date", "Update launcher", "Sign out")]
     [InlineData("account", "Account not active", "Contact support", "Sign out")]
-    [InlineData("configuration", "Launcher not configured", null, null)]
     public void Each_message_shows_its_title_and_actions(string kind, string title, string? primary, string? secondary)
     {
         ShellViewModel shell = Sample.Shell();
         shell.Show(kind switch
         {
             "outdated" => MessageViewModel.LauncherOutdated(shell, new ApiProblem { Status = 426, Code = ProblemCode.LauncherOutdated, MinSupportedVersion = "1.6.0" }),
-            "account" => MessageViewModel.AccountNotActive(shell),
-            _ => MessageViewModel.NotConfigured(shell),
+            _ => MessageViewModel.AccountNotActive(shell),
         });
         using Screen screen = Screen.Open<MessageView>(shell);
 

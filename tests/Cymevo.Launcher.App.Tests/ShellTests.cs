@@ -17,13 +17,6 @@ namespace Cymevo.Launcher.App.Tests;
 
 public sealed class ShellTests
 {
-    private sealed class NoBrowser : IShellPlatform
-    {
-        public void OpenInBrowser(Uri address)
-        {
-        }
-    }
-
     [AvaloniaFact]
     public async Task Without_settings_the_window_opens_on_the_configuration_problem_and_follows_a_language_switch()
     {
@@ -31,7 +24,7 @@ public sealed class ShellTests
         CultureInfo before = Loc.Culture;
         try
         {
-            ShellViewModel shell = App.CreateShell(LauncherArguments.None, NullLauncherLog.Instance, new NoBrowser(),
+            ShellViewModel shell = App.CreateShell(LauncherArguments.None, NullLauncherLog.Instance, new Sample.NoBrowser(),
                 folder, new PreferencesStore(folder));
             MainWindow window = new() { DataContext = shell };
             window.Show();
