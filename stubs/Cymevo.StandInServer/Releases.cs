@@ -146,7 +146,8 @@ internal sealed class Releases(List<Release> releases, ObjectUrls urls)
         return release.AllowedBy(license)
             ? (release, null)
             : (null, Wire.Problem(403, "release_not_allowed", ("rule_date", release.RuleDate), ("maintenance_end", license.MaintenanceEnd),
-                ("model", license.Model), ("license_year", license.Year), ("release_year", release.Year)));
+                ("model", license.Model), ("license_year", license.Year), ("release_year", release.Year),
+                ("released_at", release.ReleaseDate + "T00:00:00Z")));
     }
 
     /// <summary>The manifest's exact bytes with its signature file's key id, algorithm and value.</summary>
