@@ -143,6 +143,10 @@ public sealed class RulesTests : IDisposable
 
         var classic = ReleaseOffers.For("pro", releases, new InstallScan([], [new ForeignInstall("/c", 2026, "pro", ForeignInstallKind.Classic)]));
         Assert.True(classic.ReplacesClassic);
+
+        // Another program's files in the target's folder: nothing to offer, and the card says why.
+        var foreign = ReleaseOffers.For("pro", releases, new InstallScan([], [new ForeignInstall("/f", 2026, "pro", ForeignInstallKind.NotInstalledByLauncher)]));
+        Assert.Equal((OfferKind.None, true), (foreign.Kind, foreign.ForeignInTheWay));
     }
 
     [Fact]

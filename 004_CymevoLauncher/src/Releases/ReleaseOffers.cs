@@ -61,7 +61,7 @@ public static class ReleaseOffers
             ? installs.Foreign
                 .FirstOrDefault(f => string.Equals(f.Edition, edition, StringComparison.Ordinal)
                     && f.Year == target!.Year
-                    && f.Kind is ForeignInstallKind.Classic or ForeignInstallKind.BadEntry)
+                    && f.Kind is ForeignInstallKind.Classic or ForeignInstallKind.NotInstalledByLauncher)
             : null;
 
         // With nothing allowed or installed the reference is null, and every blocked release
@@ -77,7 +77,7 @@ public static class ReleaseOffers
         // the target.
         return foreign switch
         {
-            { Kind: ForeignInstallKind.BadEntry } => new ReleaseOffer(
+            { Kind: ForeignInstallKind.NotInstalledByLauncher } => new ReleaseOffer(
                 OfferKind.None, target!, blocked, ForeignInTheWay: true),
             { Kind: ForeignInstallKind.Classic } => new ReleaseOffer(
                 kind, target, blocked, ForeignInTheWay: false) { ReplacesClassic = true },

@@ -4,7 +4,7 @@ using Cymevo.Launcher.Licenses;
 namespace Cymevo.Launcher.Releases;
 
 /// <summary>An installation of another year of the same edition that an install would remove.</summary>
-public sealed record RemovableInstallation(string Directory, string Edition, int Year, string Version, string ReleaseId);
+public sealed record RemovableInstallation(string Directory, int Year, string Version, string ReleaseId);
 
 /// <summary>What became of one installation named for removal, read after the helper ran.</summary>
 public sealed record RemovalReport(RemovableInstallation Installation, RemovalState State);
@@ -24,5 +24,5 @@ public static class YearRemoval
                 && !stored.Any(s => s.Includes(i.Edition, i.Year)))
             .OrderBy(i => i.Year)
             .Take(Cymevo.Updater.UpdateJob.MaxRemovals)
-            .Select(i => new RemovableInstallation(i.Directory, i.Edition, i.Year, i.Version, i.ReleaseId))];
+            .Select(i => new RemovableInstallation(i.Directory, i.Year, i.Version, i.ReleaseId))];
 }
