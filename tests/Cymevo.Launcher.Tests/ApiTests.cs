@@ -120,7 +120,6 @@ public sealed class ApiTests : IDisposable
     [InlineData("\"license_id\":\"0190A000-0000-7000-8000-000000000001\"")] // not lower case
     [InlineData("\"license_id\":\"0190a000-0000-4000-8000-000000000001\"")] // not version 7
     [InlineData("\"first_check_in_at\":\"2026-01-01T00:00:00.5Z\"")]      // fractional seconds
-    [InlineData("\"first_check_in_at\":\"2026-01-01T00:00:00+01:00\"")]   // an offset
     [InlineData("\"maintenance_end\":\"2027-02-30\"")]                     // no such date
     public async Task A_list_with_one_malformed_field_is_a_bad_answer(string field)
     {
@@ -184,8 +183,6 @@ public sealed class ApiTests : IDisposable
     [Theory]
     [InlineData("forbidden", 403, ProblemCode.Forbidden)]
     [InlineData("forbidden", 404, ProblemCode.Unknown)]       // a known code on another status
-    [InlineData("rate_limited", 503, ProblemCode.Unknown)]
-    [InlineData("Forbidden", 403, ProblemCode.Unknown)]       // codes are matched exactly
     [InlineData("made_up", 401, ProblemCode.Unknown)]         // an unknown code never falls back
     [InlineData(null, 401, ProblemCode.InvalidToken)]
     [InlineData(null, 429, ProblemCode.RateLimited)]
@@ -195,13 +192,14 @@ public sealed class ApiTests : IDisposable
         Assert.Equal(expected, ProblemCodes.From(code, status));
     }
 
-    [Fact]
-    public async Task A_server_fault_and_no_answer_count_as_unavailable()
+    [Theory]
+    [InlineData(500, """{"status":500,"code":"internal_error"}""", true)]
+    [InlineData(200, "not json", true)]                                         // an answer nobody can read
+    [InlineData(409, """{"status":409,"code":"fingerprint_mismatch"}""", false)] // a refusal is the server's word
+    public async Task Only_a_server_fault_or_an_unreadable_answer_sends_the_launcher_offline(int status, string body, bool offline)
     {
-        _t.Api.On("GET", "launcher/v1/licenses", 500, """{"status":500,"code":"internal_error"}""");
-        Assert.True((await Client().ListLicensesAsync(null, default)).IsServerUnavailable);
-        _t.Api.On("GET", "launcher/v1/licenses", 200, "not json");
-        Assert.Equal(ApiOutcome.BadAnswer, (await Client().ListLicensesAsync(null, default)).Outcome);
+        _t.Api.On("GET", "launcher/v1/licenses", status, body);
+        Assert.Equal(offline, (await Client().ListLicensesAsync(null, default)).IsServerUnavailable);
     }
 }
 

@@ -140,7 +140,7 @@ public sealed class InstallTests : IDisposable
     }
 
     [Fact]
-    public async Task The_downloader_continues_a_partial_object_and_renews_a_refused_address()
+    public async Task The_downloader_continues_a_partial_object_and_stops_at_a_refused_address()
     {
         var bytes = Enumerable.Range(0, 100).Select(i => (byte)i).ToArray();
         var part = Path.Combine(_t.Dir.Path, "obj.br.part");

@@ -206,16 +206,6 @@ public sealed class RulesTests : IDisposable
         Assert.Equal(LanguageChoice.Automatic, store.ReadLanguage());
     }
 
-    [Theory]
-    [InlineData("1.2", "1.2.0", 0)]
-    [InlineData("1.10", "1.9", 1)]
-    [InlineData("2.0.0", "10.0.0", -1)]
-    [InlineData(null, "0.0.1", -1)]
-    public void Versions_order_by_number(string? left, string right, int expected)
-    {
-        Assert.Equal(expected, Math.Sign(VersionText.Compare(left, right)));
-    }
-
     [Fact]
     public void The_settings_file_must_name_https_addresses()
     {

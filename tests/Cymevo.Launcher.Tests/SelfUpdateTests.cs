@@ -31,7 +31,7 @@ public sealed class SelfUpdateTests : IDisposable
     }
 
     /// <summary>An installed launcher 1.0.0 in its folder, and an engine running from it as a release build.</summary>
-    private LauncherEngine Engine(bool releaseBuild = true)
+    private LauncherEngine Engine(bool releaseBuild = true, LauncherArguments? arguments = null)
     {
         var files = TestReleases.Files(LauncherReleaseRules.ProgramFile, LauncherReleaseRules.HelperFile, "lib/a.dll");
         TestReleases.Install(_r.Launcher(Installed, "1.0.0", files), _t.Locations.LauncherDirectory);
@@ -43,7 +43,7 @@ public sealed class SelfUpdateTests : IDisposable
             HandOver = _t.Runner, Starter = new Starter(), Time = _t.Time, Random = new FixedRandom(), Log = _t.Log,
             RunningCheck = new NoProcesses(), FreeSpace = _ => null, IsReleaseBuild = releaseBuild,
             OwnImagePath = Path.Combine(_t.Locations.LauncherDirectory, LauncherReleaseRules.ProgramFile),
-            StagingRoot = _t.Dir.Sub("staging"), ProcessId = 4242,
+            StagingRoot = _t.Dir.Sub("staging"), ProcessId = 4242, Arguments = arguments ?? LauncherArguments.None,
         });
     }
 
@@ -146,13 +146,10 @@ public sealed class SelfUpdateTests : IDisposable
     }
 
     [Fact]
-    public void The_restart_after_a_self_update_reads_its_outcome_from_the_command_line()
+    public void The_restart_after_a_self_update_tells_its_outcome_once()
     {
-        var args = LauncherArguments.Parse(["--after-self-update", "probe_failed"]);
-        Assert.Equal((LauncherStartMode.AfterSelfUpdate, SelfUpdateOutcome.ProbeFailed), (args.Mode, args.AfterSelfUpdate));
-        Assert.Equal(LauncherStartMode.Normal, LauncherArguments.Parse(["--after-self-update", "Probe_Failed"]).Mode);
-        Assert.Equal(new SelfUpdateText(SelfUpdateTexts.FailedProbe, "1.0.0"), SelfUpdateOutcomes.NoticeAfterRestart(SelfUpdateOutcome.ProbeFailed, "1.0.0"));
-        Assert.Equal("recover 7", ElevatedUpdateHelperRunner.RecoverCommandLine(7));
-        Assert.Null(ElevatedUpdateHelperRunner.SelfUpdateCommandLine("relative.json", 7));
+        var engine = Engine(arguments: LauncherArguments.Parse(["--after-self-update", "probe_failed"]));
+        Assert.Equal(new SelfUpdateText(SelfUpdateTexts.FailedProbe, "1.0.0"), engine.LauncherUpdate.TakeNoticeAfterRestart());
+        Assert.Null(engine.LauncherUpdate.TakeNoticeAfterRestart());
     }
 }

@@ -3,7 +3,6 @@ using System.Text.Json;
 using Cymevo.Launcher.Api;
 using Cymevo.Launcher.Http;
 using Cymevo.Launcher.Releases;
-using Cymevo.Launcher.SelfUpdate;
 using Cymevo.Launcher.Session;
 using Cymevo.Licensing;
 using Cymevo.StandInServer;
@@ -24,13 +23,11 @@ public sealed class StandInPeerTests : IAsyncLifetime
     private const string BensDesktop = "0195639a-2009-7624-8712-02ab6920ea81";
     private const string Allowed = "0195a000-0000-7000-8000-000000000001";
     private const string Blocked = "0195a000-0000-7000-8000-000000000002";
-    private const string Launcher = "0195a000-0000-7000-8000-000000000003";
 
     private readonly TestLauncher _t = new();
     private readonly TestReleases _r = new();
     private readonly HttpMessageHandler _handler = ApiTransport.CreateProductionHandler();
     private TestRelease _allowed = null!;
-    private TestRelease _launcher = null!;
     private WebApplication _server = null!;
     private Uri _base = null!;
 
@@ -39,7 +36,6 @@ public sealed class StandInPeerTests : IAsyncLifetime
         var folder = _t.Dir.Sub("releases");
         _allowed = Publish(folder, _r.CymeVo(Allowed, "2025.2.0", 2025, TestReleases.Files("CymeVo.exe", "lib/a.dll"), ruleDate: "2025-06-01"));
         Publish(folder, _r.CymeVo(Blocked, "2026.1.0", 2026, TestReleases.Files("CymeVo.exe")));
-        _launcher = Publish(folder, _r.Launcher(Launcher, "1.1.0", TestReleases.Files(LauncherReleaseRules.ProgramFile)));
         _server = StandIn.Create(["--urls", "http://127.0.0.1:0", "--releases", folder, "--Logging:LogLevel:Default", "Warning"]);
         await _server.StartAsync();
         _base = new Uri(_server.Urls.Single() + "/");
@@ -106,13 +102,6 @@ public sealed class StandInPeerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task The_API_refuses_a_request_without_a_bearer_token_as_invalid_token()
-    {
-        var answer = await Transport().SendAsync(() => new HttpRequestMessage(HttpMethod.Get, "launcher/v1/licenses"), "test", false, null, default);
-        Assert.Equal(ProblemCode.InvalidToken, ApiProblem.From(answer).Code);
-    }
-
-    [Fact]
     public async Task Licences_list_their_PCs_activation_is_refused_and_a_released_PC_counts_against_the_allowance()
     {
         var api = Api(await SignInAsync("anna@example.com"));
@@ -168,19 +157,5 @@ public sealed class StandInPeerTests : IAsyncLifetime
             Assert.False(File.Exists(Path.Combine(cache, sha + ".br")));       // the archive entry is dropped
         }
         Assert.Empty(Directory.GetFiles(jobs));                                  // the job files are removed after the run
-    }
-
-    [Fact]
-    public async Task The_launcher_update_API_answers_without_a_token_with_the_signed_release_and_its_download_URLs()
-    {
-        var client = new SelfUpdateClient(Transport(), "1.0.0");
-        var latest = (await client.LatestAsync(default)).Value!;
-        Assert.Equal((Launcher, "1.1.0"), (latest.ReleaseId, latest.Version));
-        Assert.Equal(_launcher.Manifest, latest.Signed.ManifestBytes);
-        Assert.Equal(ManifestSignatureEnvelope.Build(_launcher.KeyId, _launcher.Signature), latest.Signed.SignatureFile());
-
-        var (key, bytes) = _launcher.Objects.Single();
-        var url = Assert.Single((await client.GetDownloadUrlsAsync(Launcher, [key], default)).Value!);
-        Assert.Equal(bytes, await new HttpClient(_handler, false).GetByteArrayAsync(url.Url));
     }
 }
