@@ -13,35 +13,32 @@ public sealed class LauncherLogFile : ILauncherLog
     /// <summary>The file name in the launcher's per-user folder.</summary>
     public const string FileName = "launcher.log";
 
-    public const long MaxBytes = 1024 * 1024;
+    private const long MaxBytes = 1024 * 1024;
 
     private readonly object _gate = new();
-    private readonly TimeProvider _time;
+    private readonly string _path;
 
-    public LauncherLogFile(string path, TimeProvider? time = null)
+    public LauncherLogFile(string path)
     {
-        Path = path;
-        _time = time ?? TimeProvider.System;
+        _path = path;
     }
-
-    public string Path { get; }
 
     public void Write(LauncherLogLevel level, string message)
     {
-        var line = _time.GetUtcNow().ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture)
+        var line = DateTimeOffset.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", CultureInfo.InvariantCulture)
             + " " + level + " " + message.ReplaceLineEndings(" ") + Environment.NewLine;
         lock (_gate)
         {
             try
             {
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(Path)!);
-                var info = new FileInfo(Path);
+                Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+                var info = new FileInfo(_path);
                 if (info.Exists && info.Length > MaxBytes)
                 {
-                    File.Move(Path, Path + ".old", overwrite: true);
+                    File.Move(_path, _path + ".old", overwrite: true);
                 }
 
-                File.AppendAllText(Path, line, Encoding.UTF8);
+                File.AppendAllText(_path, line, Encoding.UTF8);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {

@@ -28,13 +28,13 @@ public sealed class ElevatedUpdateHelperRunner : IUpdateHelperRunner, IHelperHan
     /// <summary>Windows' answer when the user says no to the elevation prompt.</summary>
     private const int ErrorCancelled = 1223;
 
+    /// <summary>The helper this runner starts.</summary>
+    private readonly string _helperPath;
+
     public ElevatedUpdateHelperRunner(string launcherDirectory)
     {
-        HelperPath = Path.Combine(launcherDirectory, LauncherReleaseRules.HelperFile);
+        _helperPath = Path.Combine(launcherDirectory, LauncherReleaseRules.HelperFile);
     }
-
-    /// <summary>The helper this runner starts.</summary>
-    public string HelperPath { get; }
 
     /// <summary>The command line that applies a product job, or null when the values cannot be passed.</summary>
     public static string? ApplyCommandLine(string jobPath, int launcherPid) => JobCommandLine("apply", jobPath, launcherPid);
@@ -85,7 +85,7 @@ public sealed class ElevatedUpdateHelperRunner : IUpdateHelperRunner, IHelperHan
             return (HandOverStart.Failed, null);
         }
 
-        var (start, process) = Start(HelperPath, arguments);
+        var (start, process) = Start(_helperPath, arguments);
         if (process is null)
         {
             return (start, null);
