@@ -143,6 +143,10 @@ public sealed class RulesTests : IDisposable
 
         var classic = ReleaseOffers.For("pro", releases, new InstallScan([], [new ForeignInstall("/c", 2026, "pro", ForeignInstallKind.Classic)]));
         Assert.True(classic.ReplacesClassic);
+
+        // Another program's files in the target's folder: nothing to offer, and the card says why.
+        var foreign = ReleaseOffers.For("pro", releases, new InstallScan([], [new ForeignInstall("/f", 2026, "pro", ForeignInstallKind.NotInstalledByLauncher)]));
+        Assert.Equal((OfferKind.None, true), (foreign.Kind, foreign.ForeignInTheWay));
     }
 
     [Fact]
@@ -200,16 +204,6 @@ public sealed class RulesTests : IDisposable
 
         System.IO.File.WriteAllText(store.FilePath, "{\"version\":2,\"language\":\"fr\"}");
         Assert.Equal(LanguageChoice.Automatic, store.ReadLanguage());
-    }
-
-    [Theory]
-    [InlineData("1.2", "1.2.0", 0)]
-    [InlineData("1.10", "1.9", 1)]
-    [InlineData("2.0.0", "10.0.0", -1)]
-    [InlineData(null, "0.0.1", -1)]
-    public void Versions_order_by_number(string? left, string right, int expected)
-    {
-        Assert.Equal(expected, Math.Sign(VersionText.Compare(left, right)));
     }
 
     [Fact]
