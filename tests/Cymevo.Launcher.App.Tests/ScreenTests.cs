@@ -220,7 +220,7 @@ public sealed class ScreenTests
         Assert.Contains("50.0 MB of 150 MB", screen.Texts);
         Assert.True(screen.Button("Cancel").IsEffectivelyEnabled);
 
-        update.ShowDone(removals: [new RemovalReport(new RemovableInstallation("C:/CymeVo/Professional 2025", "Professional", 2025, "2025.3", "release-2025"), RemovalState.PendingRunning)]);
+        update.ShowDone(removals: [new RemovalReport(new RemovableInstallation("C:/CymeVo/Professional 2025", 2025, "2025.3", "release-2025"), RemovalState.PendingRunning)]);
 
         Assert.Contains("CymeVo 2026 is ready. CymeVo 2025 will be removed later: it is still running.", screen.Texts);
         Assert.True(screen.Button("Start CymeVo 2026").IsEffectivelyEnabled);
