@@ -14,7 +14,9 @@ namespace Cymevo.UpdateHelper;
 /// <item><c>apply "&lt;job path&gt;" &lt;launcher pid&gt;</c>: applies a CymeVo job; the launcher waits.</item>
 /// <item><c>self-update "&lt;job path&gt;" &lt;launcher pid&gt;</c>: waits for the launcher to end, applies
 /// its job and starts the launcher again with <c>--after-self-update &lt;outcome&gt;</c>.</item>
-/// <item><c>recover &lt;launcher pid&gt;</c>: finishes or rolls back interrupted work under the staging root.</item>
+/// <item><c>recover</c>: finishes or rolls back interrupted work under the staging root; the launcher waits.</item>
+/// <item><c>recover &lt;launcher pid&gt;</c>: the same handed over: waits for the launcher to end, recovers
+/// and starts the launcher again with <c>--after-self-update &lt;outcome&gt;</c>.</item>
 /// <item><c>uninstall</c>: removes the launcher; the command line of its Windows uninstall entry.</item>
 /// </list>
 /// It prints one line, the outcome's name and its message, and ends with the outcome as its exit code.
@@ -51,13 +53,13 @@ internal static class Program
         var taken = verb switch
         {
             "apply" or "self-update" => args.Count == 3 && IsPid(args[2], out pid),
-            "recover" => args.Count == 2 && IsPid(args[1], out pid),
+            "recover" => args.Count == 1 || (args.Count == 2 && IsPid(args[1], out pid)),
             UninstallVerb => args.Count == 1,
             _ => false,
         };
         if (!taken)
         {
-            return (HelperOutcome.BadJob, "the helper takes: apply|self-update \"<job path>\" <launcher pid>, recover <launcher pid>, uninstall");
+            return (HelperOutcome.BadJob, "the helper takes: apply|self-update \"<job path>\" <launcher pid>, recover [<launcher pid>], uninstall");
         }
 
         // The launcher reads this mutex to know that a helper works; a second helper stays out.
@@ -72,9 +74,13 @@ internal static class Program
             var (updater, launcherDirectory) = ForThisPc(programFiles);
             switch (verb)
             {
-                case "recover":
+                case "recover" when pid == 0:
                     var report = updater.Recover();
                     return (report.Outcome, report.Message);
+                case "recover":
+                    WaitForEnd(pid);
+                    report = updater.Recover();
+                    return (report.Outcome, report.Message + StartLauncherAgain(launcherDirectory, report.Outcome));
                 case UninstallVerb:
                     return Of(updater.UninstallLauncher());
                 case "apply":

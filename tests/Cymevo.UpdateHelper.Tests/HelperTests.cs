@@ -30,7 +30,7 @@ public sealed class HelperTests : IDisposable
         var commandLine = verb switch
         {
             "apply" => ElevatedUpdateHelperRunner.ApplyCommandLine(WriteJob(), Environment.ProcessId),
-            "recover" => ElevatedUpdateHelperRunner.RecoverCommandLine(Environment.ProcessId),
+            "recover" => ElevatedUpdateHelperRunner.RecoverWaitedCommandLine,
             _ => Program.UninstallVerb,
         };
 
@@ -38,13 +38,16 @@ public sealed class HelperTests : IDisposable
         Assert.False(Directory.Exists(Path.Combine(_root, "CymeVo")));
     }
 
-    [Fact]
-    public void A_self_update_waits_for_the_launcher_and_starts_it_again_with_the_outcome()
+    [Theory]
+    [InlineData("self-update")]
+    [InlineData("recover")]
+    public void A_hand_over_waits_for_the_launcher_and_starts_it_again_with_the_outcome(string verb)
     {
         var launcher = Script(Path.Combine(_root, "CymeVo", "Launcher", "CymeVoLauncher.exe"), "echo \"$@\" > \"$(dirname \"$0\")/args\"");
         using var handingOver = Process.Start("sleep", "0.3");
 
-        var (code, line) = Run(ElevatedUpdateHelperRunner.SelfUpdateCommandLine(WriteJob(), handingOver.Id)!);
+        var (code, line) = Run((verb == "recover" ? ElevatedUpdateHelperRunner.RecoverCommandLine(handingOver.Id)
+            : ElevatedUpdateHelperRunner.SelfUpdateCommandLine(WriteJob(), handingOver.Id))!);
 
         Assert.True(handingOver.HasExited);
         Assert.Equal((50, WindowsOnly + "; the launcher was started again"), (code, line));

@@ -18,8 +18,11 @@ namespace Cymevo.Launcher.Installs;
 /// <item><c>self-update "&lt;job path&gt;" &lt;launcher pid&gt;</c>: the launcher's own update; the
 /// launcher ends once the helper started, the helper waits for that process id to end, applies the
 /// job and starts the launcher again with <c>--after-self-update &lt;outcome&gt;</c>.</item>
-/// <item><c>recover &lt;launcher pid&gt;</c>: finish or roll back interrupted work under the staging
-/// root.</item>
+/// <item><c>recover</c>: finish or roll back interrupted work under the staging root; the launcher
+/// waits for the exit code.</item>
+/// <item><c>recover &lt;launcher pid&gt;</c>: the same as a hand-over (the last launcher update that did
+/// not finish): the helper waits for that process id to end, recovers and starts the launcher again
+/// with <c>--after-self-update &lt;outcome&gt;</c>.</item>
 /// </list>
 /// The job path is absolute and carries no quote; the process id is a positive decimal number.
 /// </remarks>
@@ -42,7 +45,10 @@ public sealed class ElevatedUpdateHelperRunner : IUpdateHelperRunner, IHelperHan
     /// <summary>The command line of the launcher's self-update, or null when the values cannot be passed.</summary>
     public static string? SelfUpdateCommandLine(string jobPath, int launcherPid) => JobCommandLine("self-update", jobPath, launcherPid);
 
-    /// <summary>The command line of a recovery, or null when the process id cannot be passed.</summary>
+    /// <summary>The command line of a recovery the launcher waits for.</summary>
+    public const string RecoverWaitedCommandLine = "recover";
+
+    /// <summary>The command line of a recovery handed over, or null when the process id cannot be passed.</summary>
     public static string? RecoverCommandLine(int launcherPid) =>
         launcherPid > 0 ? "recover " + launcherPid.ToString(CultureInfo.InvariantCulture) : null;
 
@@ -60,7 +66,7 @@ public sealed class ElevatedUpdateHelperRunner : IUpdateHelperRunner, IHelperHan
 
     public async Task<RecoveryRun> RecoverAsync(CancellationToken cancellationToken)
     {
-        var (start, exitCode) = await RunAsync(RecoverCommandLine(Environment.ProcessId), cancellationToken).ConfigureAwait(false);
+        var (start, exitCode) = await RunAsync(RecoverWaitedCommandLine, cancellationToken).ConfigureAwait(false);
         return start switch
         {
             HandOverStart.Started when exitCode is { } code && Enum.IsDefined((HelperOutcome)code)
