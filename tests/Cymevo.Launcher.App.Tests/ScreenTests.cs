@@ -151,6 +151,21 @@ public sealed class ScreenTests
     }
 
     [AvaloniaFact]
+    public void A_home_shown_while_the_shell_is_busy_offers_repair_and_start_once_the_shell_is_free()
+    {
+        ShellViewModel shell = Sample.Shell();
+        shell.IsBusy = true;
+        shell.ShowHome(Sample.Snapshot(Sample.Pro()), null);
+        using Screen screen = Screen.Open<HomeView>(shell);
+        Assert.False(screen.Button("Repair CymeVo 2026").IsEffectivelyEnabled);
+
+        shell.IsBusy = false;
+
+        Assert.True(screen.Button("Repair CymeVo 2026").IsEffectivelyEnabled);
+        Assert.True(screen.Button("Start CymeVo 2026").IsEffectivelyEnabled);
+    }
+
+    [AvaloniaFact]
     public void Manage_pcs_lists_each_license_with_its_pcs_and_asks_before_a_release()
     {
         ShellViewModel shell = Sample.Shell();
@@ -183,7 +198,8 @@ public sealed class ScreenTests
 
         Assert.Contains("2 of 2 PCs in use", screen.Texts);
         Assert.Contains("Choose the PC to release", screen.Texts);
-        Assert.Contains("Never used", screen.Texts);
+        // The day alone beside each name, so the names keep their room.
+        Assert.Contains("2026-05-02", screen.Texts);
         Assert.Contains("Release PC-B", screen.Texts);
         Assert.Contains("1", screen.Texts);
         Assert.Contains("of 2", screen.Texts);

@@ -105,6 +105,12 @@ public sealed class ShellViewModel : Observable
             SignOutCommand.Refresh();
             CheckAgainCommand.Refresh();
             RefreshUpdateCommands();
+            // A Home built while busy read its commands then: its cards' and Repair are asked again.
+            if (Current is HomeViewModel home)
+            {
+                foreach (var card in home.Cards) card.RefreshCommands();
+                home.RepairCommand.Refresh();
+            }
             if (value) return;
             // A stop that arrived while busy is shown only now, once the busy flag has cleared. It
             // is cleared before showing so the replay runs exactly once.
