@@ -62,7 +62,7 @@ public sealed class UpdateResult
 
     /// <summary>
     /// Folds removal results into one result: a kept installation sets the job's outcome, a
-    /// pending cleanup follows, otherwise the install's outcome stands. Removed names are
+    /// pending cleanup follows an applied install, otherwise the install's outcome stands. Removed names are
     /// counted, and each kept installation is named with its own verdict.
     /// </summary>
     internal UpdateResult WithRemovals(IReadOnlyList<RemovalResult> removals)
@@ -74,10 +74,11 @@ public sealed class UpdateResult
         }
 
         // Any kept installation makes the job an input failure; otherwise a pending cleanup in a
-        // removal overrides the install's own outcome. Install Ok with removals Ok and
-        // CleanupPending gives CleanupPending; adding one kept removal gives BadJob.
+        // removal overrides an applied install's own outcome, and a failed install's stands.
+        // Install Ok with removals Ok and CleanupPending gives CleanupPending; adding one kept
+        // removal gives BadJob.
         var outcome = removals.Any(r => !r.Removed) ? HelperOutcome.BadJob
-            : Outcome != HelperOutcome.CleanupPending
+            : Outcome.IsApplied() && Outcome != HelperOutcome.CleanupPending
                 && removals.Any(r => r.Outcome == HelperOutcome.CleanupPending) ? HelperOutcome.CleanupPending
             : Outcome;
         // Two of three removed and one kept appends '; removed 2 of 3 named installation(s), kept

@@ -23,4 +23,20 @@ public class UpdaterTests
         Assert.Empty(new ProcessImageCheck().FindProcessesUnder(Path.GetTempPath()));
         Assert.False(Directory.Exists(root));
     }
+
+    [Fact]
+    public void A_removal_left_for_cleanup_marks_an_applied_install_and_never_hides_a_failed_one()
+    {
+        RemovalResult[] removals =
+        [
+            new("0190a5b4-7c2e-7d3f-8a1b-123456789abc", HelperOutcome.Ok, "removed", null, 3),
+            new("0190a5b4-7c2e-7d3f-8a1b-123456789abd", HelperOutcome.CleanupPending, "removed, cleanup pending", null, 2),
+        ];
+
+        var applied = new UpdateResult(HelperOutcome.Ok, "installed", null, null, 1, 0).WithRemovals(removals);
+        var failed = new UpdateResult(HelperOutcome.VerifyFailed, "verify failed", null, null, 1, 0).WithRemovals(removals);
+
+        Assert.Equal(HelperOutcome.CleanupPending, applied.Outcome);
+        Assert.Equal(HelperOutcome.VerifyFailed, failed.Outcome);
+    }
 }
