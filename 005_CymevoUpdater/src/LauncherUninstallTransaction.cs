@@ -210,7 +210,9 @@ internal sealed class LauncherUninstallTransaction {
     var staged = rolledBack && _recovery.DeleteStagingFolder(s0);
     var message = abort.Message +
       (staged ? "; the launcher installation was restored"
-              : problem != null ? "; " + problem : "; the rollback finishes on the next run");
+              : problem != null ? "; " + problem
+              : rolledBack ? "; the launcher installation was restored; the staging folder is removed on the next run"
+              : "; the rollback finishes on the next run");
     return Result(abort.Outcome, message, recovery, release,
       rollback: rolledBack ? RollbackState.Done : RollbackState.Waiting);
   } // Method: Abort

@@ -313,8 +313,11 @@ internal sealed class RemovalTransaction
     {
         // The staging folder is deleted only after a complete rollback, so an incomplete one keeps
         // its journal for the next run.
-        bool restored = this._recovery.Rollback(plan, old.InstallDirectory, 0) && _recovery.DeleteStagingFolder(staging);
-        string message = abort.Message + (restored ? "; the installation was restored" : "; the rollback finishes on the next run");
+        bool rolledBack = this._recovery.Rollback(plan, old.InstallDirectory, 0);
+        bool restored = rolledBack && _recovery.DeleteStagingFolder(staging);
+        string message = abort.Message + (restored ? "; the installation was restored"
+            : rolledBack ? "; the installation was restored; its staging folder is removed on the next run"
+            : "; the rollback finishes on the next run");
         return Kept(plan.ReleaseId, abort.Outcome, message, old);
     }
 

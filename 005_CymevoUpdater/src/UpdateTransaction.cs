@@ -569,6 +569,7 @@ internal sealed class UpdateTransaction
         var deleted = rolledBack && _recovery.DeleteStagingFolder(staging);
         var message = abort.Message + (deleted ? "; the previous state was restored"
             : detail is not null ? $"; {detail}"
+            : rolledBack ? "; the previous state was restored; the staging folder is removed on the next run"
             : "; the rollback finishes on the next run");
         return Result(abort.Outcome, message, recovery, release,
             rollback: rolledBack ? RollbackState.Done : RollbackState.Waiting);
