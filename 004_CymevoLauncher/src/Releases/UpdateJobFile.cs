@@ -219,11 +219,20 @@ public static class UpdateJobFile
     {
         // FileMode.Create overwrites a temp file left by an earlier attempt.
         var temp = path + ".tmp";
-        using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
+        try
         {
-            stream.Write(bytes);
-            // Contents reach the disk before the replace makes them visible under the real name.
-            stream.Flush(flushToDisk: true);
+            using (var stream = new FileStream(temp, FileMode.Create, FileAccess.Write, FileShare.None))
+            {
+                stream.Write(bytes);
+                // Contents reach the disk before the replace makes them visible under the real name.
+                stream.Flush(flushToDisk: true);
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // A write that fails partway leaves no temp file behind in the jobs folder.
+            ReleaseCache.TryDelete(temp);
+            throw;
         }
         // A failed replace returns false, which the caller treats as a write failure.
         return NativeFiles.Replace(temp, path);
