@@ -62,8 +62,8 @@ public sealed class UpdateResult
 
     /// <summary>
     /// Folds removal results into one result: a kept installation sets the job's outcome, a
-    /// pending cleanup follows an applied install, otherwise the install's outcome stands. Removed names are
-    /// counted, and each kept installation is named with its own verdict.
+    /// pending cleanup follows an applied install, otherwise the install's outcome stands.
+    /// Removed names are counted, and each kept installation is named with its own verdict.
     /// </summary>
     internal UpdateResult WithRemovals(IReadOnlyList<RemovalResult> removals)
     {
