@@ -12,7 +12,7 @@ namespace Cymevo.UpdateHelper;
 
 /// <summary>
 /// <see cref="ProcessImageCheck"/> without this helper's own process: the helper runs from the launcher
-/// folder it updates, and leaves itself out as the launcher does in the same rule (004
+/// folder it updates, and leaves itself out as the launcher does in the same rule (the launcher's
 /// LauncherSelfUpdater.OthersRunFromLauncherFolder).
 /// </summary>
 internal sealed class OtherProcesses : IRunningInstallationCheck
@@ -24,8 +24,8 @@ internal sealed class OtherProcesses : IRunningInstallationCheck
 }
 
 /// <summary>
-/// The new launcher's proof that it starts: run with <c>--probe &lt;nonce&gt;</c> (004 LauncherArguments),
-/// it answers one line, the nonce and its version, and ends with exit code 0 (001 Program.AnswerProbe).
+/// The new launcher's proof that it starts: run with <c>--probe &lt;nonce&gt;</c> (the launcher's LauncherArguments),
+/// it answers one line, the nonce and its version, and ends with exit code 0 (the app's Program.AnswerProbe).
 /// </summary>
 internal sealed class LauncherProbe : ILauncherProbe
 {
@@ -57,7 +57,7 @@ internal sealed class LauncherProbe : ILauncherProbe
 
 /// <summary>
 /// The launcher started as the signed-in user. The helper runs elevated and the launcher refuses every
-/// elevated start, the probe included (001 LauncherEntry), so on Windows it gets the desktop shell's own
+/// elevated start, the probe included (the app's LauncherEntry), so on Windows it gets the desktop shell's own
 /// token; elsewhere it is a plain child process.
 /// </summary>
 internal sealed class LauncherProcess : IDisposable

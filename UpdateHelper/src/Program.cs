@@ -9,7 +9,7 @@ namespace Cymevo.UpdateHelper;
 
 /// <summary>
 /// CymeVoUpdateHelper.exe, the elevated helper the launcher starts from its own folder. It takes one
-/// verb and its values, the contract of 004 ElevatedUpdateHelperRunner, plus the launcher's uninstall:
+/// verb and its values, the contract of the launcher's ElevatedUpdateHelperRunner, plus the launcher's uninstall:
 /// <list type="bullet">
 /// <item><c>apply "&lt;job path&gt;" &lt;launcher pid&gt;</c>: applies a CymeVo job; the launcher waits.</item>
 /// <item><c>self-update "&lt;job path&gt;" &lt;launcher pid&gt;</c>: waits for the launcher to end, applies
@@ -23,7 +23,7 @@ namespace Cymevo.UpdateHelper;
 /// </summary>
 internal static class Program
 {
-    /// <summary>The helper's mutex, the name 004 UpdateHelperState.ProductionMutexName reads.</summary>
+    /// <summary>The helper's mutex, the name the launcher's UpdateHelperState.ProductionMutexName reads.</summary>
     internal const string MutexName = @"Global\valtelor.CymeVo.UpdateHelper";
 
     /// <summary>The verb of the launcher's uninstall entry.</summary>
@@ -101,14 +101,14 @@ internal static class Program
     }
 
     /// <summary>
-    /// The updater for this PC, with the places 004 BuildFlavour names (CymeVoRoot, LauncherDirectory,
+    /// The updater for this PC, with the places the launcher's BuildFlavour names (CymeVoRoot, LauncherDirectory,
     /// StagingRoot under Program Files), repeated here so that the helper does not reference the launcher.
     /// </summary>
     private static (Cymevo.Updater.Updater Updater, string LauncherDirectory) ForThisPc(string programFiles)
     {
         var root = Path.Combine(programFiles, "CymeVo");
         var locations = new InstallLocations(root, Path.Combine(root, "Launcher"));
-        // No key material ships (004 KeyTrust): a build trusts no key of its own, and the launcher
+        // No key material ships (the launcher's KeyTrust): a build trusts no key of its own, and the launcher
         // hands its environment no development folder, so no test key counts either.
         var options = new UpdaterOptions(Path.Combine(root, ".staging"), locations, new TrustedKeySet([]), false)
         {
@@ -139,7 +139,7 @@ internal static class Program
         }
     }
 
-    /// <summary>The launcher again, told the self-update's outcome (004 LauncherArguments.AfterSelfUpdateSwitch).</summary>
+    /// <summary>The launcher again, told the self-update's outcome (the launcher's LauncherArguments.AfterSelfUpdateSwitch).</summary>
     private static string StartLauncherAgain(string launcherDirectory, HelperOutcome outcome)
     {
         try
@@ -156,7 +156,7 @@ internal static class Program
 }
 
 /// <summary>
-/// The job file 004 UpdateJobFile writes, read into an <see cref="UpdateJob"/>: release_id,
+/// The job file the launcher's UpdateJobFile writes, read into an <see cref="UpdateJob"/>: release_id,
 /// manifest_path, signature_path, cache_dir, optionally replace_classic and remove (at most
 /// <see cref="UpdateJob.MaxRemovals"/> entries of release_id, manifest_path, signature_path). Every
 /// path is held to <see cref="JobPath"/>, since the jobs folder is writable by the user.

@@ -1,5 +1,5 @@
 // Part of the stand-in server (see Program.cs). Stands in for the licence part of the maker's
-// launcher API (004 Api/LauncherApiClient.cs): the account's licences with their PCs and
+// launcher API (Cymevo.Launcher/Api/LauncherApiClient.cs): the account's licences with their PCs and
 // self-service allowance, and releasing a PC, which removes it and counts against the allowance.
 // It is a licence server that always refuses: no activation or activation refresh is ever granted
 // (pc_limit_reached while the licence's PCs fill its limit, else signing_unavailable), so it
@@ -92,7 +92,7 @@ internal static class Licenses
     private static License? Holding(HttpContext context, string activationId) =>
         Wire.AccountOf(context).Licenses.FirstOrDefault(l => l.Activations.Any(a => a.ActivationId == activationId));
 
-    /// <summary>The body 004's ActivationBody writes: a fingerprint object and the PC's name.</summary>
+    /// <summary>The body the launcher core's ActivationBody writes: a fingerprint object and the PC's name.</summary>
     private static async Task<bool> IsActivationBodyAsync(HttpRequest request) =>
         await Wire.ReadObjectAsync(request) is { } body
         && body.TryGetProperty("fingerprint", out var fingerprint) && fingerprint.ValueKind == System.Text.Json.JsonValueKind.Object

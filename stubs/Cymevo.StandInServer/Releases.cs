@@ -1,5 +1,5 @@
 // Part of the stand-in server (see Program.cs). Stands in for the release part of the maker's
-// launcher API, its launcher update API and its object storage (004 Api/LauncherApiClient.cs,
+// launcher API, its launcher update API and its object storage (Cymevo.Launcher/Api/LauncherApiClient.cs,
 // SelfUpdate/SelfUpdateClient.cs, Releases/ReleaseInstaller.cs). Releases come from the folder
 // given with --releases: every folder under it holding install.manifest.json and
 // install.manifest.sig.json is one release, and its objects lie beside them under the name the
@@ -27,7 +27,7 @@ internal static class ReleaseFolder
         root is null ? [] : [.. Directory.EnumerateFiles(root, "install.manifest.json", SearchOption.AllDirectories)
             .Select(path => Read(Path.GetDirectoryName(path)!))];
 
-    /// <summary>The release in the folder, read as the licensing library reads the two files (003 ReleaseManifestParser, ManifestSignatureEnvelope).</summary>
+    /// <summary>The release in the folder, read as the licensing library reads the two files (ReleaseManifestParser, ManifestSignatureEnvelope).</summary>
     private static Release Read(string folder)
     {
         var bytes = File.ReadAllBytes(Path.Combine(folder, "install.manifest.json"));

@@ -1,11 +1,11 @@
 // Part of the stand-in server (see Program.cs). Stands in for the maker's sign-in service, which
 // can't be had here: OAuth device authorization (RFC 8628) for the launcher's public client, as
-// 004 Session/ConnectClient.cs calls it. Opening the verification address approves the code for
+// Cymevo.Launcher/Session/ConnectClient.cs calls it. Opening the verification address approves the code for
 // an account of the data file (the first, or the one named by ?account=<email>; ?deny=1 denies
 // it); until then the token endpoint answers authorization_pending. Access and refresh tokens
 // rotate on every refresh and a revoked or used refresh token is refused. The id token carries
 // sub and email and is unsigned (alg none): the launcher reads those two claims and trusts nothing
-// else in it (004 Session/IdTokenClaims.cs).
+// else in it (Cymevo.Launcher/Session/IdTokenClaims.cs).
 using System.Buffers.Text;
 using System.Net;
 using System.Text.Json;

@@ -1,6 +1,6 @@
 // Part of the stand-in server (see Program.cs): the wire forms the launcher's clients read
-// strictly (004 Api/Json.cs): snake_case JSON, yyyy-MM-ddTHH:mm:ssZ times, lowercase UUIDv7 ids,
-// and refusals as problem+json with a code and the status 004's ProblemCodes table pairs it with.
+// strictly (Cymevo.Launcher/Api/Json.cs): snake_case JSON, yyyy-MM-ddTHH:mm:ssZ times, lowercase UUIDv7 ids,
+// and refusals as problem+json with a code and the status the launcher core's ProblemCodes table pairs it with.
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;

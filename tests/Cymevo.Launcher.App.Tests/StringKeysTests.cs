@@ -33,8 +33,9 @@ public sealed partial class StringKeysTests
         SortedSet<string> keys = new(StringComparer.Ordinal);
         IReadOnlyList<string> known = Loc.Keys();
         HashSet<string> families = [.. known.Select(k => k.Split('.')[0])];
-        string app = Path.Combine(Root(), "001_CymevoLauncherApp", "src");
-        foreach (string file in Directory.EnumerateFiles(app, "*.*", SearchOption.AllDirectories).Where(f => f.EndsWith(".cs") || f.EndsWith(".axaml")))
+        string app = Path.Combine(Root(), "Cymevo.Launcher.App");
+        // The project's own sources: its build output (bin, obj) holds generated files.
+        foreach (string file in Directory.EnumerateFiles(app, "*.*", SearchOption.AllDirectories).Where(f => (f.EndsWith(".cs") || f.EndsWith(".axaml")) && Path.GetRelativePath(app, f).Split(Path.DirectorySeparatorChar)[0] is not ("bin" or "obj")))
         {
             string text = File.ReadAllText(file);
             foreach (Match literal in Literal().Matches(text).Where(m => families.Contains(m.Groups[1].Value.Split('.')[0])))
@@ -72,9 +73,9 @@ public sealed partial class StringKeysTests
     private static string Root()
     {
         DirectoryInfo? folder = new(AppContext.BaseDirectory);
-        while (folder is not null && !Directory.Exists(Path.Combine(folder.FullName, "001_CymevoLauncherApp")))
+        while (folder is not null && !Directory.Exists(Path.Combine(folder.FullName, "Cymevo.Launcher.App")))
             folder = folder.Parent;
-        return folder?.FullName ?? throw new DirectoryNotFoundException("the repository's 001_CymevoLauncherApp");
+        return folder?.FullName ?? throw new DirectoryNotFoundException("the repository's Cymevo.Launcher.App");
     }
 
     [GeneratedRegex("(?<!cref=)\"([A-Z][A-Za-z]*(?:\\.[A-Za-z0-9_-]+)+)\"")]
