@@ -83,7 +83,7 @@ public static class ReleaseManifestVerifier
 
         // An RS256 signature is as long as the RSA modulus, so only 2048-bit keys can pass this
         // check.
-        if (envelope.Signature.Length != 256)
+        if (envelope.Signature.Length != TrustedKey.ModulusLength)
         {
             return Fail(ManifestVerifyStatus.SignatureLengthInvalid, keyId: null, "signature is not 256 bytes");
         }
