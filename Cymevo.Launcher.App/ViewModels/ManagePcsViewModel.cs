@@ -1,132 +1,160 @@
-using Cymevo.Launcher.Api;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using Cymevo.Launcher.App.Localization;
+using Cymevo.Launcher.Api;
 using Cymevo.Launcher.Startup;
 
 namespace Cymevo.Launcher.App.ViewModels;
 
-/// <summary>One license on the Manage PCs screen, and the PCs it is active on.</summary>
-public sealed class ManagedLicenseViewModel
+/// <summary>Table V1 18, the Manage PCs screen: the active licences known to the server, each with
+/// its PCs. Every release asks first and names the PC.</summary>
+public sealed class ManagePcsViewModel : ScreenViewModel
 {
-    public LicenseView Card { get; }
-    public string Edition => Card.Edition;
-
-    public ManagedLicenseViewModel(ManagePcsViewModel screen, LicenseView card, Formats formats)
+    public ManagePcsViewModel(ShellViewModel shell, LauncherSnapshot snapshot) : base(shell)
     {
-        Card = card;
-        Name = Formats.Product(card.Edition);
-
-        // An unknown limit counts as 1 here, unlike the card, which shows offline text instead.
-        var limit = card.PcLimit ?? 1;
-        Usage = Loc.Format(limit == 1 ? "Card.Usage.One" : "Card.Usage.Many", card.PcsInUse, limit);
-
-        // Without release data, zero moves are left, which keeps Release disabled.
-        MovesLeft = card.Releases?.Left ?? 0;
-        // With no moves left and a known next date, the date is shown. Otherwise the count is
-        // shown, which can read "0 of N". There is no text without release data.
-        Moves = card.Releases is { } moves
-            ? moves.Left == 0 && moves.NextAvailableAt is { } next
-                ? Loc.Format("Manage.NoMovesUntil", formats.Day(next))
-                : Loc.Format("Manage.MovesLeft", moves.Left, moves.Limit)
-            : string.Empty;
-
-        var pcs = new List<ManagedPcViewModel>();
-        pcs.AddRange(card.Activations.Select(a => new ManagedPcViewModel(
-            screen,
-            this,
-            a,
-            a.ActivationId == card.File?.ActivationId && card.ThisPc != ThisPcStatus.Released,
-            formats)));
-        Pcs = pcs.AsReadOnly();
-    }
-
-    public string Name { get; }
-
-    /// <summary>"1 of 2 PCs".</summary>
-    public string Usage { get; }
-
-    /// <summary>The PC moves the license still has.</summary>
-    public int MovesLeft { get; }
-    public string Moves { get; }
-
-    public IReadOnlyList<ManagedPcViewModel> Pcs { get; }
-    public bool HasPcs => Pcs.Count > 0;
-    public bool HasNoPcs => Pcs.Count == 0;
-    public string NoPcs => Loc.Get("Manage.NoPcs");
-
-    public string MarkName => Loc.Format("Mark.Edition", Name);
-}
-
-/// <summary>
-/// One slot of a license: a PC that is using it.
-/// </summary>
-public sealed class ManagedPcViewModel : Observable
-{
-    readonly ManagePcsViewModel _screen;
-    bool _confirming;
-
-    public ManagedPcViewModel(
-        ManagePcsViewModel screen,
-        ManagedLicenseViewModel license,
-        ActivationInfo pc,
-        bool isThisPc,
-        Formats formats)
-    {
-        _screen = screen;
-        License = license;
-        Pc = pc;
-        IsThisPc = isThisPc;
-
-        LastUsed = Loc.Format("Limit.LastUsed", formats.WhenNoBreak(pc.LastCheckInAt));
-
-        ReleaseCommand = new Command(
-            () => Confirming = true,
-            () => !_screen.Shell.IsBusy && License.MovesLeft > 0);
-        ConfirmCommand = new Command(() => _screen.ReleaseAsync(this), () => !_screen.Shell.IsBusy);
-        CancelCommand = new Command(() => Confirming = false);
-    }
-
-    /// <summary>The license this PC is an activation of — the same object the card shows.</summary>
-    public ManagedLicenseViewModel License { get; }
-
-    public ActivationInfo Pc { get; }
-    public string Name => Pc.PcName;
-
-    /// <summary>"Last seen 5 May".</summary>
-    public string LastUsed { get; }
-
-    /// <summary>True for the PC this is running on — releasing it needs a note.</summary>
-    public bool IsThisPc { get; }
-    public string ThisPcLabel => Loc.Get("Manage.ThisPc");
-
-    public string ReleaseLabel => Loc.Get("Action.Release");
-
-    public string ConfirmText => Loc.Format(IsThisPc ? "Manage.ConfirmThis" : "Manage.Confirm", Name);
-    public string ConfirmLabel => Loc.Format("Manage.ConfirmRelease", Name);
-    public string CancelLabel => Loc.Get("Action.Cancel");
-
-    public bool Confirming
-    {
-        get => _confirming;
-        set
+        Snapshot = snapshot;
+        var cards = new List<ManagedLicenseViewModel>();
+        // Only cards the server knows about and that are active get a row. Local-only or inactive
+        // licences never appear here.
+        foreach (var card in snapshot.Licenses.Where(c => c.FromServer && c.Status == LicenseStatus.Active))
         {
-            // NotConfirming is raised only when the value actually changed.
-            if (Set(ref _confirming, value))
-                Raise(nameof(NotConfirming));
+            cards.Add(new ManagedLicenseViewModel(this, card, shell.Formats));
+        }
+        // The list is fixed at construction. A release rebuilds the whole screen rather than
+        // editing this list.
+        Licenses = [.. cards];
+
+        BackCommand = new Command(() => Shell.ShowHome(Snapshot, null));
+        ContactSupportCommand = new Command(() => Shell.OpenSupport());
+    }
+
+    /// <summary>What this screen is built on; the relocalised copy is built on the same one.</summary>
+    public LauncherSnapshot Snapshot { get; private set; }
+
+    public IReadOnlyList<ManagedLicenseViewModel> Licenses { get; }
+    public bool HasLicenses => Licenses.Count > 0;
+    public bool HasNoLicenses => Licenses.Count == 0;
+
+    /// <summary>Evaluated when read, so the screen can be rebuilt in another language (V1 16).</summary>
+    public string Title => Loc.Get("Manage.Title");
+    public string Subtitle => Loc.Get("Manage.Sub");
+    public string BackLabel => Loc.Get("Action.Back");
+    public string Empty => Loc.Get("Manage.Empty");
+    public string SideHeading => Loc.Get("Manage.SideHeading");
+    public string SideText => Loc.Get("Manage.SideText");
+    public string ContactSupportLabel => Loc.Get("Action.ContactSupport");
+
+    /// <summary>Table E4: this PC is identified by name.</summary>
+    public string FooterThisPc => Loc.Format("Footer.ThisPc", Snapshot.PcName);
+
+    /// <summary>
+    /// Holds a factory, not a finished notice, so the text is built again on each read in the
+    /// current language. Relocalized hands the same factory to the new screen.
+    /// </summary>
+    private Func<Notice?>? _notice;
+    public Notice? Notice => _notice?.Invoke();
+    public void SetNotice(Func<Notice?>? notice)
+    {
+        _notice = notice;
+        // HasNotice is derived from Notice, so both are raised.
+        Raise(nameof(Notice));
+        Raise(nameof(HasNotice));
+    }
+
+    /// <summary>In the chosen language and still on this screen, with the notice intact (V1 16,
+    /// "without losing its place").</summary>
+    public override ScreenViewModel Relocalized()
+    {
+        // Built from the same snapshot. Only the notice and the confirming rows are carried over;
+        // anything else starts fresh.
+        var screen = new ManagePcsViewModel(Shell, Snapshot);
+        screen.SetNotice(_notice);
+        foreach (var license in Licenses)
+        {
+            foreach (var pc in license.Pcs.Where(p => p.Confirming))
+            {
+                // The rows are new objects, so they are matched by licence id plus activation id.
+                // A row with no match simply drops its confirming state.
+                var match = screen.Licenses.SelectMany(l => l.Pcs)
+                    .FirstOrDefault(p => p.License.Card.LicenseId == license.Card.LicenseId
+                                         && p.Pc.ActivationId == pc.Pc.ActivationId);
+                if (match is not null)
+                {
+                    match.Confirming = true;
+                }
+            }
+        }
+        return screen;
+    }
+    public bool HasNotice => Notice is not null;
+
+    public Command BackCommand { get; }
+    public Command ContactSupportCommand { get; }
+
+    public void ShowNotice(Notice notice) => SetNotice(() => notice);
+
+    public async Task ReleaseAsync(ManagedPcViewModel pc)
+    {
+        // With no engine the press does nothing: no busy state and no notice.
+        if (Shell.Engine is null)
+        {
+            return;
+        }
+
+        // Busy is set before the await so every row's commands turn off while the server call
+        // runs. The finally clears it even if the call throws.
+        SetBusy(true);
+        try
+        {
+            var result = await Shell.Engine.ReleaseAsync(pc.License.Card.LicenseId, pc.Pc.ActivationId, ReleaseReason.Other);
+            switch (result.Outcome)
+            {
+                case ReleaseOutcome.Released:
+                    // Listed again, so the row is gone (Table V1 18).
+                    var screen = new ManagePcsViewModel(Shell, result.Snapshot ?? Snapshot);
+                    // Only the name is kept for the notice, not the row from the old screen.
+                    var name = pc.Name;
+                    screen.SetNotice(() => new Notice(Loc.Get("Done.Released.Title"),
+                        Loc.Format("Done.Released.Text", name), NoticeKind.Info));
+                    // The finally block still runs after this and clears the shell-wide busy flag,
+                    // which the new screen also reads.
+                    Shell.Show(screen);
+                    break;
+                case ReleaseOutcome.SessionEnded:
+                    Shell.SessionEnded();
+                    break;
+                case ReleaseOutcome.ReleaseLimitReached:
+                case ReleaseOutcome.Problem:
+                    // Stays on this screen and says why the server refused.
+                    pc.Confirming = false;
+                    // Relies on these two outcomes carrying a problem.
+                    SetNotice(() => Messages.ForProblem(result.Problem!, Shell.Formats));
+                    break;
+                default:
+                    pc.Confirming = false;
+                    SetNotice(() => Shell.Unavailable(result.Problem));
+                    break;
+            }
+        }
+        finally
+        {
+            SetBusy(false);
         }
     }
 
-    public bool NotConfirming => !Confirming;
-
-    public Command ReleaseCommand { get; }
-    public Command ConfirmCommand { get; }
-    public Command CancelCommand { get; }
-
-    /// <summary>
-    /// Cancel has no condition, so it never needs a refresh.
-    /// </summary>
-    public void RefreshCommands()
+    private void SetBusy(bool busy)
     {
-        ReleaseCommand.Refresh();
-        ConfirmCommand.Refresh();
+        // IsBusy belongs to the shell, so it reaches every screen. Each row then re-queries its
+        // commands.
+        Shell.IsBusy = busy;
+        foreach (var license in Licenses)
+        {
+            foreach (var pc in license.Pcs)
+            {
+                pc.RefreshCommands();
+            }
+        }
     }
 }
