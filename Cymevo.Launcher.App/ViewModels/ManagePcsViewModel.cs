@@ -8,7 +8,7 @@ using Cymevo.Launcher.Startup;
 
 namespace Cymevo.Launcher.App.ViewModels;
 
-/// <summary>Table V1 18, the Manage PCs screen: the active licences known to the server, each with
+/// <summary>The Manage PCs screen: the active licences known to the server, each with
 /// its PCs. Every release asks first and names the PC.</summary>
 public sealed class ManagePcsViewModel : ScreenViewModel
 {
@@ -37,7 +37,7 @@ public sealed class ManagePcsViewModel : ScreenViewModel
     public bool HasLicenses => Licenses.Count > 0;
     public bool HasNoLicenses => Licenses.Count == 0;
 
-    /// <summary>Evaluated when read, so the screen can be rebuilt in another language (V1 16).</summary>
+    /// <summary>Evaluated when read, so the screen can be rebuilt in another language.</summary>
     public string Title => Loc.Get("Manage.Title");
     public string Subtitle => Loc.Get("Manage.Sub");
     public string BackLabel => Loc.Get("Action.Back");
@@ -46,7 +46,7 @@ public sealed class ManagePcsViewModel : ScreenViewModel
     public string SideText => Loc.Get("Manage.SideText");
     public string ContactSupportLabel => Loc.Get("Action.ContactSupport");
 
-    /// <summary>Table E4: this PC is identified by name.</summary>
+    /// <summary>This PC is identified by name.</summary>
     public string FooterThisPc => Loc.Format("Footer.ThisPc", Snapshot.PcName);
 
     /// <summary>
@@ -63,8 +63,7 @@ public sealed class ManagePcsViewModel : ScreenViewModel
         Raise(nameof(HasNotice));
     }
 
-    /// <summary>In the chosen language and still on this screen, with the notice intact (V1 16,
-    /// "without losing its place").</summary>
+    /// <summary>In the chosen language and still on this screen, with the notice intact.</summary>
     public override ScreenViewModel Relocalized()
     {
         // Built from the same snapshot. Only the notice and the confirming rows are carried over;
@@ -112,7 +111,7 @@ public sealed class ManagePcsViewModel : ScreenViewModel
             switch (result.Outcome)
             {
                 case ReleaseOutcome.Released:
-                    // Listed again, so the row is gone (Table V1 18).
+                    // Listed again, so the row is gone.
                     var screen = new ManagePcsViewModel(Shell, result.Snapshot ?? Snapshot);
                     // Only the name is kept for the notice, not the row from the old screen.
                     var name = pc.Name;

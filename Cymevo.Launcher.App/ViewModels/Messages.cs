@@ -9,10 +9,10 @@ using Cymevo.Licensing;
 
 namespace Cymevo.Launcher.App.ViewModels;
 
-/// <summary>The one place a problem code, an outcome and a store result become words (Tables Q1, E1, V1).</summary>
+/// <summary>The one place a problem code, an outcome and a store result become words.</summary>
 public static class Messages
 {
-    /// <summary>Table Q1 and spec 15: a refusal from the server, by its meaning rather than its words.</summary>
+    /// <summary>A refusal from the server, by its meaning rather than its words.</summary>
     public static Notice ForProblem(ApiProblem problem, Formats formats)
     {
         // Every unrecognised code shares the "unknown" title and text. Its fact is the raw code
@@ -41,7 +41,7 @@ public static class Messages
         return new Notice(Loc.Get($"Problem.{code}.Title"), Loc.Format(key, fact), NoticeKind.Warn);
     }
 
-    /// <summary>Problems whose text exists in both shapes (Spec/08 12): with the fact I can say when,
+    /// <summary>Problems whose text exists in both shapes: with the fact I can say when,
     /// without it I still name the limit. Any other kind has only the one sentence.</summary>
     public static bool HasFactVariant(ProblemCode code) => code is
         ProblemCode.LicenseRevoked or ProblemCode.LicenseExpired or ProblemCode.ReleaseNotAllowed
@@ -77,7 +77,7 @@ public static class Messages
     public static Notice FingerprintUnavailable() =>
         new(Loc.Get("Notice.Fingerprint.Title"), Loc.Get("Notice.Fingerprint.Text"));
 
-    /// <summary>What Start said, worded, with the check-in subtype attaching as its line (Table E3).</summary>
+    /// <summary>What Start said, worded, with the check-in subtype attaching as its line.</summary>
     public static Notice ForStart(StartResult result, string edition, Formats formats,
         DateTimeOffset? checkInBy, int? includedYear = null) => result.Outcome switch
     {
@@ -95,7 +95,7 @@ public static class Messages
         _ => ForVerdict(result.Verdict, Formats.Product(edition), formats, checkInBy, includedYear)
     };
 
-    /// <summary>The verdict names its subtype (spec 09 11): a lapse can only be a check-in lapse.</summary>
+    /// <summary>The verdict names its subtype: a lapse can only be a check-in lapse.</summary>
     public static Notice ForVerdict(StartVerdict verdict, string product, Formats formats,
         DateTimeOffset? checkInBy, int? includedYear = null) => verdict switch
     {

@@ -6,7 +6,7 @@ using Cymevo.Launcher.Startup;
 namespace Cymevo.Launcher.App.ViewModels;
 
 /// <summary>The license is activated on more PCs than it allows (<c>pc_limit_reached</c>)
-/// — nothing of the product has started yet (12.8.1).</summary>
+/// — nothing of the product has started yet.</summary>
 public sealed class PcLimitViewModel : ScreenViewModel
 {
     private readonly LauncherSnapshot _snapshot;
@@ -22,7 +22,7 @@ public sealed class PcLimitViewModel : ScreenViewModel
         Problem = problem;
         // A PC locked out answers with the allowance; only after an older backend does
         // the card remain — and with it the counter's cold state, which fills in at the
-        // next check-in (12.10).
+        // next check-in.
         _releases = problem.Releases ?? card.Releases;
         Product = Formats.Product(card.Edition);
         // The limit comes from the problem first, then from the card; failing both, the list
@@ -73,8 +73,8 @@ public sealed class PcLimitViewModel : ScreenViewModel
     public string ReleaseLabel => Loc.Format("Limit.Release", Selected?.Name ?? "–");
     public string NotNowLabel => Loc.Get("Action.NotNow");
 
-    /// <summary>The move budget (12.10) — delivered with the 403 from a new backend,
-    /// and thereafter with every click (11.12.2.4).
+    /// <summary>The move budget — delivered with the 403 from a new backend,
+    /// and thereafter with every click.
     /// </summary>
     public ReleaseAllowance? Releases
     {
@@ -83,7 +83,7 @@ public sealed class PcLimitViewModel : ScreenViewModel
     }
 
     /// <summary>Moves still left this quarter — <c>0</c> until the first answer, like the
-    /// count itself (12.10).</summary>
+    /// count itself.</summary>
     public int MovesLeft => Releases?.Left ?? 0;
 
     /// <summary>
@@ -112,7 +112,7 @@ public sealed class PcLimitViewModel : ScreenViewModel
         : Loc.Get("Limit.MovesText");
     public string ContactSupportLabel => Loc.Get("Action.ContactSupport");
 
-    /// <summary>The accessible name of the 2.10.2.13.3 row — the counter is the third
+    /// <summary>The accessible name of the counter row — the counter is the third
     /// sentence a screen reader makes of it.</summary>
     public string MovesName => Loc.Format("Limit.MovesName", MovesLeft, MovesLimit);
 
@@ -123,7 +123,7 @@ public sealed class PcLimitViewModel : ScreenViewModel
     public Notice? Notice => _notice?.Invoke();
 
     /// <summary>Putting the outcome behind a plain function makes a sentence another
-    /// subject's (2.10.2.12.3) — on the instant of the switch, not on the next visit.</summary>
+    /// subject's — on the instant of the switch, not on the next visit.</summary>
     public void SetNotice(Func<Notice?> notice)
     {
         _notice = notice;

@@ -148,10 +148,10 @@ public sealed class HolderViewModel : Observable
     public string LastUsedDay { get; }
 
     /// <summary>How the automation names a radio: the thing it picks, not the letter under it
-    /// (Table V2 8: holder with last-used relative time).</summary>
+    /// (holder with last-used relative time).</summary>
     public string ChoiceName => Name + ", " + LastUsed;
 
-    /// <summary>Spec 16 4: since when the PC holds it is what the person is weighing up.</summary>
+    /// <summary>Since when the PC holds it is what the person is weighing up.</summary>
     public string HoldsLabel => Localization.Loc.Get("Limit.Holds");
 
     public bool IsSelected
