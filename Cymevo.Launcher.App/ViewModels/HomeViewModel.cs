@@ -298,7 +298,7 @@ public sealed class HomeViewModel : ScreenViewModel
     /// The wait rounds up to whole seconds and never shows zero: 2.1 s reads 3.
     /// </summary>
     private static Notice Retrying(RetryNotice notice) => new(Loc.Get("Working.Retry.Title"),
-        Loc.Format("Working.Retry.Text", Math.Max(1, (int)Math.Ceiling(notice.Wait.TotalSeconds)), notice.Retry, 4),
+        Loc.Format("Working.Retry.Text", Math.Max(1, (int)Math.Ceiling(notice.Wait.TotalSeconds)), notice.Retry, ApiTransport.MaxRetries),
         NoticeKind.Info);
 
     /// <summary>

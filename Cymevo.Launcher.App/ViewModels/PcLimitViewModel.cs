@@ -172,7 +172,7 @@ public sealed class PcLimitViewModel : ScreenViewModel
             // rounded up with a floor of 1, so 0.2 s shows 1 and 2.1 s shows 3.
             var progress = new Progress<RetryNotice>(n => SetNotice(() => new Notice(
                 Loc.Get("Working.Retry.Title"),
-                Loc.Format("Working.Retry.Text", Math.Max(1, (int)Math.Ceiling(n.Wait.TotalSeconds)), n.Retry, 4),
+                Loc.Format("Working.Retry.Text", Math.Max(1, (int)Math.Ceiling(n.Wait.TotalSeconds)), n.Retry, ApiTransport.MaxRetries),
                 NoticeKind.Info)));
 
             var (release, activation) = await engine.MoveHereAsync(Card.LicenseId, holder.Pc.ActivationId, progress);

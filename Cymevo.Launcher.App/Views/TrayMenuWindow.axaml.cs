@@ -147,7 +147,7 @@ public partial class TrayMenuWindow : Window
             var size = new PixelSize(
                 (int)Math.Ceiling(finalRect.Width * scale), (int)Math.Ceiling(finalRect.Height * scale));
             // The 8-unit margin scales with the screen: 10 pixels at 1.25.
-            var placed = TrayMenuPlacement.Place(anchor, size, screen.WorkingArea, (int)Math.Round(8 * scale));
+            var placed = TrayMenuPlacement.Place(anchor, size, screen.WorkingArea, (int)Math.Round(TrayMenuPlacement.Gap * scale));
             // This direction drives the appear motion; it stays true until the first arrange with
             // a known screen.
             _opensUpwards = placed.Y < anchor.Y;
