@@ -67,8 +67,7 @@ internal sealed class WindowSizeKeeper
         var screens = Screens();
         // The monitor under the pointer comes first, the primary otherwise. With neither, the
         // startup location is left as is.
-        var pointed = _pointer() is { } point ? WindowFit.ScreenAt(point, screens) : null;
-        var screen = pointed;
+        var screen = _pointer() is { } point ? WindowFit.ScreenAt(point, screens) : null;
         if (screen is null && _window.Screens.Primary is { } primary)
             screen = FitOf(primary);
         if (screen is not { } target)

@@ -69,8 +69,7 @@ public static class Loc
 		// translated sets may hold fewer.
 		ResourceSet set = Manager.GetResourceSet(CultureInfo.InvariantCulture, createIfNotExists: true, tryParents: true)!;
 		// Ordinal sorting keeps the key order independent of Culture and of the machine's locale.
-		IReadOnlyList<string> keys = [.. set.Cast<System.Collections.DictionaryEntry>().Select(e => (string)e.Key).OrderBy(k => k, StringComparer.Ordinal)];
-		return keys;
+		return [.. set.Cast<System.Collections.DictionaryEntry>().Select(e => (string)e.Key).OrderBy(k => k, StringComparer.Ordinal)];
 	}
 
 	/// <summary>One language's text for a key — the language's own set only, with no fall-back to

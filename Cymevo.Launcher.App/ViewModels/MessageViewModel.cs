@@ -65,8 +65,7 @@ public sealed class MessageViewModel : ScreenViewModel
         get {
             // A set result wins over the wait text. Otherwise the value is empty, so HasResult is
             // false.
-            var text = _result?.Invoke().Text ?? (_showsUpdateWait ? Shell.UpdateWaitText : "");
-            return text;
+            return _result?.Invoke().Text ?? (_showsUpdateWait ? Shell.UpdateWaitText : "");
         }
     }
 
@@ -152,9 +151,8 @@ public sealed class MessageViewModel : ScreenViewModel
 
         // When the license no longer includes the stopped install a repair cannot restore it, so the screen offers a fresh check instead.
         if (action == NextAction.Repair && !StillIncluded(shell, stop)) {
-            var next2 = Loc.Get("Gate.Next.Check");
+            next = Loc.Get("Gate.Next.Check");
             action = NextAction.TryAgain;
-            next = next2;
         }
 
         // Back always returns home, whatever the primary action is.

@@ -28,14 +28,13 @@ public sealed class PcLimitViewModel : ScreenViewModel
         // The limit comes from the problem first, then from the card; failing both, the list
         // itself is taken as full, so three holders give a limit of 3.
         Limit = problem.PcLimit ?? card.PcLimit ?? problem.Activations.Count;
-        var loaded = problem.Activations
+        Holders = problem.Activations
             .Select(a => new HolderViewModel(a,
                 a.LastCheckInAt is { } at
                     ? Loc.Format("Limit.LastUsed", shell.Formats.WhenNoBreak(at))
                     : Loc.Get("Limit.NeverUsed"),
                 a.LastCheckInAt is { } day ? shell.Formats.Day(day) : "–"))
             .ToList();
-        Holders = loaded;
         // The first PC is preselected so Release works at once; with an empty list nothing is
         // selected and CanRelease stays false.
         if (Holders.Count > 0) Holders[0].IsSelected = true;

@@ -158,10 +158,9 @@ public partial class TrayMenuWindow : Window
 
     private FitScreen? ScreenOf(PixelPoint anchor)
     {
-        var at = anchor;
         var screens = new List<FitScreen>();
         screens.AddRange(Screens.All.Select(s => new FitScreen(s.Bounds, s.WorkingArea, s.Scaling)));
-        return WindowFit.ScreenAt(at, screens);
+        return WindowFit.ScreenAt(anchor, screens);
     }
 
     /// <summary>
