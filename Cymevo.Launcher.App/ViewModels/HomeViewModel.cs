@@ -383,22 +383,22 @@ public sealed class HomeViewModel : ScreenViewModel
         {
             // A stored file no longer valid at the snapshot time gets the ended text with a retry
             // wait in minutes, or one minute when the problem gives none.
-            var recurring = !lostFile.IsValidAt(snapshot.Now);
-            var text = recurring
+            var ended = !lostFile.IsValidAt(snapshot.Now);
+            var text = ended
                 ? Loc.Format("Card.Detail.SkippedEnded", formats.When(lostFile.CheckInBy), Formats.Minutes(lost.Problem?.RetryAfter ?? TimeSpan.FromMinutes(1)))
                 : Loc.Format("Status.Skipped.Text", Formats.Product(lost.Edition), formats.When(lostFile.CheckInBy));
             return new Notice(Loc.Get("Status.Skipped.Title"), text, NoticeKind.Warn);
         }
 
         // The server's verdict on a license stored on this PC that was not renewed.
-        var server = snapshot.Licenses.FirstOrDefault(c => c.FromServer && c.ThisPc == ThisPcStatus.Refused && c.File is not null);
+        var notRenewed = snapshot.Licenses.FirstOrDefault(c => c.FromServer && c.ThisPc == ThisPcStatus.Refused && c.File is not null);
         // A SubscriptionEnded problem picks the signing text; any other problem, or none, picks
         // the server text.
-        if (server?.File is { } serverFile)
+        if (notRenewed?.File is { } notRenewedFile)
             return new Notice(Loc.Get("Status.NotRenewed.Title"),
-                Loc.Format(server.Problem is { Code: ProblemCode.SigningUnavailable }
+                Loc.Format(notRenewed.Problem is { Code: ProblemCode.SigningUnavailable }
                     ? "Status.NotRenewed.Signing" : "Status.NotRenewed.Server",
-                    Formats.Product(server.Edition), formats.When(serverFile.CheckInBy)),
+                    Formats.Product(notRenewed.Edition), formats.When(notRenewedFile.CheckInBy)),
                 NoticeKind.Warn);
 
         // Soon the subscription will end.

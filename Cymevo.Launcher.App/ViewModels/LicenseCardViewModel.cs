@@ -120,8 +120,8 @@ public sealed class LicenseCardViewModel : Observable
 
         // The year comes from the install that would start, not from the license's included year.
         _startYear = card.Start.Install?.Year;
-        _readyLabel = _startYear is int year2
-            ? Loc.Format("Action.StartYear", year2)
+        _readyLabel = _startYear is int startYear
+            ? Loc.Format("Action.StartYear", startYear)
             : Loc.Get("Action.Start");
 
         Detail = DetailFor(card, formats, now);

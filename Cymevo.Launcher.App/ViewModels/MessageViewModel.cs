@@ -145,9 +145,9 @@ public sealed class MessageViewModel : ScreenViewModel
         var product = $"{Formats.Product(stop.Install.Edition)} {stop.Install.Year.ToString(CultureInfo.InvariantCulture)}";
         var (label, text, next, action) = InstallMessages.ForGate(stop.Status, product);
         var detail = $"{Formats.Product(stop.Install.Edition)} {stop.Install.Version}";
-        var licence = stop.Status.Code;
+        var code = stop.Status.Code;
         // When the status carries a code, it is put in front, giving "code · product version".
-        detail = licence is null ? detail : $"{licence} · {detail}";
+        detail = code is null ? detail : $"{code} · {detail}";
 
         // When the license no longer includes the stopped install a repair cannot restore it, so the screen offers a fresh check instead.
         if (action == NextAction.Repair && !StillIncluded(shell, stop)) {
