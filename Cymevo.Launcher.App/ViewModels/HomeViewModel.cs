@@ -29,7 +29,7 @@ public sealed class HomeViewModel : ScreenViewModel
         foreach (var license in snapshot.Licenses)
         {
             // A card is repairable when a license file is stored here, or when this PC is in none
-            // of NotActivated, ActiveElsewhere or Deactivated.
+            // of NotActivated, ActivationUnknown or Released.
             var isRepairable = license.File is not null
                 || license.ThisPc is not (ThisPcStatus.NotActivated or ThisPcStatus.ActivationUnknown or ThisPcStatus.Released);
             // Only the first repairable card can be the main one, and only if it can start. Once a
@@ -392,7 +392,7 @@ public sealed class HomeViewModel : ScreenViewModel
 
         // The server's verdict on a license stored on this PC that was not renewed.
         var notRenewed = snapshot.Licenses.FirstOrDefault(c => c.FromServer && c.ThisPc == ThisPcStatus.Refused && c.File is not null);
-        // A SubscriptionEnded problem picks the signing text; any other problem, or none, picks
+        // A SigningUnavailable problem picks the signing text; any other problem, or none, picks
         // the server text.
         if (notRenewed?.File is { } notRenewedFile)
             return new Notice(Loc.Get("Status.NotRenewed.Title"),

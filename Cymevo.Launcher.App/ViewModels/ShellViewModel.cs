@@ -327,7 +327,7 @@ public sealed class ShellViewModel : Observable
     {
         // Nothing opens without an offered release or when the offer kind is None.
         if (card.Offer?.Release is not { } release || card.Offer.Kind == OfferKind.None) return;
-        // Only NewerRelease updates in place. Any other offer kind is a fresh install.
+        // Only an Update offer updates in place. Any other offer kind is a fresh install.
         var mode = card.Offer.Kind == OfferKind.Update ? InstallMode.Update : InstallMode.Install;
         var update = new UpdateViewModel(this, card, mode, release.ReleaseId, release.Version, release.Year, RepairReason.Menu, 0);
         Show(update);

@@ -180,7 +180,7 @@ public sealed class SignInViewModel : ScreenViewModel
 
         var code = await engine.RequestSignInCodeAsync(cancellationToken);
 
-        // Every outcome other than Issued is shown as a problem. It is built from a lambda, so the
+        // Every outcome other than Ok is shown as a problem. It is built from a lambda, so the
         // message follows later language changes.
         if (code.Outcome != CodeRequestOutcome.Ok) {
             ShowProblem(() => Messages.ForCodeRequest(code));
@@ -188,7 +188,7 @@ public sealed class SignInViewModel : ScreenViewModel
         }
 
         _offer = code.Offer;
-        // An Issued outcome is taken to carry an offer.
+        // An Ok outcome is taken to carry an offer.
         ShowWaiting(_offer!.UserCode);
         // The page opens once by itself. OpenBrowserCommand reopens it while the phase is Waiting.
         OpenBrowser();

@@ -424,7 +424,7 @@ public sealed class UpdateViewModel : ScreenViewModel
         }
         switch (result.Outcome)
         {
-            // A Prepared outcome that carries no prepared install falls through to the default
+            // A Ready outcome that carries no prepared install falls through to the default
             // branch and is shown as a failure.
             case InstallOutcome.Ready when result.Prepared is { } prepared:
                 _prepared = prepared;
@@ -464,7 +464,7 @@ public sealed class UpdateViewModel : ScreenViewModel
                 prepared.ObjectsToFetch, null), UpdatePhase.Working);
             var progress = new Progress<InstallProgress>(p =>
             {
-                // Copy and Remove reports switch the phase to Installing, which hides the
+                // Install and Done reports switch the phase to Installing, which hides the
                 // secondary button so the run cannot be left while files are being replaced.
                 if (_phase is UpdatePhase.Working or UpdatePhase.Installing)
                 {
@@ -487,10 +487,10 @@ public sealed class UpdateViewModel : ScreenViewModel
                     Shell.Show(MessageViewModel.LauncherOutdated(Shell, result.Problem));
                     break;
                 default:
-                    // This picks the step marked as failed. Helper-related outcomes count as Copy,
-                    // and DirectoryChanged counts as Copy only when a helper result exists.
-                    // Anything else keeps the last reported step if it was Verify or Copy, and
-                    // otherwise falls back to Download.
+                    // This picks the step marked as failed. Helper-related outcomes count as
+                    // Install, and ForeignFolder counts as Install only when a helper result
+                    // exists. Anything else keeps the last reported step if it was Verify or
+                    // Install, and otherwise falls back to Download.
                     var at = result.Outcome switch
                     {
                         InstallOutcome.DownloadDamaged => InstallStep.Verify,
