@@ -29,7 +29,7 @@ public sealed class HomeViewModel : ScreenViewModel
         foreach (var license in snapshot.Licenses)
         {
             // A card is repairable when a license file is stored here, or when this PC is in none
-            // of NotActivated, ActiveElsewhere or Deactivated.
+            // of NotActivated, ActivationUnknown or Released.
             var isRepairable = license.File is not null
                 || license.ThisPc is not (ThisPcStatus.NotActivated or ThisPcStatus.ActivationUnknown or ThisPcStatus.Released);
             // Only the first repairable card can be the main one, and only if it can start. Once a
@@ -298,7 +298,7 @@ public sealed class HomeViewModel : ScreenViewModel
     /// The wait rounds up to whole seconds and never shows zero: 2.1 s reads 3.
     /// </summary>
     private static Notice Retrying(RetryNotice notice) => new(Loc.Get("Working.Retry.Title"),
-        Loc.Format("Working.Retry.Text", Math.Max(1, (int)Math.Ceiling(notice.Wait.TotalSeconds)), notice.Retry, 4),
+        Loc.Format("Working.Retry.Text", Math.Max(1, (int)Math.Ceiling(notice.Wait.TotalSeconds)), notice.Retry, ApiTransport.MaxRetries),
         NoticeKind.Info);
 
     /// <summary>
@@ -383,22 +383,22 @@ public sealed class HomeViewModel : ScreenViewModel
         {
             // A stored file no longer valid at the snapshot time gets the ended text with a retry
             // wait in minutes, or one minute when the problem gives none.
-            var recurring = !lostFile.IsValidAt(snapshot.Now);
-            var text = recurring
+            var ended = !lostFile.IsValidAt(snapshot.Now);
+            var text = ended
                 ? Loc.Format("Card.Detail.SkippedEnded", formats.When(lostFile.CheckInBy), Formats.Minutes(lost.Problem?.RetryAfter ?? TimeSpan.FromMinutes(1)))
                 : Loc.Format("Status.Skipped.Text", Formats.Product(lost.Edition), formats.When(lostFile.CheckInBy));
             return new Notice(Loc.Get("Status.Skipped.Title"), text, NoticeKind.Warn);
         }
 
         // The server's verdict on a license stored on this PC that was not renewed.
-        var server = snapshot.Licenses.FirstOrDefault(c => c.FromServer && c.ThisPc == ThisPcStatus.Refused && c.File is not null);
-        // A SubscriptionEnded problem picks the signing text; any other problem, or none, picks
+        var notRenewed = snapshot.Licenses.FirstOrDefault(c => c.FromServer && c.ThisPc == ThisPcStatus.Refused && c.File is not null);
+        // A SigningUnavailable problem picks the signing text; any other problem, or none, picks
         // the server text.
-        if (server?.File is { } serverFile)
+        if (notRenewed?.File is { } notRenewedFile)
             return new Notice(Loc.Get("Status.NotRenewed.Title"),
-                Loc.Format(server.Problem is { Code: ProblemCode.SigningUnavailable }
+                Loc.Format(notRenewed.Problem is { Code: ProblemCode.SigningUnavailable }
                     ? "Status.NotRenewed.Signing" : "Status.NotRenewed.Server",
-                    Formats.Product(server.Edition), formats.When(serverFile.CheckInBy)),
+                    Formats.Product(notRenewed.Edition), formats.When(notRenewedFile.CheckInBy)),
                 NoticeKind.Warn);
 
         // Soon the subscription will end.

@@ -6,7 +6,7 @@ using Cymevo.Launcher.Startup;
 namespace Cymevo.Launcher.App.ViewModels;
 
 /// <summary>The license is activated on more PCs than it allows (<c>pc_limit_reached</c>)
-/// — nothing of the product has started yet (12.8.1).</summary>
+/// — nothing of the product has started yet.</summary>
 public sealed class PcLimitViewModel : ScreenViewModel
 {
     private readonly LauncherSnapshot _snapshot;
@@ -22,20 +22,19 @@ public sealed class PcLimitViewModel : ScreenViewModel
         Problem = problem;
         // A PC locked out answers with the allowance; only after an older backend does
         // the card remain — and with it the counter's cold state, which fills in at the
-        // next check-in (12.10).
+        // next check-in.
         _releases = problem.Releases ?? card.Releases;
         Product = Formats.Product(card.Edition);
         // The limit comes from the problem first, then from the card; failing both, the list
         // itself is taken as full, so three holders give a limit of 3.
         Limit = problem.PcLimit ?? card.PcLimit ?? problem.Activations.Count;
-        var loaded = problem.Activations
+        Holders = problem.Activations
             .Select(a => new HolderViewModel(a,
                 a.LastCheckInAt is { } at
                     ? Loc.Format("Limit.LastUsed", shell.Formats.WhenNoBreak(at))
                     : Loc.Get("Limit.NeverUsed"),
                 a.LastCheckInAt is { } day ? shell.Formats.Day(day) : "–"))
             .ToList();
-        Holders = loaded;
         // The first PC is preselected so Release works at once; with an empty list nothing is
         // selected and CanRelease stays false.
         if (Holders.Count > 0) Holders[0].IsSelected = true;
@@ -73,8 +72,8 @@ public sealed class PcLimitViewModel : ScreenViewModel
     public string ReleaseLabel => Loc.Format("Limit.Release", Selected?.Name ?? "–");
     public string NotNowLabel => Loc.Get("Action.NotNow");
 
-    /// <summary>The move budget (12.10) — delivered with the 403 from a new backend,
-    /// and thereafter with every click (11.12.2.4).
+    /// <summary>The move budget — delivered with the 403 from a new backend,
+    /// and thereafter with every click.
     /// </summary>
     public ReleaseAllowance? Releases
     {
@@ -83,7 +82,7 @@ public sealed class PcLimitViewModel : ScreenViewModel
     }
 
     /// <summary>Moves still left this quarter — <c>0</c> until the first answer, like the
-    /// count itself (12.10).</summary>
+    /// count itself.</summary>
     public int MovesLeft => Releases?.Left ?? 0;
 
     /// <summary>
@@ -112,7 +111,7 @@ public sealed class PcLimitViewModel : ScreenViewModel
         : Loc.Get("Limit.MovesText");
     public string ContactSupportLabel => Loc.Get("Action.ContactSupport");
 
-    /// <summary>The accessible name of the 2.10.2.13.3 row — the counter is the third
+    /// <summary>The accessible name of the counter row — the counter is the third
     /// sentence a screen reader makes of it.</summary>
     public string MovesName => Loc.Format("Limit.MovesName", MovesLeft, MovesLimit);
 
@@ -123,7 +122,7 @@ public sealed class PcLimitViewModel : ScreenViewModel
     public Notice? Notice => _notice?.Invoke();
 
     /// <summary>Putting the outcome behind a plain function makes a sentence another
-    /// subject's (2.10.2.12.3) — on the instant of the switch, not on the next visit.</summary>
+    /// subject's — on the instant of the switch, not on the next visit.</summary>
     public void SetNotice(Func<Notice?> notice)
     {
         _notice = notice;
@@ -172,7 +171,7 @@ public sealed class PcLimitViewModel : ScreenViewModel
             // rounded up with a floor of 1, so 0.2 s shows 1 and 2.1 s shows 3.
             var progress = new Progress<RetryNotice>(n => SetNotice(() => new Notice(
                 Loc.Get("Working.Retry.Title"),
-                Loc.Format("Working.Retry.Text", Math.Max(1, (int)Math.Ceiling(n.Wait.TotalSeconds)), n.Retry, 4),
+                Loc.Format("Working.Retry.Text", Math.Max(1, (int)Math.Ceiling(n.Wait.TotalSeconds)), n.Retry, ApiTransport.MaxRetries),
                 NoticeKind.Info)));
 
             var (release, activation) = await engine.MoveHereAsync(Card.LicenseId, holder.Pc.ActivationId, progress);
