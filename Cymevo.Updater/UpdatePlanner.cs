@@ -128,7 +128,7 @@ internal static class UpdatePlanner
 
         // When nothing is to be done, no install level counts as created. Directories to remove
         // are listed deepest first, so a child goes before its parent.
-        UpdatePlan withinDefaultDir_UpdatePlan = new UpdatePlan {
+        return new UpdatePlan {
             ReleaseId = target.Manifest.ReleaseId,
             Entries = entries,
             InstallLevelsCreated = entries.Count == 0 ? 0 : MissingLevels(directory, InstallLocations.CreatableLevels(target.Manifest)),
@@ -136,8 +136,6 @@ internal static class UpdatePlanner
             RemoveDirectories = Deepest(DirectoriesToRemove(entries).Concat(replacedDirectories)),
             ReplacesClassic = replacesClassic,
         };
-
-        return withinDefaultDir_UpdatePlan;
     }
 
     /// <summary>
