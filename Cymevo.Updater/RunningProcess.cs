@@ -19,9 +19,9 @@ public static class LauncherFolderRule
     public static IReadOnlyList<RunningProcess> RunningFrom(IRunningInstallationCheck runningCheck, string launcherDirectory)
     {
         ArgumentNullException.ThrowIfNull(runningCheck);
-        List<RunningProcess> boxed = [];
+        List<RunningProcess> running = [];
         // Uninstallers are dropped here only. RefuseRunningInstallation counts them.
-        boxed.AddRange(runningCheck.FindProcessesUnder(launcherDirectory).Where(p => !p.IsUninstaller));
-        return [.. boxed];
+        running.AddRange(runningCheck.FindProcessesUnder(launcherDirectory).Where(p => !p.IsUninstaller));
+        return [.. running];
     }
 }
