@@ -65,10 +65,10 @@ internal sealed class LauncherUninstallTransaction {
     }
 
     // This is reached only for Installed, which carries the inspected installation.
-    var present0 = present.Installed!;
+    var installed = present.Installed!;
     // Staging is per release, so the journal and leftovers of this removal can be found by release
     // id.
-    var s0 = Path.Combine(_options.StagingRoot, present0.Manifest.ReleaseId);
+    var staging = Path.Combine(_options.StagingRoot, installed.Manifest.ReleaseId);
 
     VerifiedRelease? release = null;
     UpdatePlan plan;
@@ -76,8 +76,8 @@ internal sealed class LauncherUninstallTransaction {
       // Verification works on the manifest and signature copies taken at inspection, not on a
       // second read of the folder.
       var verified = _staging.StageAndVerify(
-        present0.ManifestBytesCopy, present0.SignatureBytesCopy,
-        ReleaseRequest.ForLauncher(present0.Manifest.ReleaseId), s0);
+        installed.ManifestBytesCopy, installed.SignatureBytesCopy,
+        ReleaseRequest.ForLauncher(installed.Manifest.ReleaseId), staging);
       release = verified;
       // The launcher may have started during staging, so the check is repeated before the plan is
       // made.
@@ -86,22 +86,22 @@ internal sealed class LauncherUninstallTransaction {
       Hook(UpdateStep.PlanCreated);
     } catch (UpdateAbortException abort) {
       // Nothing is journaled yet, so dropping the staging folder is the whole cleanup.
-      return Discard(s0, abort.Outcome, abort.Message, recovery, release);
+      return Discard(staging, abort.Outcome, abort.Message, recovery, release);
     }
 
-    return Execute(release, plan, s0, recovery);
+    return Execute(release, plan, staging, recovery);
   } // Method: Run
 
   /// <summary>
   ///   Journals the plan, removes the files, and finishes the removal.
   /// </summary>
-  private UpdateResult Execute(VerifiedRelease release, UpdatePlan plan, string s0,
+  private UpdateResult Execute(VerifiedRelease release, UpdatePlan plan, string staging,
     RecoveryReport recovery) {
     var installDirectory = release.InstallDirectory;
 
     JournalWriter? journal = null;
     try {
-      journal = JournalWriter.Create(Path.Combine(s0, "journal.log"));
+      journal = JournalWriter.Create(Path.Combine(staging, "journal.log"));
       // This is the last check before journaling. Once the plan is journaled, a failure needs a
       // rollback instead of a discard.
       ReleaseStaging.RefuseRunningLauncher(_seams.RunningCheck, installDirectory);
@@ -109,10 +109,10 @@ internal sealed class LauncherUninstallTransaction {
     } catch (UpdateAbortException abort) {
       // The journal lives in the staging folder, so it is closed before that folder is deleted.
       journal?.Dispose();
-      return Discard(s0, abort.Outcome, abort.Message + "; nothing was changed", recovery, release);
+      return Discard(staging, abort.Outcome, abort.Message + "; nothing was changed", recovery, release);
     } catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) {
       journal?.Dispose();
-      return Discard(s0, HelperOutcome.IoError, "the plan cannot be journaled: " + ex.Message,
+      return Discard(staging, HelperOutcome.IoError, "the plan cannot be journaled: " + ex.Message,
         recovery, release);
     }
 
@@ -131,7 +131,7 @@ internal sealed class LauncherUninstallTransaction {
         // The journal is closed before the rollback, which may delete the staging folder that
         // holds it.
         journal.Dispose();
-        return Abort(plan, release, s0,
+        return Abort(plan, release, staging,
           ex as UpdateAbortException ?? new UpdateAbortException(HelperOutcome.IoError, ex.Message),
           recovery);
       }
@@ -144,7 +144,7 @@ internal sealed class LauncherUninstallTransaction {
         journal.Dispose();
         // A failed append may still have reached the disk. Recovery reads the journal to decide
         // whether the removal counts as done.
-        var located = _recovery.RecoverFolder(s0, plan.ReleaseId);
+        var located = _recovery.RecoverFolder(staging, plan.ReleaseId);
         return located.Action == RecoveryAction.RolledForward
           ? Result(HelperOutcome.Ok, "removed; recovery found the commit on disk; " + located.Detail,
               recovery, release, plan, rollback: RollbackState.NotNeeded)
@@ -157,7 +157,7 @@ internal sealed class LauncherUninstallTransaction {
 
     // Because of the short-circuit, the staging folder and its journal are kept whenever rolling
     // forward is incomplete, so the next run can finish it.
-    var finished = _recovery.RollForward(plan, release, out var registered) && _recovery.DeleteStagingFolder(s0);
+    var finished = _recovery.RollForward(plan, release, out var registered) && _recovery.DeleteStagingFolder(staging);
     var message = "launcher " + release.Manifest.Version + " removed" +
                   (Directory.Exists(installDirectory)
                     ? "; what no manifest lists stays in its folder"
@@ -191,10 +191,10 @@ internal sealed class LauncherUninstallTransaction {
   /// <summary>
   ///   Removes the staging folder of an update that stops before the plan is journaled.
   /// </summary>
-  private UpdateResult Discard(string s0, HelperOutcome outcome, string message, RecoveryReport recovery,
+  private UpdateResult Discard(string staging, HelperOutcome outcome, string message, RecoveryReport recovery,
     VerifiedRelease? release) {
     // A staging folder that cannot be deleted is left for the next run's recovery.
-    if (!_recovery.DeleteStagingFolder(s0))
+    if (!_recovery.DeleteStagingFolder(staging))
       message += "; the staging folder is removed on the next run";
     return Result(outcome, message, recovery, release, rollback: RollbackState.NotNeeded);
   } // Method: Discard
@@ -202,17 +202,17 @@ internal sealed class LauncherUninstallTransaction {
   /// <summary>
   ///   Puts the journaled changes back.
   /// </summary>
-  private UpdateResult Abort(UpdatePlan plan, VerifiedRelease release, string s0,
+  private UpdateResult Abort(UpdatePlan plan, VerifiedRelease release, string staging,
     UpdateAbortException abort, RecoveryReport recovery) {
     var rolledBack = _recovery.RollBackIfAllowed(plan, release, 0, out var problem);
     // The staging folder is kept unless the rollback completed, so its journal lets the next run
     // finish the rollback.
-    var staged = rolledBack && _recovery.DeleteStagingFolder(s0);
+    var deleted = rolledBack && _recovery.DeleteStagingFolder(staging);
     var message = abort.Message +
-      (staged ? "; the launcher installation was restored"
-              : problem != null ? "; " + problem
-              : rolledBack ? "; the launcher installation was restored; the staging folder is removed on the next run"
-              : "; the rollback finishes on the next run");
+      (deleted ? "; the launcher installation was restored"
+               : problem != null ? "; " + problem
+               : rolledBack ? "; the launcher installation was restored; the staging folder is removed on the next run"
+               : "; the rollback finishes on the next run");
     return Result(abort.Outcome, message, recovery, release,
       rollback: rolledBack ? RollbackState.Done : RollbackState.Waiting);
   } // Method: Abort
