@@ -354,13 +354,13 @@ internal sealed class UpdateTransaction
         var rolledForward = _recovery.RollForward(plan, release, out var registration);
         // True only when roll-forward completed and the staging folder was deleted; otherwise
         // leftovers are reported and the outcome is CleanupPending.
-        var leftover = rolledForward && _recovery.DeleteStagingFolder(staging);
+        var finished = rolledForward && _recovery.DeleteStagingFolder(staging);
         var registered = registration is null ? string.Empty
             : job.Kind is UpdateJobKind.CymeVo
                 ? "; the classic installation was replaced (" + registration.Summary + ")"
                 : "; launcher " + registration.Summary;
         var message = $"release {release.Manifest.Version} applied" + step
-            + (leftover ? string.Empty : "; some leftovers are still in use, the next run removes them")
+            + (finished ? string.Empty : "; some leftovers are still in use, the next run removes them")
             + registered;
         // Only a setup turns a failed registration into IoError; a CymeVo or self-update job stays
         // applied.
@@ -368,7 +368,7 @@ internal sealed class UpdateTransaction
         {
             return Result(HelperOutcome.IoError, message + "; running the installer again repeats the registration", recovery, release, plan);
         }
-        return Result(leftover ? HelperOutcome.Ok : HelperOutcome.CleanupPending, message, recovery, release, plan);
+        return Result(finished ? HelperOutcome.Ok : HelperOutcome.CleanupPending, message, recovery, release, plan);
     }
 
     /// <summary>
