@@ -4,7 +4,7 @@ namespace Cymevo.Updater;
 
 /// <summary>Brings back the releases a previous run left behind: nothing, or finished, or put back the way they were.</summary>
 [System.Runtime.Versioning.SupportedOSPlatform("windows")]
-internal sealed class RecoveryEngine(UpdaterOptions options, Action<UpdateStep>? hook, IClassicRegistration registration, IRunningInstallationCheck runningCheck, ILauncherRegistration launcherRegistration)
+internal sealed class RecoveryEngine(UpdaterOptions options, Action<UpdateStep>? hook, IClassicRegistration classicRegistration, IRunningInstallationCheck runningCheck, ILauncherRegistration launcherRegistration)
 {
     internal const string LauncherRollbackWaits = "a launcher update must be rolled back once every CymeVo Launcher is closed";
 
@@ -217,7 +217,7 @@ internal sealed class RecoveryEngine(UpdaterOptions options, Action<UpdateStep>?
     private RegistrationStep RemoveClassicRegistration(VerifiedRelease release)
     {
         RegistrationStep step;
-        try { step = new RegistrationStep(registration.RemoveLeftovers(ClassicProduct.For(release.Manifest), release.InstallDirectory), false); }
+        try { step = new RegistrationStep(classicRegistration.RemoveLeftovers(ClassicProduct.For(release.Manifest), release.InstallDirectory), false); }
         catch (Exception ex) { step = new RegistrationStep("the classic registration was not removed (" + ex.GetType().Name + ")", true); }
         hook?.Invoke(UpdateStep.ClassicRegistrationRemoved);
         return step;
