@@ -86,7 +86,7 @@ internal sealed class RemovalTransaction
             // An installation that is already gone ends through Gone, with nothing removed and no
             // refusal for running programs.
             string? gone = InstallFolderInspector.GoneReason(
-                old.InstallDirectory, old.Manifest.Files.Select(static f => f.Path), ClassicProduct.For(old.Manifest), 20000);
+                old.InstallDirectory, old.Manifest.Files.Select(static f => f.Path), ClassicProduct.For(old.Manifest), InstallFolderInspector.MaxEntries);
             if (gone != null)
             {
                 return this.Gone(release_id, staging, old, gone);
@@ -135,7 +135,7 @@ internal sealed class RemovalTransaction
     private static void RequireExactlyThatInstallation(VerifiedRelease old)
     {
         string directory = old.InstallDirectory;
-        InstallFolderState state = InstallFolderInspector.InspectInstallation(directory, 20000);
+        InstallFolderState state = InstallFolderInspector.InspectInstallation(directory, InstallFolderInspector.MaxEntries);
         if (state.Kind != InstallFolderKind.Online)
         {
             throw new UpdateAbortException(HelperOutcome.FolderRefused, state.Problem + "; nothing was changed");
@@ -250,7 +250,7 @@ internal sealed class RemovalTransaction
     // Links inside the installation folder refuse the removal before any file moves.
     internal static void RequireNoLinks(string directory)
     {
-        string? problem = InstallFolderInspector.LinkProblem(directory, 20000);
+        string? problem = InstallFolderInspector.LinkProblem(directory, InstallFolderInspector.MaxEntries);
         if (problem != null)
         {
             throw new UpdateAbortException(HelperOutcome.FolderRefused, problem);
