@@ -237,7 +237,7 @@ internal sealed class RemovalTransaction
 
         // The using block has closed the journal at this point. The staging folder is deleted only
         // when the roll-forward succeeds.
-        bool staging_deleted = _recovery.RollForward(plan, old, out RegistrationStep _registration)
+        bool staging_deleted = _recovery.RollForward(plan, old, out _)
                                && this._recovery.DeleteStagingFolder(staging);
         // What no manifest lists stays in the installation folder.
         string leftovers = Directory.Exists(directory) ? "; what no manifest lists stays in its folder" : string.Empty;
