@@ -68,14 +68,14 @@ internal sealed class ReleaseStaging
         }
         // This point is reached only for a valid check, and Check builds a valid result only
         // together with a release.
-        VerifiedRelease installed = check.Release!;
+        VerifiedRelease release = check.Release!;
         // The staging folder must live on the same volume as the install directory of the release.
         try
         {
             // Volume names are compared case-insensitively. A failure to resolve either volume
             // ends up in the catch below as IoError.
             if (!string.Equals(
-                    NativeFile.VolumeOf(staging), NativeFile.VolumeOf(installed.InstallDirectory),
+                    NativeFile.VolumeOf(staging), NativeFile.VolumeOf(release.InstallDirectory),
                     StringComparison.OrdinalIgnoreCase))
             {
                 throw new UpdateAbortException(HelperOutcome.IoError,
@@ -90,7 +90,7 @@ internal sealed class ReleaseStaging
         // This step is reported only after the volume rule holds, not straight after the signature
         // check.
         Hook(UpdateStep.ReleaseVerified);
-        return installed;
+        return release;
     }
 
     // Refuses while a program runs from the install directory, naming up to three of them.
