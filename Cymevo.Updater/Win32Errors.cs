@@ -51,17 +51,17 @@ internal static class Win32Errors
     {
         return error switch
         {
-            2 => "FILE_NOT_FOUND (2)",
-            3 => "PATH_NOT_FOUND (3)",
-            5 => "ACCESS_DENIED (5)",
+            FileNotFound => "FILE_NOT_FOUND (2)",
+            PathNotFound => "PATH_NOT_FOUND (3)",
+            AccessDenied => "ACCESS_DENIED (5)",
             17 => "NOT_SAME_DEVICE (17)",
-            32 => "SHARING_VIOLATION (32)",
-            33 => "LOCK_VIOLATION (33)",
+            SharingViolation => "SHARING_VIOLATION (32)",
+            LockViolation => "LOCK_VIOLATION (33)",
             80 => "FILE_EXISTS (80)",
             112 => "DISK_FULL (112)",
-            145 => "DIR_NOT_EMPTY (145)",
+            DirectoryNotEmpty => "DIR_NOT_EMPTY (145)",
             183 => "ALREADY_EXISTS (183)",
-            1224 => "USER_MAPPED_FILE (1224)",
+            UserMappedFile => "USER_MAPPED_FILE (1224)",
             _ => $"error {error}",
         };
     }
