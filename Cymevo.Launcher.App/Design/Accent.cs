@@ -6,7 +6,7 @@ using Avalonia.Media;
 
 namespace Cymevo.Launcher.App.Design;
 
-/// <summary> Акцент в тексте в #485913 без HTML — <see cref="TextProperty"/> на <see cref="TextBlock"/> разбирает <c>[пометку]</c> в прогоны на собранном в коде <see cref="InlineCollection"/> и сразу проставляет имя для экранного диктора: прогоны сами по себе отдельными именами не выдаются. </summary>
+/// <summary> An accent in #485913 within a text, without HTML: <see cref="TextProperty"/> on a <see cref="TextBlock"/> parses a <c>[marked part]</c> into runs on an <see cref="InlineCollection"/> built in code, and sets the screen reader's name at once: the runs are not given names of their own. </summary>
 public abstract class Accent
 {
     public static readonly AttachedProperty<string?> TextProperty =
@@ -26,7 +26,7 @@ public abstract class Accent
 
     public static void SetText(TextBlock block, string? value) => block.SetValue(TextProperty, value);
 
-    /// <summary> Текст без скобок — то же имя, что уходит экранному диктору. </summary>
+    /// <summary> The text without the brackets: the same name the screen reader is given. </summary>
     public static string Plain(string? text) =>
         (text ?? string.Empty).Replace("[", string.Empty, StringComparison.Ordinal)
                               .Replace("]", string.Empty, StringComparison.Ordinal);

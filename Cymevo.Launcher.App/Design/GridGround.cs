@@ -4,7 +4,7 @@ using Avalonia.Media;
 
 namespace Cymevo.Launcher.App.Design;
 
-/// <summary> Подложка с линеечной сеткой на весь холст — «миллиметровка». Тонкие линии с шагом <see cref="Minor"/>, каждая пятая (<see cref="Major"/>) заметнее; линии почти чёрные с альфой поверх светло-серого фона. </summary>
+/// <summary> A ruled grid behind the whole canvas, like graph paper. Thin lines every <see cref="Minor"/>, every fifth (<see cref="Major"/>) stronger; the lines are near-black with alpha over a light grey ground. </summary>
 public sealed class GridGround : Control
 {
     public const double Minor = 24.0;

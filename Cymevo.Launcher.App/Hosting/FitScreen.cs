@@ -2,7 +2,7 @@ using Avalonia;
 
 namespace Cymevo.Launcher.App.Hosting;
 
-/// <summary> Монитор в физических пикселях: границы, рабочая область и масштаб системы. </summary>
+/// <summary> A monitor in physical pixels: its bounds, its working area and the system's scale. </summary>
 public readonly record struct FitScreen(PixelRect Bounds, PixelRect WorkingArea, double Scaling)
 {
     /// <summary>

@@ -5,7 +5,7 @@ using Avalonia;
 
 namespace Cymevo.Launcher.App.Hosting;
 
-/// <summary> Решает, на какой монитор и в каком масштабе встаёт окно после перемещения, показа или смены мониторов. Собственный сдвиг окна (в пределах <see cref="OwnMoveTolerance"/>) не переносит его на другой монитор. </summary>
+/// <summary> Decides which monitor the window lands on, and at what scale, after a move, a show or a change of monitors. The window's own shift (within <see cref="OwnMoveTolerance"/>) does not carry it to another monitor. </summary>
 public sealed class RefitPolicy
 {
     public const int OwnMoveTolerance = 2;
@@ -43,5 +43,5 @@ public sealed class RefitPolicy
     }
 }
 
-/// <summary> Где стоит окно и какого размера. <c>Scale</c> — множитель от 1,0 до 0,7 с шагом 0,01 (<see cref="WindowFit.ScaleFor(double,double)"/>); <c>Size</c> — физические пиксели, с рамкой, если <c>framePixels</c> передан. <c>Fits</c> — на выбранном мониторе окно влезает в рабочую область без обрезки. </summary>
+/// <summary> Where the window stands and how large it is. <c>Scale</c> is a factor from 1.0 down to 0.7 in steps of 0.01 (<see cref="WindowFit.ScaleFor(double,double)"/>); <c>Size</c> is in physical pixels, with the frame if <c>framePixels</c> is given. <c>Fits</c>: on the chosen monitor the window fits the working area without being cut. </summary>
 public readonly record struct WindowPlacement(double Scale, PixelSize Size, PixelPoint Position, bool Fits);

@@ -3,7 +3,7 @@ using Avalonia;
 
 namespace Cymevo.Launcher.App.Hosting;
 
-/// <summary> Ставит меню трея от точки привязки в сторону центра рабочей области и удерживает его внутри с отступом. </summary>
+/// <summary> Places the tray menu from its anchor point towards the centre of the working area, and keeps it inside with a gap. </summary>
 public static class TrayMenuPlacement
 {
     public const double Gap = 8.0;

@@ -4,7 +4,7 @@ using Avalonia;
 
 namespace Cymevo.Launcher.App.Hosting;
 
-/// <summary> Подбор монитора, масштаба и положения окна с номинальным размером <see cref="DesignWidth"/> × <see cref="DesignHeight"/>. </summary>
+/// <summary> Picks the monitor, the scale and the position of a window whose nominal size is <see cref="DesignWidth"/> × <see cref="DesignHeight"/>. </summary>
 public static class WindowFit
 {
     public const double DesignWidth = 1040.0;
@@ -13,7 +13,7 @@ public static class WindowFit
     public const double LowestScale = 0.7;
     public const int BorderFramePixels = 2;
 
-    /// <summary> Монитор, ближайший к точке. </summary>
+    /// <summary> The monitor nearest to the point. </summary>
     public static FitScreen? ScreenAt(PixelPoint point, IReadOnlyList<FitScreen> screens)
     {
         FitScreen? best = null;
@@ -36,7 +36,7 @@ public static class WindowFit
         return best;
     }
 
-    /// <summary> Монитор, на котором лежит наибольшая часть окна; если окно ни на одном, — ближайший к его центру. </summary>
+    /// <summary> The monitor that holds the largest part of the window; if the window is on none, the one nearest to its centre. </summary>
     public static FitScreen? ScreenFor(PixelRect window, IReadOnlyList<FitScreen> screens)
     {
         FitScreen? best = null;
@@ -96,7 +96,7 @@ public static class WindowFit
         return new WindowPlacement(scale, size, KeepInside(work, size, wanted), Inside(work, size));
     }
 
-    /// <summary> Новое место окна на мониторе или <c>null</c>, если менять ничего не нужно. </summary>
+    /// <summary> The window's new place on the monitor, or <c>null</c> if nothing needs to change. </summary>
     public static WindowPlacement? Refit(FitScreen screen, PixelRect window, double currentScale, bool keepInside, int framePixels = 0)
     {
         var scale = ScaleFor(screen);

@@ -9,7 +9,7 @@ using Cymevo.Launcher.App.Views;
 
 namespace Cymevo.Launcher.App.Hosting;
 
-/// <summary> Держит окно в размере под монитор: ставит при первом показе, пересчитывает после перемещения и смены мониторов, не даёт тянуть рамку и разворачивать окно. </summary>
+/// <summary> Keeps the window sized for its monitor: places it on first show, fits it again after a move or a change of monitors, and lets no one drag the frame or maximize the window. </summary>
 internal sealed class WindowSizeKeeper
 {
     /// <summary>
@@ -49,12 +49,12 @@ internal sealed class WindowSizeKeeper
 
     public void BringOntoScreen() => Refit(RefitCause.Shown);
 
-    /// <summary> Двойной щелчок по заголовку и системные команды «размер» и «развернуть» отклоняются. </summary>
+    /// <summary> A double click on the title bar and the system commands "Size" and "Maximize" are refused. </summary>
     public static bool IsRefused(uint message, long wParam) =>
         message == 0x00A3 // WM_NCLBUTTONDBLCLK
         || message == 0x0112 && ((int)wParam & 0xFFF0) is 0xF000 or 0xF030; // WM_SYSCOMMAND: SC_SIZE, SC_MAXIMIZE
 
-    /// <summary> Зоны растягивания рамки и кнопка «развернуть» превращаются в простую рамку. </summary>
+    /// <summary> The frame's resize zones and the "Maximize" button become a plain frame. </summary>
     public static int WithoutSizing(int hit) =>
         hit is 4 or 9 or >= 10 and <= 17 ? HtBorder : hit;
 

@@ -13,9 +13,9 @@ using Cymevo.Updater;
 namespace Cymevo.Launcher.App.ViewModels;
 
 /// <summary>
-/// Aktualisieren, Installieren oder Reparieren einer Version. Dieselbe Liste in drei Modi:
-/// Prüfen, Laden, Prüfen, Installieren, Fertig. Ein Tempo zeigt nur das Laden.
-/// Das Ziel kommt vom Server; „Version suchen" gibt es hier nicht.
+/// Updating, installing or repairing a release. The same list in all three modes:
+/// check, download, verify, install, done. Only the download shows a speed.
+/// The target comes from the server; there is no "find a version" here.
 /// </summary>
 public sealed class UpdateViewModel : ScreenViewModel
 {
@@ -46,7 +46,7 @@ public sealed class UpdateViewModel : ScreenViewModel
     private readonly int _damaged;
     private readonly string? _gateCode;
 
-    /// <summary>Der Lauf, der gerade im Hintergrund liegt. <see cref="Begin"/> startet ihn erst.</summary>
+    /// <summary>The run now under way in the background. Only <see cref="Begin"/> starts it.</summary>
     public Task Flow { get; private set; } = Task.CompletedTask;
 
     public UpdateViewModel(ShellViewModel shell, LicenseView card, InstallMode mode,
@@ -70,14 +70,14 @@ public sealed class UpdateViewModel : ScreenViewModel
         SecondaryCommand = new Command(Secondary, () => HasSecondary);
     }
 
-    /// <summary>Nur die Seitenvorschau baut diese Ansicht anders auf.</summary>
+    /// <summary>Only the design preview builds this view another way.</summary>
     public bool IsSample { get; init; }
 
     public UpdatePhase Phase => _phase;
     public InstallMode Mode => _mode;
     public LicenseView Card => _card;
 
-    /// <summary>Der Produktname der Lizenz.</summary>
+    /// <summary>The licence's product name.</summary>
     private string Product => Formats.Product(_card.Edition);
 
     public string Title => _phase is UpdatePhase.Done
@@ -94,7 +94,7 @@ public sealed class UpdateViewModel : ScreenViewModel
             _ => "Install.Title.Install",
         }, Shown);
 
-    /// <summary>Was der Titel nennt: Beim Aktualisieren die neue Version, noch bevor sie installiert ist, sonst das Jahr.</summary>
+    /// <summary>What the title names: when updating, the new version, even before it is installed; otherwise the year.</summary>
     private string Shown => _mode == InstallMode.Update
         ? "CymeVo " + (_facts?.Version ?? _version)
         : "CymeVo " + _year.ToString(CultureInfo.InvariantCulture);
@@ -166,7 +166,7 @@ public sealed class UpdateViewModel : ScreenViewModel
 
     public bool IsComplete => _phase == UpdatePhase.Done;
 
-    /// <summary>Solange der Lauf arbeitet, dreht das Symbol.</summary>
+    /// <summary>The icon spins while the run works.</summary>
     public bool IsMoving => _phase is UpdatePhase.Checking or UpdatePhase.Working or UpdatePhase.Installing;
 
     /// <summary>
@@ -176,7 +176,7 @@ public sealed class UpdateViewModel : ScreenViewModel
     public string PipelineName =>
         Loc.Format("Install.Pipeline", ActiveStep + 1, Steps.Count, Steps[Math.Min(ActiveStep, Steps.Count - 1)].Label);
 
-    /// <summary>Die eine Zeile unter der Liste. Bei der Prüfung zählt sie die Dateien, sobald ihre Zahl bekannt ist.</summary>
+    /// <summary>The one line under the list. While checking, it counts the files once their number is known.</summary>
     public string PhaseText => _phase switch
     {
         UpdatePhase.Checking => _progress.FilesTotal > 0
@@ -196,7 +196,7 @@ public sealed class UpdateViewModel : ScreenViewModel
     public bool PhaseIsWarn => _phase == UpdatePhase.Failed;
     public bool PhaseIsCalm => !PhaseIsWarn;
 
-    // ---- Anzeige ----
+    // ---- Display ----
 
     public bool ShowMeter => _phase == UpdatePhase.Working
         || (_phase == UpdatePhase.Checking && _progress.FilesTotal > 0);
@@ -208,26 +208,26 @@ public sealed class UpdateViewModel : ScreenViewModel
     /// </summary>
     public string MeterName => Loc.Format("Install.Meter", (int)Math.Round(Fraction * 100));
 
-    /// <summary>„Bisher 430 von 1432 MB", ausschließlich beim Laden.</summary>
+    /// <summary>"430 of 1432 MB so far", only while downloading.</summary>
     public string BytesText => _phase != UpdatePhase.Working
         || _progress.Step != InstallStep.Download || _progress.BytesTotal <= 0
         ? string.Empty
         : Loc.Format("Install.Bytes", Formats.Size(_progress.BytesDone), Formats.Size(_progress.BytesTotal));
 
-    /// <summary>Das Tempo, nur beim Laden; solange keines gemessen ist, bleibt es leer.</summary>
+    /// <summary>The speed, only while downloading; empty until one is measured.</summary>
     public string SpeedText => _phase == UpdatePhase.Working && _progress.Step == InstallStep.Download && _progress.BytesPerSecond is { } speed
         ? Formats.Speed(speed)
         : string.Empty;
 
-    // ---- Eckdaten ----
+    // ---- Facts ----
 
     /// <summary>
-    /// Beim Loslegen steht zuerst, worum es geht: Die Version, die da kommt oder wohin repariert wird.
+    /// At the start, what it is about comes first: the version that is coming, or the one repaired to.
     /// </summary>
     public string VersionLabel => Loc.Get(_mode == InstallMode.Repair ? "Install.Fact.Version" : "Install.Fact.NewVersion");
     public string VersionValue => _facts?.Version ?? _version;
 
-    /// <summary>Die zweite Zeile: beim Reparieren, wie viele Dateien ersetzt werden, sonst die installierte Version.</summary>
+    /// <summary>The second line: when repairing, how many files are replaced; otherwise the installed version.</summary>
     public string SecondLabel => Loc.Get(_mode == InstallMode.Repair ? "Install.Fact.ToReplace" : "Install.Fact.Installed");
     public string SecondValue
     {
@@ -244,7 +244,7 @@ public sealed class UpdateViewModel : ScreenViewModel
             {
                 return version;
             }
-            // Beim ersten Installieren steht da keine Version, sondern der Fall.
+            // On a first install there is no version here, but the case.
             if (_mode == InstallMode.Install)
             {
                 return Loc.Get(ReplacesClassic ? "Card.Classic" : "Card.NotInstalled");
@@ -256,21 +256,21 @@ public sealed class UpdateViewModel : ScreenViewModel
     public string SizeLabel => Loc.Get("Install.Fact.Download");
     public string SizeValue => _facts is null ? "–" : Formats.Size(_facts.DownloadBytes);
 
-    // ---- Hinweis und Aktion ----
+    // ---- Notice and action ----
 
-    /// <summary>Der offene Hinweis und sein Knopf.</summary>
+    /// <summary>The open notice and its button.</summary>
     private (Notice, NextAction)? Failure => _failure?.Invoke();
 
-    /// <summary>Der Lauf löst eine klassische Installation ab.</summary>
+    /// <summary>The run replaces a classic installation.</summary>
     public bool ReplacesClassic => _facts?.ReplacesClassic ?? false;
 
-    /// <summary>Der Hinweis zur klassischen Installation, solange kein Fehler ansteht.</summary>
+    /// <summary>The notice about the classic installation, while no failure is pending.</summary>
     private bool ShowsClassicNotice => ReplacesClassic && _failure is null && _phase is UpdatePhase.Ready or UpdatePhase.Done;
 
-    /// <summary>Die Jahre, die der Lauf entfernt; vorab gerechnet.</summary>
+    /// <summary>The years the run removes, worked out beforehand.</summary>
     public IReadOnlyList<int> RemovesYears => _facts?.RemovesYears ?? Array.Empty<int>();
 
-    /// <summary>Vorab die Jahre, die entfernt werden; nachher, was aus ihnen wurde.</summary>
+    /// <summary>Beforehand, the years that are removed; afterwards, what became of them.</summary>
     private string? RemovalText => _failure is not null ? null : _phase switch
     {
         UpdatePhase.Ready when RemovesYears.Count > 0
@@ -280,12 +280,12 @@ public sealed class UpdateViewModel : ScreenViewModel
     };
 
     /// <summary>
-    /// Das Fenster hat einen Text, wenn ein Hinweis dasteht, wenn installiert wird, wenn dieser Lauf
-    /// das alte Jahr ablöst oder wenn er Jahre entfernt.
+    /// The window has a text when a notice stands, while installing, when this run replaces
+    /// the old year, or when it removes years.
     /// </summary>
     public bool HasNotice => _failure is not null || _phase == UpdatePhase.Installing || ShowsClassicNotice || RemovalText is not null;
 
-    /// <summary>Die Rückfrage beim Installieren, der Hinweis zur klassischen Installation oder der Fehler.</summary>
+    /// <summary>The question while installing, the notice about the classic installation, or the failure.</summary>
     public string NoticeTitle => _phase switch
     {
         UpdatePhase.Installing => Loc.Get("Install.Prompt.Title"),
@@ -311,14 +311,14 @@ public sealed class UpdateViewModel : ScreenViewModel
         }
     }
 
-    /// <summary>Nur ein Fehler warnt; der Rest des Fensters bleibt ruhig.</summary>
+    /// <summary>Only a failure warns; the rest of the window stays calm.</summary>
     public bool NoticeIsWarn => _phase == UpdatePhase.Failed;
 
-    /// <summary>Die Überschrift ist ruhig; bei einem Fehler gilt <see cref="ShowWarnTitle"/>.</summary>
+    /// <summary>The heading is calm; on a failure <see cref="ShowWarnTitle"/> applies.</summary>
     public bool ShowCalmTitle => !NoticeIsWarn && NoticeTitle.Length > 0;
     public bool ShowWarnTitle => NoticeIsWarn && NoticeTitle.Length > 0;
 
-    // ---- Erklären-Spalte ----
+    // ---- Explanation column ----
 
     public string SideHeading => Loc.Get("Install.Side.Heading");
     public string SideOne => Loc.Get(_mode == InstallMode.Repair ? "Install.Side.Repair" : "Install.Side.Prompt");
@@ -360,7 +360,7 @@ public sealed class UpdateViewModel : ScreenViewModel
         _ => string.Empty,
     };
 
-    /// <summary>Der Knopf ist weg, wenn nichts zu tun ist.</summary>
+    /// <summary>The button is gone when there is nothing to do.</summary>
     public bool HasPrimary => _phase switch
     {
         UpdatePhase.Checking or UpdatePhase.Ready or UpdatePhase.Done => true,
@@ -374,21 +374,21 @@ public sealed class UpdateViewModel : ScreenViewModel
     /// </summary>
     public string SecondaryLabel => Loc.Get(_phase == UpdatePhase.Working ? "Action.Cancel" : "Action.Back");
 
-    /// <summary>Während der Installation gibt es kein Zurück.</summary>
+    /// <summary>While installing there is no going back.</summary>
     public bool HasSecondary => _phase != UpdatePhase.Installing;
 
     public Command PrimaryCommand { get; }
     public Command SecondaryCommand { get; }
 
-    // ---- Ablauf ----
+    // ---- Flow ----
 
-    /// <summary>Der Lauf beginnt erst, wenn die Ansicht steht.</summary>
+    /// <summary>The run begins only once the view is shown.</summary>
     public void Begin()
     {
         Flow = CheckAsync();
     }
 
-    /// <summary>Prüft, was der Lauf laden und schreiben muss, und zeigt danach, was da kommt.</summary>
+    /// <summary>Checks what the run must download and write, then shows what is coming.</summary>
     private async Task CheckAsync()
     {
         if (Shell.Engine is not { } engine)
@@ -586,7 +586,7 @@ public sealed class UpdateViewModel : ScreenViewModel
         }
     }
 
-    // ---- Vom Werk: Austausch ohne Shell-involvierung ----
+    // ---- From the engine: updates without involving the shell ----
 
     public void ShowProgress(InstallProgress progress, UpdatePhase phase)
     {
@@ -613,7 +613,7 @@ public sealed class UpdateViewModel : ScreenViewModel
         SetPhase(UpdatePhase.Done);
     }
 
-    /// <summary>Repair, bei dem nichts zu ersetzen war: ein ruhiger Hinweis ohne Knopf.</summary>
+    /// <summary>A repair that had nothing to replace: a calm notice without a button.</summary>
     public void ShowNothingToRepair()
     {
         // The failure is set while the phase is Done. As a result the title reads "intact", the
@@ -637,7 +637,7 @@ public sealed class UpdateViewModel : ScreenViewModel
         SetPhase(UpdatePhase.Failed);
     }
 
-    /// <summary>Der Lauf wurde abgewiesen, die Ursache ist aber der alte Starter: Der Knopf bietet dessen Aktualisierung an.</summary>
+    /// <summary>The run was refused, but the cause is the old launcher: the button offers to update it.</summary>
     public void ShowLauncherUpdateNotice(Func<Notice> notice)
     {
         _failure = () => (notice(), NextAction.UpdateLauncher);
@@ -645,8 +645,8 @@ public sealed class UpdateViewModel : ScreenViewModel
     }
 
     /// <summary>
-    /// Der Lauf scheitert an einem alten Starter, der sich nur durch eine Neuinstallation erneuern
-    /// lässt: Dann sagt der Hinweis, was als Nächstes zu tun ist, und der Knopf führt zum Support.
+    /// The run fails on an old launcher that only a reinstall can renew: the notice then says
+    /// what to do next, and the button leads to support.
     /// </summary>
     private (Notice, NextAction) WithLauncherUpdate((Notice, NextAction) failure)
     {
@@ -686,7 +686,7 @@ public sealed class UpdateViewModel : ScreenViewModel
         SecondaryCommand.Refresh();
     }
 
-    /// <summary>Der Aufräum-Abschluss, nachdem der Lauf das alte Jahr weggeräumt hat oder es noch aussteht.</summary>
+    /// <summary>The cleanup's close, after the run has removed the old year or while that is still pending.</summary>
     private string RemovalSentence(RemovalReport report) => report.State switch
     {
         RemovalState.Removed => Loc.Format("Remove.Done.Text", report.Installation.Year),

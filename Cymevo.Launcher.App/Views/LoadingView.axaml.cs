@@ -3,8 +3,8 @@ using Avalonia.Controls;
 namespace Cymevo.Launcher.App.Views;
 
 /// <summary>
-/// Ladeansicht: CymeVo-Mark (Assemble), LiveDot + Stage-Zeile,
-/// darunter eine Fußzeile.
+/// The loading view: the CymeVo mark (Assemble), LiveDot and the stage line,
+/// with a footer below.
 /// </summary>
 public partial class LoadingView : UserControl
 {

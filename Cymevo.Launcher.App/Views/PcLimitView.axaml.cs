@@ -2,7 +2,7 @@ using Avalonia.Controls;
 
 namespace Cymevo.Launcher.App.Views;
 
-/// <summary>此電腦的次數已盡時的畫面。</summary>
+/// <summary>The screen shown when this PC's count is used up.</summary>
 public partial class PcLimitView : UserControl
 {
     public PcLimitView()
@@ -12,7 +12,7 @@ public partial class PcLimitView : UserControl
         // here.
         DataContextChanged += (_, _) =>
         {
-            // 多台持有時，拓撲改用 3*,72,2* 的欄寬。
+            // With several holders, the topology takes the column widths 3*,72,2*.
             if (DataContext is ViewModels.PcLimitViewModel vm && vm.HasManyHolders)
                 Diagram.ColumnDefinitions = new ColumnDefinitions("3*,72,2*");
         };
