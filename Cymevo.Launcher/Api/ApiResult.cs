@@ -4,7 +4,7 @@ namespace Cymevo.Launcher.Api;
 
 // How a call ended, told apart by the shell's own words: no-answer is one
 // word, a problem is a ProblemCode, bad-answer is one word and answered-for-
-// real (tour item 3). A `Problem` is never collapsed into "no answer".
+// real. A `Problem` is never collapsed into "no answer".
 public enum ApiOutcome
 {
     Ok,

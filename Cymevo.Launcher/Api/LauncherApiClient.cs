@@ -25,8 +25,8 @@ internal readonly record struct AccessTokenResult(
     public override string ToString() => Status.ToString();
 }
 
-// 5.8's Elnoro client. Every method opens with the #90 bearer, carries the
-// rev-4 honesty header, and funnels its answer through the ApiTransport.
+// 5.8's Elnoro client. Every method opens with the bearer, carries the
+// honesty header, and funnels its answer through the ApiTransport.
 public sealed class LauncherApiClient
 {
     // 4.2's header: the launcher identifies itself on every API request, on the
@@ -217,7 +217,7 @@ public sealed class LauncherApiClient
                 }
                 if (answer.Status == 401)
                 {
-                    // 4.10/#90: one refresh and one replay, then a ended session.
+                    // 4.10: one refresh and one replay, then a ended session.
                     if (attempt == 0)
                     {
                         // Continue still runs the finally block, so the first answer's body is

@@ -6,8 +6,8 @@ public sealed record JobFiles(string JobPath, string ManifestPath, string Signat
     /// <summary>
     /// The comprobantes of the installations a cross-year update replaces, in
     /// the order the comprobantes are named. Optional: absent, the job is the
-    /// plain update (SHW-050-B2/B4); present, the helper removes those
-    /// installs after the staged update succeeds or not at all (SHW-050-C2).
+    /// plain update; present, the helper removes those
+    /// installs after the staged update succeeds or not at all.
     /// </summary>
     public IReadOnlyList<JobRemovalFiles> Removals { get; init; } = Array.Empty<JobRemovalFiles>();
 }

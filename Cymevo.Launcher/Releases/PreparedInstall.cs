@@ -48,7 +48,7 @@ public sealed record InstallResult(
 
     /// <summary>
     /// Classic installations the helper removed durably while completing the install — having
-    /// verified the primary Cymevo mirror and kept it untouched (its plan proves that, SEC-27). The
+    /// verified the primary Cymevo mirror and kept it untouched (its plan proves that). The
     /// controller clears them from its persisted pending-removal store once they re-discover under
     /// the public path; a helper that voids its report keeps them queued for the next prepare.
     /// Carried in reports only — never the prepared plan that is handed to another process.
@@ -112,10 +112,10 @@ public sealed class PreparedInstall
     /// <b>Design §13 row 5.</b> Classic installations that <i>would leave</i> the computer with this
     /// install (design §4 names at most one, so one under the public path at most), so the dialog can
     /// say what is about to happen before asking. They are removed — survivable — while the commit
-    /// completes the install (D-03): a user who allowed the install and cancelled on the helper's
-    /// route prompt keeps their classic installation (SEC-19), and retrying removes and cancels again.
+    /// completes the install: a user who allowed the install and cancelled on the helper's
+    /// route prompt keeps their classic installation, and retrying removes and cancels again.
     /// <para>
-    /// Deliverable 30: these are <b>planning evidence only</b>. The helper re-derives every removal
+    /// These are <b>planning evidence only</b>. The helper re-derives every removal
     /// itself, in one mode-4 process, from the plan it receives; what travels to the updater is a
     /// digest of this exact plan over its whole inventory.
     /// </para>

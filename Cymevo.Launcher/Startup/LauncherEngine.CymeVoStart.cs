@@ -7,7 +7,7 @@ using Cymevo.Launcher.SelfUpdate;
 namespace Cymevo.Launcher.Startup;
 
 /// <summary>
-/// The Start button's full path (PLAN.md, 49, 72): re-check, quick-check the install, launch it, and keep
+/// The Start button's full path: re-check, quick-check the install, launch it, and keep
 /// watching until it ends.
 /// </summary>
 public sealed partial class LauncherEngine
@@ -24,7 +24,7 @@ public sealed partial class LauncherEngine
 
         if (_launcherUpdate.LookForUnfinishedUpdate())
         {
-            // An unfinished launcher update is handled before anything starts (60 step 2).
+            // An unfinished launcher update is handled before anything starts.
             return new StartResult(StartOutcome.LauncherUpdateUnfinished, StartVerdict.RecoverFirst, null);
         }
 
@@ -44,7 +44,7 @@ public sealed partial class LauncherEngine
                 case RecoveryRunOutcome.Declined:
                     return new StartResult(StartOutcome.RecoveryDeclined, decision.Verdict, decision.Install);
                 case RecoveryRunOutcome.HelperMissing:
-                    // A publish that ships no helper: the journal stays until something can clear it (27.2, 31.4, 41.3).
+                    // A publish that ships no helper: the journal stays until something can clear it.
                     return new StartResult(StartOutcome.HelperMissing, decision.Verdict, decision.Install);
                 case RecoveryRunOutcome.Failed:
                     return new StartResult(StartOutcome.RecoveryFailed, decision.Verdict, decision.Install,
@@ -65,7 +65,7 @@ public sealed partial class LauncherEngine
         // launch.
         if (StartStateOf(decision.Install!.Directory) != RunningStartState.None)
         {
-            // This install was already started by this launcher and is still running (72).
+            // This install was already started by this launcher and is still running.
             _log.Write(LauncherLogLevel.Information, "start: CymeVo " + decision.Install.Version + " is already running");
             return new StartResult(StartOutcome.AlreadyRunning, decision.Verdict, decision.Install, null, recovered);
         }
@@ -87,7 +87,7 @@ public sealed partial class LauncherEngine
         var alreadyRunning = false;
         lock (_runGate)
         {
-            // The launch and the registration are one step with the next start's duplicate check (72), so a
+            // The launch and the registration are one step with the next start's duplicate check, so a
             // second press while this one is in flight sees it, and a failed launch is never registered.
             if (_runningProCaps.ContainsKey(install.Directory))
             {
@@ -119,7 +119,7 @@ public sealed partial class LauncherEngine
             return new StartResult(StartOutcome.ProcessFailed, decision.Verdict, install, null, recovered) { QuickCheck = quickCheck };
         }
 
-        // The launcher stays running while CymeVo does (47, 49): watched until the process actually ends.
+        // The launcher stays running while CymeVo does: watched until the process actually ends.
         LauncherUpdate.CymeVoStarted();
         StartStatesChanged?.Invoke();
         // Not awaited: the start returns at once while the watch runs until the process exits.
@@ -129,7 +129,7 @@ public sealed partial class LauncherEngine
     }
 
     /// <summary>
-    /// Until the CymeVo ends: the window wait, the exit, and the record the idle control reads (72).
+    /// Until the CymeVo ends: the window wait, the exit, and the record the idle control reads.
     /// </summary>
     private async Task WatchAsync(IRunningCymeVo running, RunningRecord record, string licenseId,
         InstalledCymeVo install, DateTimeOffset startedAt)
@@ -142,7 +142,7 @@ public sealed partial class LauncherEngine
             var exited = running.WaitForExitAsync();
             // Cancelled once the race ends, so the delay's timer does not outlive it.
             using var cancel = new CancellationTokenSource();
-            // The window showing ends the wait, and so does the wait running out or the exit (28).
+            // The window showing ends the wait, and so does the wait running out or the exit.
             await Task.WhenAny(
                 _env.CymeVoWindowWait == System.Threading.Timeout.InfiniteTimeSpan
                     ? running.WindowShown
@@ -152,7 +152,7 @@ public sealed partial class LauncherEngine
             // State stays Starting only when the exit won the race.
             if (!exited.IsCompleted)
             {
-                // Past the wait while still running: the idle control now shows it running (72).
+                // Past the wait while still running: the idle control now shows it running.
                 lock (_runGate)
                 {
                     record.State = RunningStartState.Running;

@@ -8,11 +8,11 @@ using Cymevo.Licensing;
 namespace Cymevo.Launcher.Startup;
 
 /// <summary>
-/// The install's outer facade (PLAN.md, 23): the picker's model is read here, before the long task starts.
+/// The install's outer facade: the picker's model is read here, before the long task starts.
 /// </summary>
 public sealed partial class LauncherEngine
 {
-    /// <returns>Prepares an install or an update to the version named, by the current model (64.4, 26.7).</returns>
+    /// <returns>Prepares an install or an update to the version named, by the current model.</returns>
     public async Task<PrepareResult> PrepareInstallAsync(string licenseId, string releaseId, InstallMode mode,
         IProgress<InstallProgress>? progress = null, CancellationToken cancellationToken = default)
     {
@@ -28,7 +28,7 @@ public sealed partial class LauncherEngine
 
         if (LauncherUpdate.LookForUnfinishedUpdate())
         {
-            // An unfinished launcher update is handled first (23.2, 60 step 2).
+            // An unfinished launcher update is handled first.
             return new PrepareResult(InstallOutcome.LauncherUpdateUnfinished);
         }
 
@@ -47,13 +47,13 @@ public sealed partial class LauncherEngine
         return prepared;
     }
 
-    /// <returns>Runs a prepared installation or update (PLAN.md, 23), then recomposes the screen.</returns>
+    /// <returns>Runs a prepared installation or update, then recomposes the screen.</returns>
     public async Task<InstallResult> InstallAsync(PreparedInstall prepared, IProgress<InstallProgress>? progress = null,
         CancellationToken cancellationToken = default)
     {
         if (LauncherUpdate.LookForUnfinishedUpdate())
         {
-            // Asked again at the last moment this code can stop itself (60 step 2, 49.1).
+            // Asked again at the last moment this code can stop itself.
             return new InstallResult(InstallOutcome.LauncherUpdateUnfinished);
         }
 

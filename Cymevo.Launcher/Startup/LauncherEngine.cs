@@ -16,7 +16,7 @@ using Cymevo.Licensing;
 namespace Cymevo.Launcher.Startup;
 
 /// <summary>
-/// The signed-in launcher (PLAN.md, 11. The interface and the memory job): the session, the licences on the
+/// The signed-in launcher: the session, the licences on the
 /// account with this PC's state for each, and what the account has not activated.
 /// </summary>
 public sealed partial class LauncherEngine
@@ -148,16 +148,16 @@ public sealed partial class LauncherEngine
             _installer, cache);
     }
 
-    /// <summary>The launcher's own update (17, 62).</summary>
+    /// <summary>The launcher's own update.</summary>
     public LauncherSelfUpdater LauncherUpdate => _launcherUpdate;
 
     /// <summary>A CymeVo this launcher started stopped at its license check; carries the status file's report (47).</summary>
     public event Action<CymeVoStop>? CymeVoStopped;
 
-    /// <summary>What the idle control shows changed: a CymeVo started, got past its window wait, or ended (72).</summary>
+    /// <summary>What the idle control shows changed: a CymeVo started, got past its window wait, or ended.</summary>
     public event Action? StartStatesChanged;
 
-    /// <summary>A started CymeVo ended before its window was seen (28).</summary>
+    /// <summary>A started CymeVo ended before its window was seen.</summary>
     public event Action<CymeVoEndedEarly>? EndedBeforeWindow;
 
     /// <summary>Where a current install stands since the last start; none for one the launcher never started.</summary>
@@ -520,7 +520,7 @@ public sealed partial class LauncherEngine
         };
     }
 
-    /// <summary>The picker's order: startable first, then the waiting ones, then the rest (34.5).</summary>
+    /// <summary>The picker's order: startable first, then the waiting ones, then the rest.</summary>
     private static int Rank(LicenseView card) => card switch
     {
         { CanStart: true } => 0,
@@ -586,19 +586,19 @@ public sealed partial class LauncherEngine
         return new StartupResult(StartupKind.SessionEnded, null);
     }
 
-    // ------------------------------------------------------------- the device code sign-in (69, 57.1)
+    // ------------------------------------------------------------- the device code sign-in
 
     /// <summary>Asks for a device sign-in code.</summary>
     public Task<CodeRequestResult> RequestSignInCodeAsync(CancellationToken cancellationToken)
         => _signIn.RequestCodeAsync(cancellationToken);
 
-    /// <summary>Polls until the code is approved or cancelled (69).</summary>
+    /// <summary>Polls until the code is approved or cancelled.</summary>
     public Task<SignInResult> WaitForSignInAsync(DeviceCodeOffer offer, CancellationToken cancellationToken)
         => _signIn.WaitForApprovalAsync(offer, cancellationToken);
 
-    // ---------------------------------------------------- sign-out and the explicit actions (57, 17.7)
+    // ---------------------------------------------------- sign-out and the explicit actions
 
-    /// <returns>Signs out (57.5).</returns>
+    /// <returns>Signs out.</returns>
     public async Task<SignOutResult> SignOutAsync(CancellationToken cancellationToken)
     {
         var outcome = await _session.SignOutAsync(cancellationToken).ConfigureAwait(false);
