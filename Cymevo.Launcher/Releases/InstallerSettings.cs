@@ -22,7 +22,7 @@ internal sealed class LicensedObjectUrls(LauncherApiClient api, string releaseId
         api.GetDownloadUrlsAsync(releaseId, licenseId, objects, null, cancellationToken);
 }
 
-/// <summary>Everything a <see cref="LauncherInstaller"/> is wired to in production.</summary>
+/// <summary>Everything a <see cref="ReleaseInstaller"/> is wired to in production.</summary>
 internal sealed class InstallerSettings
 {
     /// <summary>The key that signed the release manifests.</summary>

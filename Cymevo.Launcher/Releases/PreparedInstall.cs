@@ -8,10 +8,10 @@ using Cymevo.Updater;
 namespace Cymevo.Launcher.Releases;
 
 /// <summary>
-/// What <see cref="InstallationPlanner.Prepare"/> concluded, and — when it worked — the work all but
+/// What <see cref="ReleaseInstaller.PrepareAsync"/> concluded, and — when it worked — the work all but
 /// its final step has already been done for. There is no “Please wait... Installing...” screen and no
 /// second round trip. The caller shows the facts in <see cref="Prepared"/>, takes consent, and calls
-/// <see cref="InstallationExecutor.CommitAsync"/> with it.
+/// <see cref="ReleaseInstaller.InstallAsync"/> with it.
 /// </summary>
 public sealed record PrepareResult(
     InstallOutcome Outcome,

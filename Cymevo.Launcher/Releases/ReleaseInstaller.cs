@@ -330,8 +330,8 @@ internal sealed partial class ReleaseInstaller
         if (job == null)
         {
             _log.Write(LauncherLogLevel.Error, $"install: job not written, {job_detail}");
-            // A path refused while writing the job is reported as LauncherInvalid. Every other
-            // write failure is reported as WriteFailed.
+            // A path refused while writing the job is reported as JobPathRefused. Every other
+            // write failure is reported as CacheNotWritable.
             return new InstallResult(job_fail == JobWriteFailure.PathRefused ? InstallOutcome.JobPathRefused : InstallOutcome.CacheNotWritable, null, null);
         }
 

@@ -47,7 +47,7 @@ public sealed class LauncherCheck
     /// <summary>Why the check ended as it did.</summary>
     public string Reason { get; }
 
-    /// <summary>The version on offer (<see cref="LauncherCheckKind.Offered"/>) or on hand (<see cref="LauncherCheckKind.Current"/>).</summary>
+    /// <summary>The version on offer (<see cref="LauncherCheckKind.Offered"/>) or on hand (<see cref="LauncherCheckKind.NotNewer"/>).</summary>
     public string? Version { get; }
 
     /// <summary>A Required notice's floor — the version the launcher must not fall below.</summary>
@@ -57,7 +57,7 @@ public sealed class LauncherCheck
     /// The signature status behind a refusal.
     /// </summary>
     /// <remarks>
-    /// Tells a key the launcher does not carry (<see cref="ManifestVerifyStatus.KeyUnknown"/>) from
+    /// Tells a key the launcher does not carry (<see cref="ManifestVerifyStatus.UnknownKeyId"/>) from
     /// a payload with no signature at all (<see cref="ManifestVerifyStatus.TagMissing"/>).
     /// </remarks>
     public ManifestVerifyStatus? SignatureStatus { get; }

@@ -5,7 +5,7 @@ namespace Cymevo.Launcher.Session;
 /// internal, so a component that puts this on screen cannot leak the one value that polls.
 /// </summary>
 /// <remarks>
-/// Internal constructor: the offer is issued by <c>ConnectClient.StartDeviceFlowAsync</c>, never
+/// Internal constructor: the offer is issued by <c>ConnectClient.RequestDeviceCodeAsync</c>, never
 /// built elsewhere.
 /// </remarks>
 public sealed class DeviceCodeOffer
