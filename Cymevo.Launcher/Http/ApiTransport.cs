@@ -53,10 +53,10 @@ public sealed class ApiTransport
 
     /// <summary>
     /// Sends the request <paramref name="request"/> builds (once per attempt, since a message is
-    /// never sent twice). With <paramref name="newlyStarted"/> false there is exactly one attempt.
+    /// never sent twice). With <paramref name="allowRetries"/> false there is exactly one attempt.
     /// </summary>
     public async Task<TransportResult> SendAsync(Func<HttpRequestMessage> request, string operation,
-        bool newlyStarted, IProgress<RetryNotice>? progress, CancellationToken cancellationToken,
+        bool allowRetries, IProgress<RetryNotice>? progress, CancellationToken cancellationToken,
         int maxBodyBytes = DefaultMaxBodyBytes)
     {
         for (var retry = 0; ; retry++)
@@ -64,7 +64,7 @@ public sealed class ApiTransport
             var answer = await SendOnceAsync(request, maxBodyBytes, cancellationToken).ConfigureAwait(false);
             _log.Write(answer.Status is null ? LauncherLogLevel.Warning : LauncherLogLevel.Debug, operation + ": "
                 + (answer.Status?.ToString(CultureInfo.InvariantCulture) ?? "no answer, " + answer.Failure));
-            if (!newlyStarted || retry >= MaxRetries || !IsTemporary(answer.Status))
+            if (!allowRetries || retry >= MaxRetries || !IsTemporary(answer.Status))
             {
                 return answer;
             }

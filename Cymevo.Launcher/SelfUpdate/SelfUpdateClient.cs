@@ -79,7 +79,7 @@ internal sealed class SelfUpdateClient
         where T : class
     {
         var answer = await transport.SendAsync(
-                () => Request(method, path, body), operation, newlyStarted: true, null,
+                () => Request(method, path, body), operation, allowRetries: true, null,
                 cancellationToken, maxBodyBytes)
             .ConfigureAwait(false);
 
