@@ -323,16 +323,16 @@ internal sealed partial class ReleaseInstaller
             verified.Manifest.ReleaseId,
             verified.ManifestBytes.Span,
             verified.SignatureFileBytes.Span,
-            out JobWriteFailure job_fail,
-            out string job_detail,
+            out JobWriteFailure jobFailure,
+            out string jobDetail,
             replaceClassic,
             copies);
         if (job == null)
         {
-            _log.Write(LauncherLogLevel.Error, $"install: job not written, {job_detail}");
+            _log.Write(LauncherLogLevel.Error, $"install: job not written, {jobDetail}");
             // A path refused while writing the job is reported as JobPathRefused. Every other
             // write failure is reported as CacheNotWritable.
-            return new InstallResult(job_fail == JobWriteFailure.PathRefused ? InstallOutcome.JobPathRefused : InstallOutcome.CacheNotWritable, null, null);
+            return new InstallResult(jobFailure == JobWriteFailure.PathRefused ? InstallOutcome.JobPathRefused : InstallOutcome.CacheNotWritable, null, null);
         }
 
         HelperRun run;

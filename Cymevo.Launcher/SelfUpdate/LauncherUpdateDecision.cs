@@ -119,11 +119,11 @@ internal static class LauncherUpdateRules
         var check = f.Check;
 
         // The check's own minimum counts only when its answer was verified.
-        string? chanceMinimum = check.Verified ? check.MinSupportedVersion : null;
-        var belowChanceMinimum = chanceMinimum is not null
-            && VersionText.Compare(f.OwnVersion, chanceMinimum) < 0;
+        string? checkMinimum = check.Verified ? check.MinSupportedVersion : null;
+        var belowCheckMinimum = checkMinimum is not null
+            && VersionText.Compare(f.OwnVersion, checkMinimum) < 0;
 
-        var mandatory = f.Outdated || belowChanceMinimum;
+        var mandatory = f.Outdated || belowCheckMinimum;
 
         // A newer launcher is needed — because it is mandatory or because the release the user holds asks for it.
         var updateNeeded = mandatory || f.NeededByRelease is not null;
@@ -152,7 +152,7 @@ internal static class LauncherUpdateRules
             OwnVersion = f.OwnVersion,
             Version = version,
             Mandatory = mandatory,
-            MinSupportedVersion = f.Outdated ? f.OutdatedMinimum ?? chanceMinimum : chanceMinimum,
+            MinSupportedVersion = f.Outdated ? f.OutdatedMinimum ?? checkMinimum : checkMinimum,
             NeededByRelease = f.NeededByRelease,
             Reinstall = reinstall,
             ShowBanner = version is not null && !mandatory && !deferred && !f.Background && !f.Unfinished,
