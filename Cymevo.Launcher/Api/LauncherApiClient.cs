@@ -37,11 +37,11 @@ public sealed class LauncherApiClient
     /// <summary>
     /// A 1 MiB cap on an answer body, used by every call except the manifest fetch.
     /// </summary>
-    private const int DefaultBodyCap = 1048576;
+    private const int DefaultBodyCap = ApiTransport.DefaultMaxBodyBytes;
     /// <summary>
     /// The manifest fetch alone passes this larger cap.
     /// </summary>
-    private const int ManifestCap = 5657940;
+    private const int ManifestCap = ReleaseAnswers.MaxManifestAnswerBytes;
 
     private readonly ApiTransport _transport;
     private readonly IAccessTokenSource _tokens;

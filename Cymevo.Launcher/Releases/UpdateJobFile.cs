@@ -49,7 +49,7 @@ public static class UpdateJobFile
 
         // At most eight lowercase UUIDv7 ids, neither the target's own nor
         // repeated.
-        if (removals.Count > 8
+        if (removals.Count > Cymevo.Updater.UpdateJob.MaxRemovals
             || removals.Any(r => !PayloadGrammar.IsUuid(r.ReleaseId) || r.ReleaseId == releaseId)
             || removals.DistinctBy(r => r.ReleaseId, StringComparer.Ordinal).Count() != removals.Count)
         {

@@ -93,5 +93,5 @@ internal sealed class SelfUpdateSettings
     public string LauncherFolder => LauncherLocations.LauncherDirectory;
 
     /// <summary>The helper next to the launcher.</summary>
-    public string HelperPath => Path.Combine(LauncherFolder, "CymeVoUpdateHelper.exe");
+    public string HelperPath => Path.Combine(LauncherFolder, Updater.LauncherReleaseRules.HelperFile);
 }

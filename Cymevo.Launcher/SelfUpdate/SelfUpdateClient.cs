@@ -28,7 +28,7 @@ internal sealed class SelfUpdateClient
     public Task<ApiResult<LatestLauncher>> LatestAsync(CancellationToken cancellationToken) =>
         CallAsync(HttpMethod.Get, LatestPath, body: null, operation: "launcher-latest",
             answer => answer.Status == 200 ? Latest(answer.Body) : null,
-            cancellationToken, 5657940);
+            cancellationToken, ReleaseAnswers.MaxManifestAnswerBytes);
 
     /// <summary>Links to the objects of a launcher release — at most 500 per request, chunked by the caller (5.9).</summary>
     /// <remarks>Fetched last: its release id is allowed to ride the download for the rest of that update's
@@ -39,12 +39,12 @@ internal sealed class SelfUpdateClient
         CancellationToken cancellationToken)
     {
         if (!Licensing.PayloadGrammar.IsUuid(releaseId)) throw new ArgumentException("Not a lowercase UUIDv7.", nameof(releaseId));
-        if (objects.Count is < 1 or > 500) throw new ArgumentOutOfRangeException(nameof(objects), "1 to 500 objects per request (5.9).");
+        if (objects.Count is < 1 or > LauncherApiClient.MaxObjectsPerUrlRequest) throw new ArgumentOutOfRangeException(nameof(objects), "1 to 500 objects per request (5.9).");
 
         return CallAsync(HttpMethod.Post, $"launcher/v1/launcher/{releaseId}/download-urls",
             ReleaseAnswers.UrlRequest(objects), operation: "launcher-download-urls",
             answer => answer.Status == 200 ? ReleaseAnswers.Urls(answer.Body, objects) : null,
-            cancellationToken, 1024 * 1024);
+            cancellationToken, ApiTransport.DefaultMaxBodyBytes);
     }
 
     /// <summary><c>release.json</c> exactly (<c>app-update.md</c> §14) — strict top level, lenient member list.</summary>
@@ -100,7 +100,7 @@ internal sealed class SelfUpdateClient
     private HttpRequestMessage Request(HttpMethod method, string path, byte[]? body)
     {
         var request = new HttpRequestMessage(method, path);
-        request.Headers.TryAddWithoutValidation("CymeVo-Launcher-Version", launcherVersion);
+        request.Headers.TryAddWithoutValidation(LauncherApiClient.VersionHeader, launcherVersion);
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
         request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/problem+json"));
         if (body is not null)

@@ -13,7 +13,7 @@ internal static class SelfUpdatePreconditions
     /// <summary>
     /// Joined to the launcher folder and compared with the process's own image path.
     /// </summary>
-    public const string LauncherFileName = "CymeVoLauncher.exe";
+    public const string LauncherFileName = LauncherReleaseRules.ProgramFile;
 
     public static SelfUpdateReadiness Check(
         bool releaseBuild, string? ownImagePath, string launcherFolder, string ownVersion,
@@ -50,7 +50,7 @@ internal static class SelfUpdatePreconditions
             return Fails(SelfUpdatePrecondition.InstalledVersionDiffers);
         }
 
-        if (!File.Exists(Path.Combine(launcherFolder, "CymeVoUpdateHelper.exe")))
+        if (!File.Exists(Path.Combine(launcherFolder, LauncherReleaseRules.HelperFile)))
         {
             return Fails(SelfUpdatePrecondition.HelperMissing);
         }

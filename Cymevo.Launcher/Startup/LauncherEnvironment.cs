@@ -4,6 +4,7 @@ using Cymevo.Launcher.Diagnostics;
 using Cymevo.Launcher.Http;
 using Cymevo.Launcher.Installs;
 using Cymevo.Launcher.Licenses;
+using Cymevo.Launcher.Releases;
 using Cymevo.Launcher.Session;
 using Cymevo.Updater;
 
@@ -103,7 +104,7 @@ public sealed class LauncherEnvironment
             ReleaseTrust = releaseTrust,
             Locations = locations,
             Installs = new InstallScanner(locations, releaseTrust, log),
-            Helper = new UpdateHelperState("Global\\valtelor.CymeVo.UpdateHelper", UpdateHelperState.DefaultStagingRoot()),
+            Helper = new UpdateHelperState(UpdateHelperState.ProductionMutexName, UpdateHelperState.DefaultStagingRoot()),
             HelperRunner = helperRunner,
             HandOver = helperRunner,
             Starter = new CymeVoProcessStarter(),
@@ -124,7 +125,7 @@ public sealed class LauncherEnvironment
     private readonly PreferencesStore? _preferences;
 
     /// <summary>The cache's own share of the free space: 4 GiB.</summary>
-    public long CacheLimitBytes { get; init; } = 4L * 1024 * 1024 * 1024;
+    public long CacheLimitBytes { get; init; } = ReleaseCache.DefaultLimitBytes;
 
     /// <summary>Free space on the cache's drive, or <c>null</c> when it cannot be read.</summary>
     public Func<string, long?> FreeSpace { get; init; } = FreeBytes;
@@ -146,7 +147,7 @@ public sealed class LauncherEnvironment
     public ILauncherLog Log { get; init; } = NullLauncherLog.Instance;
 
     /// <summary>The local mutex that keeps two launchers from refreshing the same session at once.</summary>
-    public string SessionLockName { get; init; } = "Local\\valtelor.CymeVo.Launcher.SessionRefresh";
+    public string SessionLockName { get; init; } = AccountSession.ProductionLockName;
 
     /// <summary>How long launching CymeVo waits for the application to appear. Replaced in tests.</summary>
     public TimeSpan CymeVoWindowWait { get; init; } = TimeSpan.FromSeconds(60);
