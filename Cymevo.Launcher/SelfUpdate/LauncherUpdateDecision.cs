@@ -42,29 +42,29 @@ public sealed record LauncherUpdateStatus
 
     /// <summary>What the banner says — null when there is no offer (<see cref="ShowBanner"/>).</summary>
     public SelfUpdateText? BannerText =>
-        ShowBanner ? new SelfUpdateText("SelfUpdate.Offer.Text", Version!, OwnVersion) : null;
+        ShowBanner ? new SelfUpdateText(SelfUpdateTexts.Offer, Version!, OwnVersion) : null;
 
     public SelfUpdateText? BannerTitle =>
-        ShowBanner ? new SelfUpdateText("SelfUpdate.Offer.Title", Version!, OwnVersion) : null;
+        ShowBanner ? new SelfUpdateText(SelfUpdateTexts.OfferTitle, Version!, OwnVersion) : null;
 
     public SelfUpdateText? BannerDetail =>
-        ShowBanner ? new SelfUpdateText("SelfUpdate.Offer.Detail", Version!, OwnVersion) : null;
+        ShowBanner ? new SelfUpdateText(SelfUpdateTexts.OfferDetail, Version!, OwnVersion) : null;
 
     /// <summary>The menu entry's text — null without one (<see cref="ShowMenuEntry"/>).</summary>
     public SelfUpdateText? MenuText =>
-        ShowMenuEntry ? new SelfUpdateText("Menu.UpdateLauncher", Version!) : null;
+        ShowMenuEntry ? new SelfUpdateText(SelfUpdateTexts.MenuUpdateLauncher, Version!) : null;
 
     /// <summary>"Then the login window opens" — or "the version X is installed again" for a reinstall.</summary>
     public SelfUpdateText NextText => Reinstall
-        ? new SelfUpdateText("SelfUpdate.Reinstall.Text")
-        : new SelfUpdateText("Outdated.Next");
+        ? new SelfUpdateText(SelfUpdateTexts.Reinstall)
+        : new SelfUpdateText(SelfUpdateTexts.OutdatedNext);
 
     /// <summary>"Try again once CymeVo has ended" and its kin — null when the update need not wait.</summary>
     public SelfUpdateText? WaitText => Wait switch
     {
-        LauncherUpdateWait.CymeVoRunning => new SelfUpdateText("SelfUpdate.WaitCymeVo.Text"),
-        LauncherUpdateWait.UpdateRunning => new SelfUpdateText("Install.Fail.UpdateRunning.Text"),
-        LauncherUpdateWait.UnfinishedUpdate => new SelfUpdateText("SelfUpdate.Recover.Text"),
+        LauncherUpdateWait.CymeVoRunning => new SelfUpdateText(SelfUpdateTexts.WaitCymeVo),
+        LauncherUpdateWait.UpdateRunning => new SelfUpdateText(SelfUpdateTexts.UpdateRunning),
+        LauncherUpdateWait.UnfinishedUpdate => new SelfUpdateText(SelfUpdateTexts.Recover),
         _ => null,
     };
 

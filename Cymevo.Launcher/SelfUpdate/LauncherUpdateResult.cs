@@ -21,14 +21,14 @@ public sealed record LauncherUpdateResult(
     /// <summary>What the status line says, or null when there is nothing to say.</summary>
     public SelfUpdateText? Text => Outcome switch
     {
-        LauncherUpdateOutcome.CannotUpdateItself => new SelfUpdateText("SelfUpdate.Reinstall.Text"),
-        LauncherUpdateOutcome.WaitForCymeVo => new SelfUpdateText("SelfUpdate.WaitCymeVo.Text"),
-        LauncherUpdateOutcome.UpdateRunning => new SelfUpdateText("Install.Fail.UpdateRunning.Text"),
-        LauncherUpdateOutcome.UnfinishedUpdate => new SelfUpdateText("SelfUpdate.Recover.Text"),
-        LauncherUpdateOutcome.LauncherRunning => new SelfUpdateText("SelfUpdate.Failed.Running"),
-        LauncherUpdateOutcome.Declined => new SelfUpdateText("SelfUpdate.Declined.Text"),
-        LauncherUpdateOutcome.HelperMissing => new SelfUpdateText("Start.HelperMissing.Text"),
-        LauncherUpdateOutcome.HelperFailed => new SelfUpdateText("SelfUpdate.Failed.Other", "helper_not_started"),
+        LauncherUpdateOutcome.CannotUpdateItself => new SelfUpdateText(SelfUpdateTexts.Reinstall),
+        LauncherUpdateOutcome.WaitForCymeVo => new SelfUpdateText(SelfUpdateTexts.WaitCymeVo),
+        LauncherUpdateOutcome.UpdateRunning => new SelfUpdateText(SelfUpdateTexts.UpdateRunning),
+        LauncherUpdateOutcome.UnfinishedUpdate => new SelfUpdateText(SelfUpdateTexts.Recover),
+        LauncherUpdateOutcome.LauncherRunning => new SelfUpdateText(SelfUpdateTexts.FailedRunning),
+        LauncherUpdateOutcome.Declined => new SelfUpdateText(SelfUpdateTexts.Declined),
+        LauncherUpdateOutcome.HelperMissing => new SelfUpdateText(SelfUpdateTexts.HelperMissing),
+        LauncherUpdateOutcome.HelperFailed => new SelfUpdateText(SelfUpdateTexts.FailedOther, "helper_not_started"),
         _ => null
     };
 
