@@ -82,7 +82,7 @@ public sealed class InstallScanner : IInstallScanner
     {
         // The presence of this file only picks the path. Whether the folder counts is decided by
         // the seal check below.
-        bool launcherOwned = File.Exists(Path.Combine(folder, "install.manifest.json"));
+        bool launcherOwned = File.Exists(Path.Combine(folder, UpdaterFileNames.InstalledManifest));
         if (!launcherOwned)
         {
             var state = InstallFolderInspector.Inspect(folder, new ClassicProduct(edition, year));

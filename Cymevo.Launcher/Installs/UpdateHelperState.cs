@@ -62,7 +62,7 @@ public sealed class UpdateHelperState : IUpdateHelperState
                 // Only UUID-named payload folders count. Other folders under the staging root are
                 // ignored, even if they contain a journal.
                 if (PayloadGrammar.IsUuid(Path.GetFileName(dir))
-                    && File.Exists(Path.Combine(dir, "journal.log")))
+                    && File.Exists(Path.Combine(dir, UpdaterFileNames.Journal)))
                     return true;
             }
             return false;

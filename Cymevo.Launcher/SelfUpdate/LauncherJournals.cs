@@ -1,5 +1,6 @@
 using Cymevo.Launcher.Licenses;
 using Cymevo.Licensing;
+using Cymevo.Updater;
 
 namespace Cymevo.Launcher.SelfUpdate;
 
@@ -28,15 +29,15 @@ internal static class LauncherJournals
                 // Nur echte Staging-Ordner, keine Umleitungen.
                 if (!PayloadGrammar.IsUuid(directory.Name)
                     || (directory.Attributes & FileAttributes.ReparsePoint) != 0
-                    || !File.Exists(Path.Combine(directory.FullName, "journal.log")))
+                    || !File.Exists(Path.Combine(directory.FullName, UpdaterFileNames.Journal)))
                 {
                     continue;
                 }
 
                 // Caps are 4 MiB for the manifest and 16 KiB for the signature. Larger files skip
                 // the folder instead of being truncated.
-                var manifest = ReadCapped(Path.Combine(directory.FullName, "manifest.json"), 4 * 1024 * 1024);
-                var signature = ReadCapped(Path.Combine(directory.FullName, "manifest.sig.json"), 16 * 1024);
+                var manifest = ReadCapped(Path.Combine(directory.FullName, UpdaterFileNames.StagedManifest), 4 * 1024 * 1024);
+                var signature = ReadCapped(Path.Combine(directory.FullName, UpdaterFileNames.StagedSignature), 16 * 1024);
                 if (manifest is null || signature is null)
                 {
                     continue;
