@@ -25,8 +25,8 @@ internal readonly record struct AccessTokenResult(
     public override string ToString() => Status.ToString();
 }
 
-// 5.8's Elnoro client. Every method opens with the #90 bearer, carries the
-// rev-4 honesty header, and funnels its answer through the ApiTransport.
+// 5.8's Elnoro client. Every method opens with the bearer, carries the
+// honesty header, and funnels its answer through the ApiTransport.
 public sealed class LauncherApiClient
 {
     // 4.2's header: the launcher identifies itself on every API request, on the
@@ -37,11 +37,11 @@ public sealed class LauncherApiClient
     /// <summary>
     /// A 1 MiB cap on an answer body, used by every call except the manifest fetch.
     /// </summary>
-    private const int DefaultBodyCap = 1048576;
+    private const int DefaultBodyCap = ApiTransport.DefaultMaxBodyBytes;
     /// <summary>
     /// The manifest fetch alone passes this larger cap.
     /// </summary>
-    private const int ManifestCap = 5657940;
+    private const int ManifestCap = ReleaseAnswers.MaxManifestAnswerBytes;
 
     private readonly ApiTransport _transport;
     private readonly IAccessTokenSource _tokens;
@@ -217,7 +217,7 @@ public sealed class LauncherApiClient
                 }
                 if (answer.Status == 401)
                 {
-                    // 4.10/#90: one refresh and one replay, then a ended session.
+                    // 4.10: one refresh and one replay, then a ended session.
                     if (attempt == 0)
                     {
                         // Continue still runs the finally block, so the first answer's body is
