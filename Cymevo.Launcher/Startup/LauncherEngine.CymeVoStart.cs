@@ -195,7 +195,7 @@ public sealed partial class LauncherEngine
             return;
         }
 
-        // Read once here and handed on with the event (47).
+        // Read once here and handed on with the event.
         var report = LicenseStatusFile.Read(_env.LicenseStatusPath, startedAt);
         _log.Write(LauncherLogLevel.Notice, "CymeVo stopped at its license check: " + report);
         CymeVoStopped?.Invoke(new CymeVoStop(licenseId, install, report));

@@ -22,7 +22,7 @@ public sealed partial class LauncherEngine
             || !PayloadGrammar.IsUuid(releaseId))
         {
             // Only a licence the server returned may install or update, and a reconcile answer may never
-            // name a year to install (PLAN.md, 20.9.4, 23.1, 25.3) - this is the chokepoint it passes through.
+            // name a year to install - this is the chokepoint it passes through.
             return new PrepareResult(InstallOutcome.LicenseNotUsable);
         }
 
@@ -33,7 +33,7 @@ public sealed partial class LauncherEngine
         }
 
         // Overuse keeps whatever year is on the disk and pays the overuse price on an update, which is the
-        // server's to charge rather than the picker's to withhold (PLAN.md, 23.2, 23.7).
+        // server's to charge rather than the picker's to withhold.
         var prepared = await _installer.PrepareAsync(licenseId, card.Edition,
             _store.ReadFor(licenseId)?.MaintenanceEnd ?? card.MaintenanceEnd, releaseId, mode, progress, cancellationToken)
             .ConfigureAwait(false);

@@ -3,7 +3,7 @@ using Cymevo.Launcher.Installs;
 namespace Cymevo.Launcher.Startup;
 
 /// <summary>
-/// The start checks' inputs (PLAN.md, 49.4): the one decider, fed the licence file, the clock and this PC's
+/// The start checks' inputs: the one decider, fed the licence file, the clock and this PC's
 /// actual year folders and helper state - nothing read from memory.
 /// </summary>
 public sealed partial class LauncherEngine

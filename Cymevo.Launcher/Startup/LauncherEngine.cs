@@ -151,7 +151,7 @@ public sealed partial class LauncherEngine
     /// <summary>The launcher's own update.</summary>
     public LauncherSelfUpdater LauncherUpdate => _launcherUpdate;
 
-    /// <summary>A CymeVo this launcher started stopped at its license check; carries the status file's report (47).</summary>
+    /// <summary>A CymeVo this launcher started stopped at its license check; carries the status file's report.</summary>
     public event Action<CymeVoStop>? CymeVoStopped;
 
     /// <summary>What the idle control shows changed: a CymeVo started, got past its window wait, or ended.</summary>
@@ -216,7 +216,7 @@ public sealed partial class LauncherEngine
         return await LoadAsync(stages, cancellationToken).ConfigureAwait(false);
     }
 
-    /// <returns>Reloads the licences, keeping the session - used once a reachability test passes (69).</returns>
+    /// <returns>Reloads the licences, keeping the session - used once a reachability test passes.</returns>
     public Task<StartupResult> ReloadAsync(CancellationToken cancellationToken = default)
     {
         // Unlike RefreshLicensesAsync, this keeps the per-PC states. Only licences that have none
@@ -225,7 +225,7 @@ public sealed partial class LauncherEngine
     }
 
     /// <returns>
-    /// The triggered server refresh (69): the per-PC states and release lists are cleared, then the same
+    /// The triggered server refresh: the per-PC states and release lists are cleared, then the same
     /// licence and release requests run again.
     /// </returns>
     public Task<StartupResult> RefreshLicensesAsync(CancellationToken cancellationToken = default)
@@ -279,7 +279,7 @@ public sealed partial class LauncherEngine
         var installs = _env.Installs.Scan();
 
         // A licence with no state yet is refreshed from its cached file when there is one, else marked not
-        // activated. Releases then load for what this PC is activated for (PLAN.md, 12).
+        // activated. Releases then load for what this PC is activated for.
         if (list.IsOk)
         {
             stages?.Report(StartupStage.RefreshingLicenses);
@@ -303,7 +303,7 @@ public sealed partial class LauncherEngine
 
                 if (first.Problem?.Code == ProblemCode.LauncherOutdated)
                 {
-                    // The refresh that was refused for the version carries the release to take (12).
+                    // The refresh that was refused for the version carries the release to take.
                     return new StartupResult(StartupKind.LauncherOutdated, null, first.Problem);
                 }
 
@@ -322,7 +322,7 @@ public sealed partial class LauncherEngine
                 if (_releases.ContainsKey(license.LicenseId) || license.Status != LicenseStatus.Active
                     || !stored.Any(s => s.LicenseId == license.LicenseId))
                 {
-                    // Nothing to offer where this PC is not activated (PLAN.md, 12).
+                    // Nothing to offer where this PC is not activated.
                     continue;
                 }
 
@@ -356,7 +356,7 @@ public sealed partial class LauncherEngine
     private async Task<PcState?> InitialStateAsync(LicenseInfo license, StoredLicense? file,
         InstallScan installs, CancellationToken cancellationToken)
     {
-        //   The account's own end states need nothing from the server here (64.3).
+        //   The account's own end states need nothing from the server here.
         if (license.Status == LicenseStatus.Revoked)
         {
             return new PcState(ThisPcStatus.Revoked);
@@ -421,8 +421,7 @@ public sealed partial class LauncherEngine
 
         if (result.IsServerUnavailable)
         {
-            // The server is not available: a cached file that is valid now runs; one that is not is refused
-            // (PLAN.md, 48.3, 69.2).
+            // The server is not available: a cached file that is valid now runs; one that is not is refused.
             return new PcState(file.IsValidAt(_time.GetUtcNow()) ? ThisPcStatus.ActiveOffline : ThisPcStatus.Refused,
                 Problem: result.Problem);
         }
@@ -431,7 +430,7 @@ public sealed partial class LauncherEngine
         return new PcState(StatusFor(result.Problem!), Problem: result.Problem);
     }
 
-    /// <summary>The account card state for a refusal the server gives this PC (PLAN.md, 64.2).</summary>
+    /// <summary>The account card state for a refusal the server gives this PC.</summary>
     private static ThisPcStatus StatusFor(ApiProblem problem)
     {
         // A code not listed here shows as Refused.
@@ -607,7 +606,7 @@ public sealed partial class LauncherEngine
         return outcome;
     }
 
-    /// <returns>Activates a licence on this PC (PLAN.md, 41.4).</returns>
+    /// <returns>Activates a licence on this PC.</returns>
     public async Task<ActivationResult> ActivateAsync(string licenseId, IProgress<RetryNotice>? progress = null,
         CancellationToken cancellationToken = default)
     {
@@ -648,7 +647,7 @@ public sealed partial class LauncherEngine
                 // No state change and no recompose: the card and snapshot stay as they were.
                 if (result.Code == ProblemCode.PcLimitReached)
                 {
-                    // This screen recommends releasing a licence on the account screen (PLAN.md, 64.2).
+                    // This screen recommends releasing a licence on the account screen.
                     return new ActivationResult(ActivationOutcome.PcLimitReached, _snapshot, result.Problem);
                 }
 
@@ -674,7 +673,7 @@ public sealed partial class LauncherEngine
         return new ActivationResult(ActivationOutcome.Unreachable, _snapshot, result.Problem);
     }
 
-    /// <returns>Releases a licence for use elsewhere (PLAN.md, 28.3, 64.1, 65.1).</returns>
+    /// <returns>Releases a licence for use elsewhere.</returns>
     public async Task<ReleaseResult> ReleaseAsync(string licenseId, string activationId, ReleaseReason reason,
         IProgress<RetryNotice>? progress = null, CancellationToken cancellationToken = default)
     {
@@ -724,7 +723,7 @@ public sealed partial class LauncherEngine
     }
 
     /// <returns>
-    /// Moves this PC's use of the licence back to it (34.2): released, then activated. The activation's
+    /// Moves this PC's use of the licence back to it: released, then activated. The activation's
     /// own failures are the activation's to report; a failed release stops there.
     /// </returns>
     public async Task<(ReleaseResult Release, ActivationResult? Activation)> MoveHereAsync(
