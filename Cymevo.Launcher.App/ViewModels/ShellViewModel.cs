@@ -410,8 +410,8 @@ public sealed class ShellViewModel : Observable
     public bool BannerIsRecover => _updateStatus?.UnfinishedUpdate == true;
     public bool ShowBannerLater => ShowUpdateBanner && !BannerIsRecover;
     public bool ShowUpdateNotice => ShowUpdateBanner && Current is HomeViewModel;
-    public string UpdateBannerText => Compose(BannerIsRecover ? new SelfUpdateText("SelfUpdate.Recover.Title") : _updateStatus?.BannerTitle);
-    public string UpdateBannerDetail => Compose(BannerIsRecover ? new SelfUpdateText("SelfUpdate.Recover.Detail") : _updateStatus?.BannerDetail);
+    public string UpdateBannerText => Compose(BannerIsRecover ? new SelfUpdateText(SelfUpdateTexts.RecoverTitle) : _updateStatus?.BannerTitle);
+    public string UpdateBannerDetail => Compose(BannerIsRecover ? new SelfUpdateText(SelfUpdateTexts.RecoverDetail) : _updateStatus?.BannerDetail);
     public bool HasUpdateBannerDetail => UpdateBannerDetail.Length > 0;
     /// <summary>
     /// For example, title "Update ready" with detail "Restart needed" gives "Update ready. Restart
