@@ -25,15 +25,15 @@ internal static class Json
     public static int? Int(JsonElement obj, string name) =>
         obj.ValueKind == JsonValueKind.Object && obj.TryGetProperty(name, out var p)
         && p.ValueKind == JsonValueKind.Number && p.TryGetInt32(out var v)
-            ? v : (int?)null;
+            ? v : null;
     public static long? Long(JsonElement obj, string name) =>
         obj.ValueKind == JsonValueKind.Object && obj.TryGetProperty(name, out var p)
         && p.ValueKind == JsonValueKind.Number && p.TryGetInt64(out var v)
-            ? v : (long?)null;
+            ? v : null;
     public static bool? Bool(JsonElement obj, string name) =>
         obj.ValueKind == JsonValueKind.Object && obj.TryGetProperty(name, out var p)
         && (p.ValueKind is JsonValueKind.True or JsonValueKind.False)
-            ? p.GetBoolean() : (bool?)null;
+            ? p.GetBoolean() : null;
 
     // Strict: exactly the pinned UTC shape and calendar-valid, otherwise null.
     public static DateTimeOffset? Timestamp(JsonElement obj, string name) =>
