@@ -4,11 +4,11 @@ using Cymevo.Licensing;
 namespace Cymevo.Launcher.Api;
 
 /// <summary>
-/// Tělo issue i reissue (<c>fingerprint</c>, <c>pc_name</c>,
+/// The body of issue and reissue (<c>fingerprint</c>, <c>pc_name</c>,
 /// <c>launcher_version</c>, <c>installed_release_ids</c>).
 /// </summary>
 /// <remarks>
-/// Fingerprint nese vždy všech pět složek — chybějící jsou JSON <c>null</c>.
+/// The fingerprint always carries all five components; missing ones are JSON <c>null</c>.
 /// </remarks>
 public sealed record ActivationBody(
     Fingerprint Fingerprint,
@@ -17,7 +17,7 @@ public sealed record ActivationBody(
     IReadOnlyList<string> InstalledReleaseIds)
 {
     /// <summary>
-    /// Serializuje aktivační tělo do bajtů UTF-8 JSON ve tvaru
+    /// Serializes the activation body to UTF-8 JSON bytes of the form
     /// <c>{"fingerprint":{…},"pc_name":…,"launcher_version":…,"installed_release_ids":[…]}</c>.
     /// </summary>
     internal byte[] ToJson()
@@ -53,12 +53,12 @@ public sealed record ActivationBody(
         return buffer.ToArray();
     }
 
-    /// <summary>Textový výpis — délka jména PC, verze launcheru, počet
-    /// nainstalovaných releasů.</summary>
+    /// <summary>A text summary: the length of the PC name, the launcher version, the number
+    /// of installed releases.</summary>
     public override string ToString()
         => $"pc_name_length={PcName.Length} launcher_version={LauncherVersion} installed={InstalledReleaseIds.Count}";
 
-    // Fingerprint wire pole, `null` → JSON null, string → quoted.
+    // A fingerprint wire field, `null` → JSON null, string → quoted.
     private static void WriteComponent(Utf8JsonWriter writer, string name, string? value)
     {
         // Writing the key even for null keeps all five fingerprint components present; skipping it

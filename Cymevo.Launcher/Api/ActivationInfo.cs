@@ -1,8 +1,8 @@
 namespace Cymevo.Launcher.Api;
 
 /// <summary>
-/// Jedna aktivace v seznamu aktivací licence (<c>activations[]</c> v odpovědi
-/// selfservice endpointů).
+/// One activation in a licence's list of activations (<c>activations[]</c> in the answer of the
+/// selfservice endpoints).
 /// </summary>
 public sealed record ActivationInfo(
     string ActivationId,

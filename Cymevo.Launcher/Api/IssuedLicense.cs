@@ -1,34 +1,34 @@
 namespace Cymevo.Launcher.Api;
 
 /// <summary>
-/// Výsledek issue — aktivace a licenční soubor.
+/// The result of issue: the activation and the licence file.
 /// </summary>
 public sealed class IssuedLicense
 {
-    /// <summary>Aktivace, ke které byl licenční soubor vydán.</summary>
+    /// <summary>The activation the licence file was issued for.</summary>
     public required ActivationInfo Activation { get; init; }
 
     /// <summary>
-    /// <c>true</c> = existující aktivace byla znovu použita. Pole je nepovinné —
-    /// odpověď ho nemusí nést.
+    /// <c>true</c> = an existing activation was reused. The field is optional:
+    /// the answer need not carry it.
     /// </summary>
     public bool? Reused { get; init; }
 
-    /// <summary>Tělo licenčního souboru.</summary>
+    /// <summary>The licence file's body.</summary>
     public required byte[] LicenseFile { get; init; }
 
-    /// <summary>Identifikátor licenčního souboru.</summary>
+    /// <summary>The licence file's id.</summary>
     public required string LicenseFileId { get; init; }
 
     /// <summary>
-    /// Datum, do kterého musí PC proběhnout check-in.
+    /// The date by which the PC must check in.
     /// </summary>
     public required DateTimeOffset CheckInBy { get; init; }
 
-    /// <summary>Stav vrácený v odpovědi issue.</summary>
+    /// <summary>The status returned in the issue answer.</summary>
     public required int Status { get; init; }
 
-    /// <summary>Textový výpis: id aktivace, id souboru a stav.</summary>
+    /// <summary>A text summary: the activation id, the file id and the status.</summary>
     public override string ToString()
         => $"activation={Activation.ActivationId} file={LicenseFileId} status={Status}";
 }

@@ -3,7 +3,7 @@ using Cymevo.Licensing;
 namespace Cymevo.Launcher.Api;
 
 /// <summary>
-/// Stav licence (GET selfservice/license/{token}).
+/// A licence's state (GET selfservice/license/{token}).
 /// </summary>
 public sealed record LicenseInfo(
     string LicenseId,
@@ -13,19 +13,19 @@ public sealed record LicenseInfo(
     LicenseStatus Status,
     int PcLimit,
     CalendarDate MaintenanceEnd,
-    // vrací se jen u dočasné licence ("do" v terminologii produktu)
+    // returned only for a temporary licence ("valid until" in the product's terms)
     DateTimeOffset? ValidUntil,
     IReadOnlyList<ActivationInfo> Activations,
     ReleaseAllowance SelfServiceReleases)
 {
-    /// <summary>Model licence.</summary>
+    /// <summary>The licence model.</summary>
     public LicenseModel? Model { get; init; }
 
-    /// <summary>Rok edice (<c>model = edition_year</c>).</summary>
+    /// <summary>The edition year (<c>model = edition_year</c>).</summary>
     public int? Year { get; init; }
 
     /// <summary>
-    /// Efektivní model licence, včetně odvození pro odpovědi bez <c>model</c> (viz
+    /// The licence's effective model, derived for answers without <c>model</c> (see
     /// <see cref="LicenseModels.FromValidUntil"/>).
     /// </summary>
     public LicenseModel EffectiveModel => Model ?? LicenseModels.FromValidUntil(ValidUntil);

@@ -1,13 +1,13 @@
 namespace Cymevo.Launcher.Api;
 
 /// <summary>
-/// Pomocné odvození modelu licence pro odpovědi, které pole <c>model</c> nenesou.
+/// Derives the licence model for answers that carry no <c>model</c> field.
 /// </summary>
 public static class LicenseModels
 {
     /// <summary>
-    /// Odvodí chybějící model licence z <c>validUntil</c>.
-    /// <c>validUntil</c> nastavené = předplatné; nenastavené = licence k edici roku.
+    /// Derives a missing licence model from <c>validUntil</c>.
+    /// <c>validUntil</c> set = subscription; not set = a licence for an edition year.
     /// </summary>
     public static LicenseModel FromValidUntil(DateTimeOffset? validUntil)
         => validUntil is not null ? LicenseModel.Subscription : LicenseModel.EditionYear;

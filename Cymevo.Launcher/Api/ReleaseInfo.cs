@@ -1,6 +1,6 @@
 namespace Cymevo.Launcher.Api;
 
-/// <summary>Výsledek POST release.</summary>
+/// <summary>The result of POST release.</summary>
 public sealed record ReleaseInfo(
     string ActivationId,
     DateTimeOffset ReleasedAt,

@@ -3,12 +3,12 @@ using Cymevo.Updater;
 namespace Cymevo.Launcher.Releases;
 
 /// <summary>
-/// Ein Objekt, das geholt werden muss – unter seinem <b>eigenen</b> Schlüssel.
+/// An object that must be fetched, under its <b>own</b> key.
 /// </summary>
 public sealed record FetchItem(string Sha256, string ObjectKey, long ObjectSize, long Size);
 
 /// <summary>
-/// Was eine Installation tun WÜRDE, bevor sie es tut.
+/// What an installation would do, before it does it.
 /// </summary>
 public sealed class InstallPlan
 {
@@ -27,12 +27,12 @@ public sealed class InstallPlan
         BytesToWrite = bytesToWrite;
     }
 
-    /// <summary>Die gewählte Betriebsart.</summary>
+    /// <summary>The chosen mode.</summary>
     public InstallMode Mode { get; }
 
     public VerifiedRelease Release { get; }
 
-    /// <summary>Was schon da ist – Grundlage des Änderungsbetrags.</summary>
+    /// <summary>What is already there: the basis of the amount of change.</summary>
     public VerifiedRelease? Installed { get; }
 
     /// <summary>
@@ -40,11 +40,11 @@ public sealed class InstallPlan
     /// </summary>
     public int FilesTotal => Release.Manifest.Files.Count;
 
-    /// <summary>Was NICHT auf dem Platz steht und geholt werden muss.</summary>
+    /// <summary>What is not on the disk and must be fetched.</summary>
     public IReadOnlyList<FetchItem> Fetch { get; }
 
     /// <summary>
-    /// Die Dateien, die auf den Platz GESCHRIEBEN werden.
+    /// The files that are written to the disk.
     /// </summary>
     public int FilesToWrite { get; }
 
@@ -55,12 +55,12 @@ public sealed class InstallPlan
     public long BytesToWrite { get; }
 
     /// <summary>
-    /// Die zu holende Datenmenge – VOR der Entpackung.
+    /// The amount of data to fetch, before decompression.
     /// </summary>
     public long ObjectBytes => Fetch.Sum(f => f.ObjectSize);
 
     /// <summary>
-    /// Die Datenmenge der geholten Objekte – NACH der Entpackung.
+    /// The amount of data of the fetched objects, after decompression.
     /// </summary>
     public long FileBytes => Fetch.Sum(f => f.Size);
 }

@@ -4,7 +4,7 @@ using Cymevo.Licensing;
 namespace Cymevo.Launcher.Releases;
 
 /// <summary>
-/// Sortiert eine Release gegen das, was schon auf dem Platz steht.
+/// Sorts a release against what is already on the disk.
 /// </summary>
 internal static class InstallPlanner
 {
@@ -20,7 +20,7 @@ internal static class InstallPlanner
         // Without the directory every file is needed, and no file is touched on disk.
         var present = Directory.Exists(directory);
 
-        // Repair glaubt keinem Merkmal: der Inhalt wird geprüft.
+        // Repair trusts no attribute: the content is checked.
         var verify = present && (mode == InstallMode.Repair || installed is null);
 
         // Keys are case-blind. An installed manifest with two paths differing only in case makes
@@ -36,7 +36,7 @@ internal static class InstallPlanner
         for (var index = 0; index < files.Count; index++)
         {
             cancellationToken.ThrowIfCancellationRequested();
-            // Den Schlüssel, unter dem das Objekt liegt, trägt das Manifest selbst.
+            // The manifest itself carries the key the object is stored under.
             var file = files[index];
 
             bool needed;
@@ -85,7 +85,7 @@ internal static class InstallPlanner
     private static bool Unchanged(IReadOnlyDictionary<string, ReleaseManifestFile>? before, ReleaseManifestFile file)
         => before is not null
             && before.TryGetValue(file.Path, out var was)
-                // Ordinal zählt mit, nicht der blinde Suchschlüssel.
+                // The ordinal name counts too, not only the case-blind lookup key.
                 && string.Equals(was.Path, file.Path, StringComparison.Ordinal)
                 && was.Size == file.Size
                 && string.Equals(was.Sha256, file.Sha256, StringComparison.Ordinal);

@@ -1,14 +1,14 @@
 namespace Cymevo.Launcher.Releases;
 
 /// <summary>
-/// Der Fortschritt einer Installation an die Oberfläche.
+/// An installation's progress, for the screen.
 /// </summary>
 public sealed record InstallProgress(
     InstallStep Step, long BytesDone, long BytesTotal, int FilesDone,
     int FilesTotal, double? BytesPerSecond = null)
 {
     /// <summary>
-    /// Verhältnis der fertigen Mengen – BYTES, wenn welche da sind, sonst DATEIEN.
+    /// The fraction done: of bytes when there are any, otherwise of files.
     /// </summary>
     public double Fraction
     {

@@ -4,8 +4,8 @@ namespace Cymevo.Launcher.Releases;
 public sealed record JobFiles(string JobPath, string ManifestPath, string SignaturePath, string CacheDirectory)
 {
     /// <summary>
-    /// The comprobantes of the installations a cross-year update replaces, in
-    /// the order the comprobantes are named. Optional: absent, the job is the
+    /// The proofs of the installations a cross-year update replaces, in
+    /// the order the proofs are named. Optional: absent, the job is the
     /// plain update; present, the helper removes those
     /// installs after the staged update succeeds or not at all.
     /// </summary>

@@ -3,17 +3,17 @@ using Cymevo.Licensing;
 namespace Cymevo.Launcher.Releases;
 
 /// <summary>
-/// Die absoluten Pfade aus einem Manifestpfad – <b>gebunden</b>.
+/// The absolute paths from a manifest path, <b>bound</b> to their folder.
 /// </summary>
 /// <remarks>
-/// Der Manifestpfad wird erst nach den Regeln geprüft (<see cref="ManifestPathRules.Check"/>);
-/// danach wird das Ergebnis noch einmal GEGEN die Wurzel geprüft.
+/// The manifest path is first checked against the rules (<see cref="ManifestPathRules.Check"/>);
+/// then the result is checked once more against the root.
 /// </remarks>
 public static class ManifestFiles
 {
     /// <summary>
-    /// Der volle Pfad zu einem Manifestpfad unter <paramref name="installDirectory"/> – und nur,
-    /// wenn das Ergebnis WIRKLICH dort liegt.
+    /// The full path of a manifest path under <paramref name="installDirectory"/>, and only
+    /// when the result really lies there.
     /// </summary>
     public static string FullPath(string installDirectory, string manifestPath)
     {
@@ -31,7 +31,7 @@ public static class ManifestFiles
         // resolved form.
         var combined = Path.GetFullPath(Path.Combine(root, manifestPath.Replace('/', Path.DirectorySeparatorChar)));
 
-        // Mit Trenner, nicht ohne: `C:\a\bb` steht sonst unter `C:\a\b`.
+        // With the separator, not without: otherwise `C:\a\bb` would stand under `C:\a\b`.
         if (!combined.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
         {
             // A path resolving to the root itself also lands here, because it lacks the trailing

@@ -18,7 +18,7 @@ public static class UpdateJobFile
     public const string RemoveMember = "remove";
 
     /// <param name="removals">
-    /// The replaced installs of a cross-year update, in the comprobantes'
+    /// The replaced installs of a cross-year update, in the proofs'
     /// order. Empty (the default) is the plain one-year update.
     /// </param>
     /// <param name="replaceClassic">

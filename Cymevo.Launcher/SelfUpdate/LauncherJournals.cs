@@ -5,8 +5,8 @@ using Cymevo.Updater;
 namespace Cymevo.Launcher.SelfUpdate;
 
 /// <summary>
-/// Sucht im Staging-Ordner das Journal eines abgebrochenen Eigenupdates. Es zählt nur, wenn daneben
-/// ein verifiziertes Launcher-Manifest liegt.
+/// Looks in the staging folder for the journal of an interrupted self-update. It counts only when a
+/// verified launcher manifest lies beside it.
 /// </summary>
 internal static class LauncherJournals
 {
@@ -26,7 +26,7 @@ internal static class LauncherJournals
             // if a later folder would have qualified.
             foreach (var directory in new DirectoryInfo(stagingRoot).EnumerateDirectories())
             {
-                // Nur echte Staging-Ordner, keine Umleitungen.
+                // Only real staging folders, no redirections.
                 if (!PayloadGrammar.IsUuid(directory.Name)
                     || (directory.Attributes & FileAttributes.ReparsePoint) != 0
                     || !File.Exists(Path.Combine(directory.FullName, UpdaterFileNames.Journal)))

@@ -11,8 +11,8 @@ namespace Cymevo.Launcher.SelfUpdate;
 public static class SelfUpdateOutcomes
 {
     /// <summary>
-    /// EINE Tafel für Rückgabecode und Wire-String – ein neuer Rückgabecode ohne Wire-String fällt
-    /// so sofort auf.
+    /// One table for the return code and the wire string, so a new return code without a wire string
+    /// shows at once.
     /// </summary>
     private static readonly (SelfUpdateOutcome Outcome, string Wire)[] Table =
     [
@@ -38,7 +38,7 @@ public static class SelfUpdateOutcomes
     public static IReadOnlyList<SelfUpdateOutcome> All { get; } = [.. Table.Select(t => t.Outcome)];
 
     /// <summary>
-    /// Der Rückgabecode als Wire-String.
+    /// The return code as a wire string.
     /// </summary>
     public static string ContractName(this SelfUpdateOutcome outcome)
     {
@@ -53,7 +53,7 @@ public static class SelfUpdateOutcomes
     }
 
     /// <summary>
-    /// Ein Wire-String, der NICHT zum vereinbarten Vertrag gehört, ist <c>null</c>.
+    /// A wire string that is not part of the agreed contract gives <c>null</c>.
     /// </summary>
     public static SelfUpdateOutcome? FromName(string? name)
     {
@@ -69,12 +69,12 @@ public static class SelfUpdateOutcomes
     }
 
     /// <summary>
-    /// Die Ergebniszeile NACH dem Neustart. Ein Probe-Fehler, dessen Journal-Datei noch liegt, gilt
-    /// als sonstiger Fehlschlag.
+    /// The result line after the restart. A probe failure whose journal file is still there counts
+    /// as another failure.
     /// </summary>
-    /// <param name="outcome">Der letzte Rückgabecode.</param>
-    /// <param name="ownVersion">Die Version, die jetzt läuft.</param>
-    /// <param name="journalLeft">Die Journal-Datei des Fehlschlags liegt noch da.</param>
+    /// <param name="outcome">The last return code.</param>
+    /// <param name="ownVersion">The version now running.</param>
+    /// <param name="journalLeft">The failure's journal file is still there.</param>
     public static SelfUpdateText? NoticeAfterRestart(
         SelfUpdateOutcome outcome, string ownVersion, bool journalLeft = false)
         => outcome switch
@@ -84,19 +84,19 @@ public static class SelfUpdateOutcomes
             SelfUpdateOutcome.CymevoRunning => new SelfUpdateText(SelfUpdateTexts.FailedRunning),
             SelfUpdateOutcome.ProbeFailed when !journalLeft =>
                 new SelfUpdateText(SelfUpdateTexts.FailedProbe, ownVersion),
-            // Ein gemeldeter falscher Start bleibt stumm.
+            // A reported false start stays silent.
             SelfUpdateOutcome.VersionRefused => null,
             _ => new SelfUpdateText(SelfUpdateTexts.FailedOther, outcome.ContractName()),
         };
 }
 
 /// <summary>
-/// Warum der Eigenupdateknopf (noch) nicht aktiv ist – und was der Anzeigetext daraus macht.
+/// Why the self-update button is not (yet) active, and what the shown text makes of it.
 /// </summary>
 public sealed class SelfUpdateReadiness
 {
     /// <summary>
-    /// Startwert vor dem ersten Scan: Nicht „geht nicht", sondern „noch nicht geprüft".
+    /// The value before the first scan: not "cannot", but "not checked yet".
     /// </summary>
     public static readonly SelfUpdateReadiness NotChecked = new(SelfUpdatePrecondition.NotChecked, null);
 
@@ -118,12 +118,12 @@ public sealed class SelfUpdateReadiness
     public bool Holds => Problem == SelfUpdatePrecondition.Holds;
 
     /// <summary>
-    /// Der BEWIESENE installierte Launcher. <c>null</c>, wenn die Vorbedingung nicht hält.
+    /// The proven installed launcher. <c>null</c> when the precondition does not hold.
     /// </summary>
     internal VerifiedRelease? Installed { get; }
 
     /// <summary>
-    /// Kurzform für den Begleittext – Klammern und Großschreibung schreibt der Text selbst.
+    /// A short form for the accompanying text; the text itself writes the brackets and the capitals.
     /// </summary>
     public string Describe() => Problem switch
     {
@@ -140,7 +140,7 @@ public sealed class SelfUpdateReadiness
     };
 }
 
-/// <summary>Eine der Vorbedingungen für den Eigenupdateknopf.</summary>
+/// <summary>One of the preconditions of the self-update button.</summary>
 public enum SelfUpdatePrecondition
 {
     /// <summary>

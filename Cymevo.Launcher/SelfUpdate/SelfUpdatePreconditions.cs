@@ -5,8 +5,8 @@ using Cymevo.Updater;
 namespace Cymevo.Launcher.SelfUpdate;
 
 /// <summary>
-/// Die Vorbedingungen für den Eigenupdateknopf – geprüft der Reihe nach; die erste, die nicht hält,
-/// ist der Grund.
+/// The preconditions of the self-update button, checked in order; the first that does not hold
+/// is the reason.
 /// </summary>
 internal static class SelfUpdatePreconditions
 {
@@ -26,8 +26,8 @@ internal static class SelfUpdatePreconditions
             return Fails(SelfUpdatePrecondition.DebugBuild);
         }
 
-        // Casing-blind und über die lange Form: das Betriebssystem kann die Kurzform des eigenen
-        // Bildpfads (`RUNNER~1`) liefern und die volle Form des Ordners.
+        // Case-blind and through the long form: the system may give the short form of the own
+        // image path (`RUNNER~1`) and the full form of the folder.
         if (string.IsNullOrEmpty(ownImagePath)
             || !string.Equals(LongPaths.Of(ownImagePath),
                 LongPaths.Of(Path.Combine(launcherFolder, LauncherFileName)),

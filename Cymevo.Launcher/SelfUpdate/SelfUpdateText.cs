@@ -4,13 +4,13 @@ using System.Collections.Generic;
 namespace Cymevo.Launcher.SelfUpdate;
 
 /// <summary>
-/// Ein lokalisierbarer Fakt: Leitschlüssel + Argumente – der Text entsteht erst in der übersetzten
-/// Fassung.
+/// A localisable fact: a key plus arguments; the text only comes into being in the translated
+/// version.
 /// </summary>
 public sealed class SelfUpdateText : IEquatable<SelfUpdateText>
 {
-    /// <param name="key">Der Leitschlüssel, unter dem der Text in jeder übersetzten Fassung steht.</param>
-    /// <param name="arguments">Die Platzhalter in der Reihenfolge der Tokens.</param>
+    /// <param name="key">The key the text stands under in every translated version.</param>
+    /// <param name="arguments">The placeholders in the order of the tokens.</param>
     public SelfUpdateText(string key, params string[] arguments)
     {
         Key = key;
@@ -18,10 +18,10 @@ public sealed class SelfUpdateText : IEquatable<SelfUpdateText>
         Arguments = [.. arguments];
     }
 
-    /// <summary>Der Leitschlüssel, den eine übersetzte Fassung zwingend belegt.</summary>
+    /// <summary>The key that every translated version must fill.</summary>
     public string Key { get; }
 
-    /// <summary>Die Platzhalter in der Reihenfolge der Tokens.</summary>
+    /// <summary>The placeholders in the order of the tokens.</summary>
     public IReadOnlyList<string> Arguments { get; }
 
     /// <summary>
@@ -46,12 +46,12 @@ public sealed class SelfUpdateText : IEquatable<SelfUpdateText>
 }
 
 /// <summary>
-/// ALLE Leitschlüssel des Eigenupdate-Kapitels – in EINER Tafel, damit ein umbenannter Leitschlüssel
-/// gegen die übersetzte Datei geprüft werden kann.
+/// All the keys of the self-update texts, in one table, so that a renamed key can be checked
+/// against the translated file.
 /// </summary>
 /// <remarks>
-/// <b>Die Reihenfolge der Platzhalter ist Vertrag</b>: wer einen Leitschlüssel nachschlägt, liefert
-/// die Argumente an allen Stellen in derselben Reihenfolge.
+/// <b>The order of the placeholders is a contract</b>: whoever looks up a key passes
+/// the arguments in the same order everywhere.
 /// </remarks>
 public static class SelfUpdateTexts
 {
@@ -98,7 +98,7 @@ public static class SelfUpdateTexts
     public const string Elevated = "Elevated.Text";
 
     /// <summary>
-    /// Die Leitschlüssel der ganzen Tafel – für den Test gegen die übersetzte Datei.
+    /// The keys of the whole table, for the test against the translated file.
     /// </summary>
     public static IReadOnlyList<string> All { get; } =
     [
