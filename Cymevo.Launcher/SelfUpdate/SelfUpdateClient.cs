@@ -7,7 +7,7 @@ using Cymevo.Launcher.Http;
 namespace Cymevo.Launcher.SelfUpdate;
 
 /// <summary>The server calls the launcher makes itself (<c>app-update.md</c> §14).</summary>
-/// <remarks>The sibling of <c>Cymevo.Launcher/Updates/UpdateClient</c> for the launcher's own binaries. The server
+/// <remarks>The sibling of <see cref="LauncherApiClient"/> for the launcher's own binaries. The server
 /// knows exactly two release kinds and one channel — which one is asked is never a parameter here. One client,
 /// many calls, so the release id fetched last is safe to download right after (product-memory.md §4).</remarks>
 internal sealed class SelfUpdateClient

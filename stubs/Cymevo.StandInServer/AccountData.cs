@@ -1,7 +1,7 @@
 // Part of the stand-in server (see Program.cs). Stands in for the maker's account database: the
 // accounts and their licences, read once from the data file (accounts.json beside the program, or
 // --data <file>) and then kept in memory only. A licence is written out in the same form the
-// launcher's licence list reads (Cymevo.Launcher/Api/AccountStatus.cs), so the data file uses those names too.
+// launcher's licence list reads (Cymevo.Launcher/Api/ApiAnswers.cs), so the data file uses those names too.
 using System.Text.Json;
 
 namespace Cymevo.StandInServer;

@@ -8,7 +8,6 @@ using Cymevo.Licensing;
 
 namespace Cymevo.Launcher.Api;
 
-#region
 internal static class ApiAnswers
 {
     // An unknown status still reports - the admin reviews the list by eye. Returns null on
@@ -400,4 +399,3 @@ public sealed class ApiProblem
     public override string ToString()
         => string.Create(CultureInfo.InvariantCulture, $"status={Status} code={CodeText ?? "-"} trace={TraceId ?? "-"}");
 }
-#endregion
