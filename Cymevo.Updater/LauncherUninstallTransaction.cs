@@ -20,7 +20,7 @@ internal sealed class LauncherUninstallTransaction {
     _seams = seams;
     _recovery = _seams.Recovery(_options);
     _staging = new ReleaseStaging(_options, _seams.Hook);
-  } // Contructor: LauncherUninstallTransaction
+  } // Constructor: LauncherUninstallTransaction
 
   /// <summary>
   ///   Removes the Launcher.
